@@ -1,0 +1,8 @@
+namespace FileWatcherService.Models
+{
+    public class CostCentre
+    {
+        public string CostCentreId { get; set; }
+        public string Description { get; set; }
+    }
+}
