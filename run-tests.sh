@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Builds the whole solution, then runs every test project under tests/:
+# net48 test projects under Mono with xunit.console, net10.0 ones with `dotnet test`.
+# Ends with one line "N passed, N failed".
+set -u
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+results=$(mktemp -d)
+failed_runs=0
+if ! dotnet build InStock.slnx -v q -nologo; then
+  echo "0 passed, 1 failed"; exit 1
+fi
+packages=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: *//')
+xunit_console="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+for proj in tests/*/*.csproj; do
+  name=$(basename "$proj" .csproj)
+  dir=$(dirname "$proj")
+  if grep -q '<TargetFramework>net48</TargetFramework>' "$proj"; then
+    mono "$xunit_console" "$dir/bin/Debug/net48/$name.dll" -noshadow -parallel none -xml "$results/$name.xml" || failed_runs=$((failed_runs+1))
+  else
+    dotnet test "$proj" --no-build -nologo --logger "trx;LogFileName=$results/$name.trx" || failed_runs=$((failed_runs+1))
+  fi
+done
+# Count from the result files: xunit's <assembly passed= failed=> and trx's <Counters passed= failed=>.
+count() { cat "$results"/*.xml "$results"/*.trx 2>/dev/null | grep -oE "<(assembly|Counters) [^>]*" | grep -oE " $1=\"[0-9]+\"" | grep -oE '[0-9]+' | awk '{s+=$1} END {print s+0}'; }
+passed=$(count passed)
+failed=$(count failed)
+if [ "$failed" -eq 0 ] && [ "$failed_runs" -gt 0 ]; then failed=$failed_runs; fi
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]
