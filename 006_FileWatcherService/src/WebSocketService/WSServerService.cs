@@ -1,3 +1,4 @@
+using DordaZo.Models;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

@@ -1,4 +1,7 @@
+using System;
 using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace DordaZo.Models
 {
@@ -20,5 +23,18 @@ namespace DordaZo.Models
         public WebSocket Socket { get; private set; }
 
         public string? SocketUser { get; set; }
+
+        private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
+
+        /// <summary>
+        /// Sends on this client's socket one message at a time: a websocket takes no second send
+        /// while one is under way, and several connections' loops may send to the same client.
+        /// </summary>
+        public async Task SendAsync(ArraySegment<byte> buffer, WebSocketMessageType messageType, bool endOfMessage, CancellationToken cancellationToken)
+        {
+            await sendLock.WaitAsync(cancellationToken);
+            try { await Socket.SendAsync(buffer, messageType, endOfMessage, cancellationToken); }
+            finally { sendLock.Release(); }
+        }
     }
 }
