@@ -354,7 +354,7 @@ namespace FileWatcherService.Helpers
                     IsEnabled = 1,
                     WatchPath = 1,
                 };
-                var res = DBUtility.SaveSiteSetting(cc);
+                DBUtility.SaveSiteSetting(cc);
                 Utility.Log("Default site added");
 
                 string qry1 = "update devices set SiteId = 1";
