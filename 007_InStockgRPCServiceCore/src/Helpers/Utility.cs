@@ -489,8 +489,8 @@ namespace InStockgRPCServiceCore.Helpers
             if (string.IsNullOrEmpty(encryptedText))
                 throw new ArgumentNullException("plainText");
             UTF8Encoding utfE = new UTF8Encoding();
-            string decryptText = "0000000000000000000000000000000000000000000000000000000000000000";
-            string decryptText1 = "00000000000000000000000000000000";
+            string decryptText = getSettings("appSettings", "AesKey");
+            string decryptText1 = getSettings("appSettings", "AesIV");
             string stuff = string.Empty;
             byte[] utfK = StringToByteArray(decryptText);
             byte[] utfI = StringToByteArray(decryptText1);
