@@ -21,39 +21,6 @@ namespace DordaZo
     public partial class USBDataSyncForm : Form
     {
 
-        public void resetDevices()
-        {
-            // Re-enters on the UI thread and returns, so the body below always runs on the UI
-            // thread exactly once per call.
-            if (this.InvokeRequired)
-            {
-                this.Invoke(new MethodInvoker(() =>
-                {
-                    this.resetDevices();
-                }));
-                return;
-            }
-
-            try
-            {
-                if (Program.mtpMainViewModel.SelectedDevice != null && Program.mtpMainViewModel.SelectedDevice.IsConnected)
-                {
-                    Program.mtpMainViewModel.SelectedDevice.Disconnect();
-                    listBoxMTPDevices.SelectedItem = null;
-                }
-            }
-            catch { };
-            // Any error while disconnecting is swallowed, so the view model is still replaced and
-            // the list refreshed even if the old device is unreachable.
-            Program.mtpMainViewModel = null;
-            Program.mtpMainViewModel = new MTPControl.ViewModel.MainViewModel();
-            // The new view model is told of the USB change before the list box is refreshed from
-            // it.
-            Program.mtpMainViewModel.UsbChanged();
-            SyncLogger($"Refreshing Device");
-            listBoxMTPDevices_Refresh();
-        }
-
         private void btnUsbSendSettings_Click(object sender, EventArgs e)
         {
 
@@ -518,15 +485,6 @@ namespace DordaZo
         private void label6_Click(object sender, EventArgs e)
         {
 
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && components != null)
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
         }
     }
 

@@ -12,7 +12,6 @@ using InStockgRPCServiceCore.Protos;
 using DordaZo.Helpers;
 using DordaZo.Services;
 using Google.Protobuf.Collections;
-using MTPControl.StorageElements;
 
 namespace DordaZo
 {
@@ -192,7 +191,7 @@ namespace DordaZo
 
                 try
                 {
-                    bool isDBReady = await Task.Run(() => CopyReferenceDataToDevice());
+                    bool isDBReady = await Task.Run(() => CopyAppListToDevice());
                     if (isDBReady)
                     {
                         var deviceStorageMediaInfo = Program.mtpMainViewModel.Info.ExtraDeviceInfo;
@@ -301,7 +300,7 @@ namespace DordaZo
                 {
                     try
                     {
-                        bool isDBReady = await CopyReferenceDataToDevice();
+                        bool isDBReady = await CopyAppListToDevice();
 
 
                         if (isDBReady)
@@ -335,7 +334,7 @@ namespace DordaZo
                 {
                     try
                     {
-                        bool isDBReady = await CopyReferenceDataToDevice();
+                        bool isDBReady = await CopyAppListToDevice();
                         if (isDBReady)
                         {
                             XmlDocument appArchivesXML = Utility.ObjToXML(files).Result;

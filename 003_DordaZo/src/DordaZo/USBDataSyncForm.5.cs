@@ -3,16 +3,11 @@ using Google.Protobuf.Collections;
 using DordaZo.Helpers;
 using DordaZo.Models;
 using DordaZo.Services;
-using DordaZo.UserControls;
 using InStockgRPCServiceCore.Protos;
-using MTPControl.Services.ImageService;
-using MTPControl.UserControls;
 using MTPControl.ViewModel;
-using MTPControl.ViewModels;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
-using System.Diagnostics.Metrics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -154,51 +149,6 @@ namespace DordaZo
         }
 
         /// <summary>
-        /// Needs a selected device. Only the outbox folder is created here. The destination's own
-        /// folder must already exist, even when the destination is outside the outbox. Any
-        /// exception is logged and gives false.
-        /// </summary>
-        private async Task<bool> CopyToDevice(string source, string destination, bool overwrite, int taskIndex)
-        {
-            try
-            {
-                if (Program.mtpMainViewModel == null || Program.mtpMainViewModel.SelectedDevice == null)
-                {
-                    return false;
-                }
-
-                if (Program.mtpMainViewModel.SelectedDevice.DirectoryExists(Constants.MTPSharedOutboxLocation) == false)
-                {
-                    Program.mtpMainViewModel.SelectedDevice.CreateDirectory(Constants.MTPSharedOutboxLocation);
-                }
-                if (overwrite)
-                {
-                    DeleteFromDevice(destination, confirmed: true);
-                }
-
-                // Every call waits one second before uploading, on top of any delay the caller
-                // adds.
-                await Task.Delay(1000);
-                using FileStream localFileStream = new FileStream(source, FileMode.Open, FileAccess.Read);
-                // The device is checked again because the selection can change during the await
-                // above.
-                if (Program.mtpMainViewModel.SelectedDevice == null)
-                {
-                    throw new Exception("Device disconnected connected!");
-                }
-
-                Program.mtpMainViewModel.SelectedDevice.UploadFile(localFileStream, destination);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Utility.LogError(ex);
-            }
-
-            return false;
-        }
-
-        /// <summary>
         /// Unlike CopyToDevice, this creates destPath instead of the outbox. The inner catches
         /// rethrow with a console-friendly message. The outer catch logs it and returns false.
         /// </summary>
@@ -281,41 +231,6 @@ namespace DordaZo
             {
                 return false;
             }
-        }
-
-        /// <summary>
-        /// When confirmed is true, the file is deleted without consulting CanDelete. The method
-        /// returns true even when CanDelete refuses. It returns false only with no view model, no
-        /// selected device, or when DeleteFile throws.
-        /// </summary>
-        private async Task<bool> DeleteFromDevice(string source, bool confirmed = false)
-        {
-            try
-            {
-                if (Program.mtpMainViewModel != null)
-                {
-                    if (Program.mtpMainViewModel.SelectedDevice == null)
-                    {
-                        return false;
-                    }
-
-                    if (confirmed)
-                    {
-                        Program.mtpMainViewModel.SelectedDevice.DeleteFile(source);
-                    }
-                    else if (CanDelete(source))
-                    {
-                        Program.mtpMainViewModel.SelectedDevice.DeleteFile(source);
-                    }
-                    Task.Delay(10).Wait();
-                    return true;
-                }
-            }
-            catch (Exception)
-            {
-            }
-
-            return false;
         }
 
         /// <summary>

@@ -107,7 +107,7 @@ namespace DordaZo
                         SyncLogger("File [" + file.Name + "] collected");
                         // A name already in fileLists is not added again, so a duplicate name is
                         // processed only once even though it is still copied and deleted.
-                        if (fileLists.Where(s => s.Name == file.Name).FirstOrDefault() == null)
+                        if (fileLists.Where(s => s.ListFileName == file.Name).FirstOrDefault() == null)
                         {
                             fileLists.Add(fileList);
                         }

@@ -1,8 +1,6 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
-using DordaZo.DeviceMethod;
 using DordaZo.Properties;
-using CMDExecuteControl;
 using MediaDevices;
 using Microsoft.Win32;
 using MTPControl.ViewModel;
@@ -10,7 +8,6 @@ using DordaZo.Services;
 using DordaZo.Helpers;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using InStockgRPCServiceCore.Helpers;
 using InStockgRPCServiceCore.Protos;
 using WebSocketSharp;
 using DordaZo.Models;
@@ -109,7 +106,7 @@ namespace DordaZo
                             return;
                         }
 
-                        await this.CopyFirmwareFile(patchInfoRequest, "patchfile.lck");
+                        await this.TryCopyAppToDevice(patchInfoRequest, "patchfile.lck");
                     }
                     else
                         MessageBox.Show("Request file [patchinfo.req] was not found on the device!", "File Not Found", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -145,7 +142,7 @@ namespace DordaZo
                             // Copying starts only after the user confirms with Yes.
                             if (MessageBox.Show($"Do you want to copy [{point.AppName}] to the device?", "Copy App", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                             {
-                                await this.CheckAndCopyApp(point);
+                                await this.CopyAppToDevice(point);
                             }
                         }
                     }
@@ -215,7 +212,7 @@ namespace DordaZo
                                     // nothing is shown.
                                     Application.OpenForms.OfType<DeviceInfoDlg>().FirstOrDefault()?.ShowDeviceInfo(deviceid, content);
                                     break;
-                                case "batteryinfo.ino":
+                                case "batteryinfo.info":
                                     DBUtility.UpdateDeviceInfo(deviceid, "BatteryInfo", content);
                                     Application.OpenForms.OfType<DeviceInfoDlg>().FirstOrDefault()?.ShowDeviceInfo(deviceid, content);
                                     break;
@@ -289,9 +286,9 @@ namespace DordaZo
                                     {
                                         Program.mtpMainViewModel.GetInboxFileList();
                                         textBoxDeviceGUID.Text = Program.mtpMainViewModel.Info.ExtraDeviceInfo.GuId;
-                                        textBoxDeviceSerialNo.Text = Program.mtpMainViewModel.Info.ExtraDeviceInfo.SerialNumber;
-                                        textBoxManufacturer.Text = Program.mtpMainViewModel.Info.ExtraDeviceInfo.Manufacturer;
-                                        textBoxModel.Text = Program.mtpMainViewModel.Info.ExtraDeviceInfo.Model;
+                                        textBoxDeviceSerialNo.Text = Program.mtpMainViewModel.Info.SerialNumber;
+                                        textBoxManufacturer.Text = Program.mtpMainViewModel.Info.Manufacturer;
+                                        textBoxModel.Text = Program.mtpMainViewModel.Info.Model;
                                     }
 
                                     _ = Task.Delay(50);

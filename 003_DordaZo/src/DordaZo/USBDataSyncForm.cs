@@ -11,6 +11,7 @@ using DordaZo.Helpers;
 using System.Threading.Tasks;
 using FontAwesome.Sharp;
 using MediaDevices;
+using MTPControl.Helpers;
 
 namespace DordaZo
 {
@@ -205,46 +206,6 @@ namespace DordaZo
             listBoxMTPDevices_Refresh();
         }
 
-        public async void ReadDeviceIdentityInfo()
-        {
-            Task.Run(async () =>
-            {
-                // This method returns before the work finishes. The result is only visible later
-                // through Program.identifierStatus.
-                string filename = $"DordaZo.Identity.xml";
-            
-                var downloadedFile = await CopyDeviceFiles(new MTPControl.Models.MTPOutFileList(filename,  @Constants.MTPSharedInboxLocation));
-
-                var validIdentifier = Utility.ValidateCredentials(Utility.GetIdentityString());
-                Console.WriteLine($"USB Identity: {validIdentifier}");
-                Program.identifierStatus = validIdentifier;
-            });
-        }
-        
-        public async void ReadDeviceInfo(string deviceid, string fileName)
-        {
-            Task.Run(async () =>
-            {
-                // Pulls only from devices whose AppName contains this marker. Any other device is
-                // left untouched.
-                if (Program.SelectedDevice != null && Program.mtpMainViewModel.Info.ExtraDeviceInfo.AppName.Contains("VELVATIXInStock"))
-                {
-                    // Prefixing the device id keeps files from different devices apart. For
-                    // example, device "D01" and "deviceinfo.info" give "D01-deviceinfo.info".
-                    var destfilename = $"{deviceid}-{fileName}";
-                    var remoteFileStat = Program.mtpMainViewModel.SelectedDevice?.GetFileInfo(@Constants.MTPSharedOutboxLocation + fileName);
-                    var localFileStat = new FileInfo(Constants.MTPSharedDownloadPath + destfilename);
-                    // Downloads only when the local copy is missing or its length differs from the
-                    // device file. A changed file of the same length counts as already copied and
-                    // is skipped.
-                    if (remoteFileStat != null && (!localFileStat.Exists || (localFileStat.Exists && localFileStat.Length != (long)remoteFileStat.Length)))
-                    {
-                        await CopyFromDevice(@Constants.MTPSharedOutboxLocation + fileName, Constants.MTPSharedDownloadPath + destfilename, true);
-                    }
-                }
-            });
-        }
-        
         /// <summary>
         /// Matching is on the name's ending and ignores case. "a.DB3" qualifies; "a.db3.bak" does
         /// not.
@@ -328,27 +289,6 @@ namespace DordaZo
                 destination = Path.Join(Constants.MTPSharedDownloadPath, $"{file.Name}");
 
             return new FileInfo(destination);
-        }
-
-        private async Task<bool> CopyFromDevice(string source, string destination, bool overwrite = false)
-        {
-            // A missing view model or device gives false rather than an exception.
-            if (Program.mtpMainViewModel == null || Program.mtpMainViewModel.SelectedDevice == null)
-            {
-                return false;
-            }
-
-            try
-            {
-                await Task.Delay(10);
-                Program.mtpMainViewModel.SelectedDevice.DownloadFile(source, destination);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Utility.LogError(ex);
-                return false;
-            }
         }
 
         private async Task<bool> CopyToDevice(MemoryStream memoryStream, string destination, bool overwrite = false, int tries = 0)
@@ -892,6 +832,44 @@ namespace DordaZo
                 richTextBoxSyncLog.SelectionLength = 0;
                 richTextBoxSyncLog.SelectedText = String.Format("{0:HH:mm:ss} {1}{2}", DateTime.Now, msg, System.Environment.NewLine);
             }
+        }
+
+        public void resetDevices()
+        {
+            // Re-enters on the UI thread and returns, so the body below always runs on the UI
+            // thread exactly once per call.
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new MethodInvoker(() =>
+                {
+                    this.resetDevices();
+                }));
+                return;
+            }
+
+            try
+            {
+                if (Program.mtpMainViewModel.SelectedDevice != null && Program.mtpMainViewModel.SelectedDevice.IsConnected)
+                {
+                    Program.mtpMainViewModel.SelectedDevice.Disconnect();
+                    listBoxMTPDevices.SelectedItem = null;
+                }
+            }
+            catch { };
+            // Any error while disconnecting is swallowed, so the view model is still replaced and
+            // the list refreshed even if the old device is unreachable.
+            Program.mtpMainViewModel = null;
+            Program.mtpMainViewModel = new MTPControl.ViewModel.MainViewModel();
+            // The new view model is told of the USB change before the list box is refreshed from
+            // it.
+            Program.mtpMainViewModel.UsbChanged();
+            SyncLogger($"Refreshing Device");
+            listBoxMTPDevices_Refresh();
+        }
+
+        private async void btnUsbSendRefData_Click(object sender, EventArgs e)
+        {
+            await SyncRefDataFilesAsync(false);
         }
 
         private void iconButtonResetDeviceControler_Click(object sender, EventArgs e)
