@@ -29,7 +29,6 @@ using System.Xml;
 using InStockgRPCFileServiceCore.Protos;
 using System.Security.Cryptography;
 using Grpc.Core;
-using DordaZo.Services.WS;
 using System.Text;
 using System.Collections;
 using Microsoft.CSharp.RuntimeBinder;

@@ -1,4 +1,3 @@
-using static DordaZo.Statics.StaticResources;
 
 namespace DordaZo.Models;
 

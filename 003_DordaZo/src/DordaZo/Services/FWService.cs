@@ -1,13 +1,9 @@
 using CommunityToolkit.Mvvm.Collections;
 using DordaZo.Database;
 using DordaZo.Helpers;
-using DordaZo.Helpers.const_SmartTag;
 using DordaZo.Models;
 using DordaZo.RefData;
 using DordaZo.RefData.Helpers;
-using DordaZo.RefData.Models;
-using InStockgRPCService;
-using InStockgRPCServiceCore.Models;
 using QRCoder;
 using System;
 using System.IO;
@@ -166,7 +162,7 @@ namespace DordaZo.Services
         var netcreds = new NetworkCredential(username, password, domain);
         // The share connection is opened before the watcher is created, because setting Path
         // checks that the directory exists. The connection is disposed when this try block exits.
-        using var networkDetail = new Helpers.ConnectToSharedFolder(fileHandler.G_downloadPath, netcreds);
+        using var networkDetail = new ConnectToSharedFolder(fileHandler.G_downloadPath, netcreds);
 
         if(FSWatcher==null)
         {

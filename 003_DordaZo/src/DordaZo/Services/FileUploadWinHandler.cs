@@ -1,5 +1,4 @@
 using Grpc.Core;
-using Grpc.Net.Client;
 using DordaZo.Helpers;
 using DordaZo.Services.Interfaces;
 using InStockgRPCFileServiceCore.Protos;
@@ -41,6 +40,7 @@ namespace DordaZo.Services
         public string DeviceId { get; set; }
         public string DeviceGuid { get; set; }
         internal bool canSendProgress = false;
+        private IProgress<double> progressIndicator;
 
         private int records = 0;
         private int _fileSize = 0;

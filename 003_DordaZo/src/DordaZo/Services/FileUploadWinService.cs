@@ -1,6 +1,5 @@
 using DordaZo.Helpers;
 using DordaZo.Models;
-using InStockgRPCFileServiceCore.Services;
 using System;
 using System.IO;
 using System.Threading.Tasks;

@@ -17,7 +17,6 @@ using System.Xml;
 using System.Xml.Linq;
 using static DordaZo.Helpers.Utility;
 using static System.Net.Mime.MediaTypeNames;
-using DordaZo.Helpers.Interface;
 using System.Dynamic;
 
 
