@@ -1,7 +1,6 @@
 using DordaZo.Database;
 using DordaZo.Helpers;
 using DordaZo.Models;
-using DordaZo.Proto;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.WindowsAPICodePack.Shell;
 using QRCoder;
@@ -46,41 +45,6 @@ namespace DordaZo
             }
         }
 
-        private async void dataGridScheduleTask_SelectionChanged(object sender, EventArgs e)
-        {
-            if (this.InvokeRequired)
-            {
-                Console.WriteLine("Unable to call dataGridScheduleTask_SelectionChanged******");
-                Invoke(new MethodInvoker(delegate { dataGridScheduleTask_SelectionChanged(sender, e); }));
-                return;
-            }
-
-            int rowIndx = 0;
-            if (dataGridViewScheduleTask.DataSource != null && dataGridViewScheduleTask.CurrentRow != null && dataGridViewScheduleTask.CurrentRow.Index != -1)
-            {
-                rowIndx = dataGridViewScheduleTask.CurrentRow.Index;
-                // Cells[0] is TaskId only because TaskId is the first column of the grid's select
-                // list. Reordering that query changes which value is loaded here.
-                string tid = Convert.ToString(dataGridViewScheduleTask.Rows[rowIndx].Cells[0].Value);
-                await LoadScheduleTasks(tid);
-            }
-        }
-        private async void dataGridViewRefFileSettings_SelectionChanged(object sender, EventArgs e)
-        {
-            int rowIndx = 0;
-            if (this.InvokeRequired)
-            {
-                Invoke(new MethodInvoker(delegate { dataGridViewRefFileSettings_SelectionChanged(sender, e); }));
-                return;
-            }
-            if (dataGridViewRefFileSettings.DataSource != null && dataGridViewRefFileSettings.CurrentRow != null && dataGridViewRefFileSettings.CurrentRow.Index != -1)
-            {
-                rowIndx = dataGridViewRefFileSettings.CurrentRow.Index;
-                string tid = Convert.ToString(dataGridViewRefFileSettings.Rows[rowIndx].Cells[0].Value);
-                await LoadRefSettings(tid);
-            }
-        }
-
         public async void gridPatchFile_DataRefresh()
         {
             try
@@ -97,26 +61,6 @@ namespace DordaZo
                 // highest RowId is listed first.
                 patchFilesTable = DordaZo.Database.DBUtility.GetDataTable(ref dataAdapter, "select RowId, FileName, DeviceModel, AndroidVer, Versioncode, VersionName, PatchCreateTime, ArchiveTime, round(((filesize*1.0)/1024)/1024,0) FileSize from Patch_Archive order by RowId desc", "ArchiveTime");
                 dataGridViewPatchFiles.DataSource = patchFilesTable;
-            }
-            catch (Exception e)
-            {
-                await Utility.LogError(e);
-            }
-        }
-
-        public async void gridViewAppStoreFiles_DataRefresh()
-        {
-            try
-            {
-                if (this.InvokeRequired)
-                {
-                    Invoke(new MethodInvoker(delegate { gridViewAppStoreFiles_DataRefresh(); }));
-                    return;
-                }
-                DataTable patchFilesTable = new DataTable();
-                patchFilesTable = DordaZo.Database.DBUtility.GetDataTable(ref dataAdapter, "select RowId, AppName, FileName, PackageName, VersionCode, VersionName, PackageCreateTime, ArchiveTime, HashCode, round(((filesize*1.0)/1024)/1024,0) FileSize from App_Archive order by RowId desc", "ArchiveTime");
-
-                gridViewAppStoreFiles.DataSource = patchFilesTable;
             }
             catch (Exception e)
             {
@@ -165,96 +109,6 @@ namespace DordaZo
                 return siteId;
             }
             return 0;
-        }
-        public async void gridRefSettings_DataRefresh()
-        {
-            if (this.InvokeRequired)
-            {
-                Invoke(new MethodInvoker(delegate { gridRefSettings_DataRefresh(); }));
-                return;
-            }
-            try
-            {
-                DataTable allRef = new DataTable();
-                allRef = DordaZo.Database.DBUtility.GetDataTable(ref dataAdapter, "select TaskId, TaskType, TaskDeviceModel, TaskAndroidVer, TaskDateTime, taskStatus from ScheduleTask order by TaskDateTime desc", "TaskDateTime");
-                dataGridViewRefFileSettings.DataSource = allRef;
-
-                comboBoxRefFileSite.DataSource = await DBUtility.GetDatatableFromsp("dbo.GetStoresFor('applyToAllStores')");
-                comboBoxRefFileSite.DisplayMember = "Text";
-                comboBoxRefFileSite.ValueMember = "Value";
-                // On an empty store list, setting index 0 throws ArgumentOutOfRangeException,
-                // which the catch logs.
-                comboBoxRefFileSite.SelectedIndex = 0;
-            }
-            catch (Exception e)
-            {
-                await Utility.LogError(e);
-            }
-        }
-        private async Task LoadPatchSettings(int rowid)
-        {
-            DataTable patchLoadTable = new DataTable();
-            // rowid is an int, so only digits reach the SQL text.
-            string sqlStmt = string.Format("select * from Patch_Archive where RowId={0}", rowid);
-            patchLoadTable = DBUtility.GetDataTable(ref dataAdapter, sqlStmt, "ArchiveTime");
-            if (patchLoadTable != null && patchLoadTable.Rows.Count > 0)
-            {
-                foreach (DataRow row in patchLoadTable.Rows)
-                {
-                    // With more than one matching row, the fields keep the values of the last row.
-                    textBoxPatchRowId.Text = row["Rowid"].ToString();
-                    textBoxPatchfilename.Text = row["filename"].ToString();
-                    textBoxDevicemodel.Text = row["deviceModel"].ToString();
-                    textBoxAndroid.Text = row["AndroidVer"].ToString();
-                    textBoxVersioncode.Text = row["VersionCode"].ToString();
-                    textBoxVersionname.Text = row["VersionName"].ToString();
-                    textBoxUploadDatetime.Text = row["PatchCreateTime"].ToString();
-                    textBoxPatchLDatetime.Text = row["ArchiveTime"].ToString();
-                    comboFileType.SelectedText = row["FileType"].ToString();
-                }
-            }
-        }
-
-        private async Task LoadSiteSettings(int id)
-        {
-            DataTable tableLoad = new DataTable();
-            string qrySql = string.Format("select * from siteSettings where RowId={0}", GlobalServer.getSiteRowId());
-            tableLoad = DBUtility.GetDataTable(ref dataAdapter, qrySql, "TabletStoreNo");
-            if (tableLoad != null && tableLoad.Rows.Count > 0)
-            {
-                foreach (DataRow row in tableLoad.Rows)
-                {
-                }
-            }
-        }
-        private async Task LoadScheduleTasks(string tid)
-        {
-            DataTable taskTable = new DataTable();
-            // Single quotes are doubled so the id stays inside the SQL literal; for example, ab'c
-            // becomes 'ab''c'. Surrounding spaces are trimmed first.
-            string qrySql = string.Format("select TaskId,TaskType,TaskDeviceModel,TaskAndroidVer,TaskDateTime,TaskStatus from ScheduleTask where TaskId='{0}'", tid.Trim().Replace("'", "''"));
-            taskTable = DBUtility.GetDataTable(ref dataAdapter, qrySql, "TaskDateTime");
-            if (taskTable != null && taskTable.Rows.Count > 0)
-            {
-                foreach (DataRow row in taskTable.Rows)
-                {
-
-                }
-            }
-        }
-
-        private async Task LoadRefSettings(string tid)
-        {
-            DataTable taskTable = new DataTable();
-            string qrySql = string.Format("select TaskId,TaskType,TaskDeviceModel,TaskAndroidVer,TaskDateTime,TaskStatus from ScheduleTask where TaskId='{0}'", tid.Trim().Replace("'", "''"));
-            taskTable = DBUtility.GetDataTable(ref dataAdapter, qrySql, "TaskDateTime");
-            if (taskTable != null && taskTable.Rows.Count > 0)
-            {
-                foreach (DataRow row in taskTable.Rows)
-                {
-
-                }
-            }
         }
         private void IPAddress_ComboBox_Refresh()
         {
@@ -518,28 +372,6 @@ namespace DordaZo
         {
 
         }
-        private async void buttonModules_Save_Click(object sender, EventArgs e)
-        {
-            try
-            {
-                if (settings_Orders.IsValid)
-                {
-                    // The module settings are saved first, then the QR command parameters derived
-                    // from the same object.
-                    await DBUtility.saveModuleSetting(settings_Orders);
-                    await DBUtility.saveQRCommand_Parameters(settings_Orders.ToQRCommand_Parameters());
-                }
-
-                ShowOwnedMessageBox(
-                    "Module Settings are saved.\nThis setting will be used for all new Wifi Configuration QRCode generated."
-                    ,"Module Setting");
-            }
-            catch (Exception ex)
-            {
-                ShowOwnedMessageBox("Error while saving Module Settings\n" + ex.Message, "Excception");
-            }
-        }
-
         private void checkBoxOrders_Enabled_CheckedChanged(object sender, EventArgs e)
         {
             // Flags are stored as 1/0 integers, not booleans.

@@ -1,11 +1,8 @@
 using ICSharpCode.SharpZipLib.Zip;
 using DordaZo.Database;
-using DordaZo.Forms;
 using DordaZo.Helpers;
-using DordaZo.Log;
 using DordaZo.Models;
 using DordaZo.Properties;
-using DordaZo.Security;
 using DordaZo.Services;
 using DordaZo.Services.Interfaces;
 using Microsoft.WindowsAPICodePack.Dialogs;
@@ -23,7 +20,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.PortableExecutable;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
@@ -31,16 +27,11 @@ using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using WebSocketSharp;
-using static DordaZo.Helpers.Enums;
 
 namespace DordaZo
 {
     public partial class SettingsForm : Form
     {
-        private async void buttonPatchFileLoad_Click(object sender, EventArgs e)
-        {
-        }
-
         private void buttonPatchFileAdd_Click(object sender, EventArgs e)
         {
             this.ClearPatchFileEntry();
@@ -331,9 +322,9 @@ namespace DordaZo
             if (Program.appArchiveDownloadable != null && Program.appArchiveDownloadable.FullPath != null)
             {
                 // A single Progress instance is created once and reused by every later download.
-                if (this.UpdatesFileDownloadProgress == null)
+                if (UpdatesFileDownloadProgress == null)
                 {
-                    this.UpdatesFileDownloadProgress = new Progress<double>(new Action<double>(this.ReportProgress));
+                    UpdatesFileDownloadProgress = new Progress<double>(new Action<double>(this.ReportProgress));
                 }
 
                 // AddFile returning false is treated as a download already in progress.
@@ -349,7 +340,7 @@ namespace DordaZo
                     // OnPropertyChanged lets the box follow TempFilePath as the handler raises
                     // changes while downloading.
                     this.textBoxDownloadLocation.DataBindings.Add("Text", (object)this.fdh.fileDownloadHandler, "TempFilePath", true, DataSourceUpdateMode.OnPropertyChanged);
-                    await this.fdh.StartAsync(this.UpdatesFileDownloadProgress);
+                    await this.fdh.StartAsync(UpdatesFileDownloadProgress);
                 }
                 else
                     MessageBox.Show("Unable to start download, a file is already being download.");
@@ -494,29 +485,6 @@ namespace DordaZo
             if (commonOpenFileDialog.ShowDialog() != CommonFileDialogResult.Ok)
                 return;
             this.textBox_SiteUploadPath.Text = commonOpenFileDialog.FileName;
-        }
-
-        private async void button_SiteSettingSave_Click(object sender, EventArgs e)
-        {
-            Site site = new Site()
-            {
-                Id = this.textBox_SiteId.Text,
-                ShortName = this.textBox_SiteShortName.Text,
-                SiteName = this.textBox_SiteName.Text,
-                DownloadPath = this.textBox_SiteDownloadPath.Text,
-                UploadPath = this.textBox_SiteUploadPath.Text.IsNullOrEmpty() ? Constants.HomeDir : this.textBox_SiteUploadPath.Text,
-                IsEnabled = this.checkBox_SiteIsEnabled.Checked.BoolToInt(),
-                WatchPath = this.checkBox_SiteWatchPath.Checked.BoolToInt()
-            };
-            // The button stays disabled until the save and refresh return, so repeated clicks
-            // cannot start a second save.
-            this.buttonSiteSettingSave.Enabled = false;
-            int id = (int)await AppServiceData.SaveSiteSetting(site);
-            this.dataGridView_Site_DataRefresh();
-            this.ShowOwnedMessageBox("Site details saved successfully.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-            this.buttonSiteSettingSave.Enabled = true;
-            // Reloading by the returned id shows the id assigned to a new site.
-            this.LoadSiteSettings(id);
         }
 
         private async void AddRefFileSetting()

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FontAwesome.Sharp;
-using DordaZo.Console;
 using DordaZo.Database;
 using DordaZo.Helpers;
 using DordaZo.Models;
@@ -26,7 +25,7 @@ namespace DordaZo
         async void buttonRefFile_Save_Click(string tid)
         {
             List<SettingsRefFiles> t = await DBUtility.GetRefFileSettings();
-            await DBUtility.SaveRefFileSettings(t.ObjToXML().Result.InnerXml);
+            await DBUtility.SaveRefFileSettings(Utility.ObjToXML(t).Result.InnerXml);
 
         }
 

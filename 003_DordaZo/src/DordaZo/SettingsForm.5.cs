@@ -2,11 +2,8 @@ namespace DordaZo
 {
     using Google.Protobuf.WellKnownTypes;
     using DordaZo.Database;
-    using DordaZo.Grpc;
     using DordaZo.Helpers;
     using DordaZo.Models;
-    using DordaZo.Models.Grpc;
-    using DordaZo.Services.Implements;
     using DordaZo.Services.Interfaces;
     using Newtonsoft.Json;
     using System;
@@ -285,7 +282,7 @@ namespace DordaZo
                 // OverflowException for sizes above Int32.MaxValue.
                 if (fdh.AddFile(Program.appArchiveDownloadable.FullPath, Program.appArchiveDownloadable.FileName, Convert.ToInt32(Program.appArchiveDownloadable.FileSize)))
                 {
-                    fdh.fileDownloadHandler.FileSyncComplete += OnFileDownloadComplete;
+                    fdh.fileDownloadHandler.OnFileSyncComplete += OnFileDownloadComplete;
 
                     // Adding a second binding to the same Text property throws ArgumentException,
                     // so any earlier binding is removed first. The new binding then shows the

@@ -2,11 +2,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using FontAwesome.Sharp;
 using DordaZo.Database;
 using DordaZo.Helpers;
-using DordaZo.Interfaces;
 using DordaZo.Models;
 using DordaZo.Properties;
 using DordaZo.Services;
-using DordaZo.UControl;
 using QRCoder;
 using System.Globalization;
 using System.Net;
@@ -213,7 +211,7 @@ namespace DordaZo
                         Username = textBoxNetCredUser.Text,
                         Password = textBoxNetCredPass.Text,
                     };
-                    _ = DBUtility.SaveNetCredSettings(Utility.ObjToXML(def).Result.InnerXml);
+                    DBUtility.SaveNetCredSettings(Utility.ObjToXML(def).Result.InnerXml);
 
                     // Messaging Server Port
                     SaveSettings("MsgPort", portNoMsg_TextBox.Text);

@@ -1,9 +1,7 @@
 using System.Data.OleDb;
-using COMMON;
 using DordaZo.Database;
 using DordaZo.Helpers;
 using DordaZo.Models;
-using DordaZo.UserControls;
 using System;
 using System.Data;
 using System.IO;
@@ -23,12 +21,12 @@ namespace DordaZo
             Utility.Log("Save all settings button clicked.");
             try
             {
-                if (IsNullOrEmpty(textBox_SiteName.Text))
+                if (string.IsNullOrEmpty(textBox_SiteName.Text))
                 {
                     ShowOwnedMessageBox("Site name cannot be empty!", "Site Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                if (IsNullOrEmpty(textBox_SiteShortName.Text))
+                if (string.IsNullOrEmpty(textBox_SiteShortName.Text))
                 {
                     ShowOwnedMessageBox("Site Short name cannot be empty!", "Site Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
@@ -39,7 +37,7 @@ namespace DordaZo
                 if (siteModel != null)
                 {
                     int siteId = 0;
-                    if (!IsNullOrEmpty(textBox_SiteId.Text))
+                    if (!string.IsNullOrEmpty(textBox_SiteId.Text))
                     {
                         siteId = Convert.ToInt32(textBox_SiteId.Text);
                     }
@@ -57,7 +55,7 @@ namespace DordaZo
                 if (siteModelShortName != null)
                 {
                     int siteId = 0;
-                    if (!IsNullOrEmpty(textBox_SiteId.Text))
+                    if (!string.IsNullOrEmpty(textBox_SiteId.Text))
                     {
                         siteId = Convert.ToInt32(textBox_SiteId.Text);
                     }
@@ -100,7 +98,7 @@ namespace DordaZo
                 //save data to site table
                 SiteModel siteDtls = new SiteModel();
                 // Id 0 marks a site that has no row yet.
-                siteDtls.Id = IsNullOrEmpty(textBox_SiteId.Text) ? 0 : Convert.ToInt32(textBox_SiteId.Text);
+                siteDtls.Id = string.IsNullOrEmpty(textBox_SiteId.Text) ? 0 : Convert.ToInt32(textBox_SiteId.Text);
                 siteDtls.SiteName = textBox_SiteName.Text;
                 siteDtls.ShortName = textBox_SiteShortName.Text;
                 siteDtls.IsEnabled = checkBox_SiteIsEnabled.Checked ? 1 : 0;

@@ -327,7 +327,7 @@ namespace DordaZo
             //File Download event handler
             if (fdh.fileDownloadHandler != null)
             {
-                fdh.fileDownloadHandler.FileSyncComplete += OnFileDownloadComplete;
+                fdh.fileDownloadHandler.OnFileSyncComplete += OnFileDownloadComplete;
                 Binding bindItemCount = progressBarDownloadFile.DataBindings["Value"];
                 // Control.DataBindings allows one binding per property. The constructor's binding
                 // to this form's Progress must therefore be removed before Value is bound to the
@@ -369,7 +369,7 @@ namespace DordaZo
                 // The handler belongs to the UpdateDownloadService singleton and outlives this
                 // form. Unsubscribing stops it from calling OnFileDownloadComplete on a closed
                 // form and from keeping the form reachable.
-                fdh.fileDownloadHandler.FileSyncComplete -= OnFileDownloadComplete;
+                fdh.fileDownloadHandler.OnFileSyncComplete -= OnFileDownloadComplete;
             }
         }
 
@@ -523,7 +523,7 @@ namespace DordaZo
                 // "App:InStock,Setting:WiFi,SSID:Depot" gives three entries and sets only the
                 // SSID. StringSplitOptions.None keeps empty entries, so a trailing comma adds one
                 // to the count.
-                settings = Utility.DecryptStringAES(wifiSetting).Split(',', System.StringSplitOptions.None);
+                settings = Utility.DecryptStringAES(wifiSetting).Split(new[] { ',' }, System.StringSplitOptions.None);
                 // More than two entries are needed: the App and Setting markers plus at least one
                 // value.
                 if (settings.Count() > 2)
@@ -546,7 +546,7 @@ namespace DordaZo
                                 // value containing ':' is cut at that point. A value containing
                                 // ',' was already split into separate entries. A known key with no
                                 // ':' makes temps[1] throw.
-                                string[] temps = settings[i].Split(":");
+                                string[] temps = settings[i].Split(':');
                                 switch (temps[0].Trim())
                                 {
                                     case "SSID":
@@ -579,18 +579,7 @@ namespace DordaZo
 
 
         }
-        /// <summary>
-        /// An already completed task is returned, so awaiting it continues at once.
-        /// </summary>
-        private Task LoadUNCCredSettings()
-        {
-            return Task.CompletedTask;
-        }
         #endregion
-
-        private async void SetSettings()
-        {
-        }
 
         private async void dataGridView_Site_SelectionChanged(object sender, EventArgs e)
         {
