@@ -264,8 +264,8 @@ namespace FileWatcherService.Helpers
                 throw new ArgumentNullException("plainText");
 
             byte[] sourceBytes = new UTF8Encoding().GetBytes(plainText);
-            string sharedSecret = "YOUR_SHARED_SECRET_HEX";
-            string salt = "YOUR_SALT_HEX";
+            string sharedSecret = Utility.getSettings("appSettings", "AesKey");
+            string salt = Utility.getSettings("appSettings", "AesIV");
             string outStr = string.Empty;          
 
             byte[] _secret;
@@ -285,8 +285,8 @@ namespace FileWatcherService.Helpers
                 throw new ArgumentNullException("plainText");
 
             UTF8Encoding outstr = new UTF8Encoding();
-            string sharedSecret = "YOUR_SHARED_SECRET_HEX";
-            string salt = "YOUR_SALT_HEX";
+            string sharedSecret = Utility.getSettings("appSettings", "AesKey");
+            string salt = Utility.getSettings("appSettings", "AesIV");
             string outStr = string.Empty;
             byte[] _secret;
             byte[] _salt;
