@@ -482,6 +482,121 @@ namespace DordaZo
             Program.mtpMainViewModel.FormatDevice();
         }
 
+        private async Task<bool> CopyPatchArchivesToDevice(PatchInfoRequest request, string lockFileName)
+        {
+            try
+            {
+                // Get archived patches
+                List<PatchArchive> archives = await DordaZo.Services.WinApiService.GetPatchArchives(request.DeviceId, request.DeviceGuId);
+                if (archives == null || archives.Count <= 0)
+                {
+                    await Utility.Log("Server does not have patches for this device{id=" + request.DeviceId + ",userId=" + request.DeviceUserId + "}");
+                    return false;
+                }
+
+                int countDeleted = 0;
+                if (request.Clean)
+                {
+                    List<MTPControl.ViewModel.FilesViewModel.Info> files = await Program.mtpMainViewModel.GetFileListAsync(DordaZo.Helpers.Constants.MTPSharedPatchesFolderLocation);
+                    if (files != null && files.Count > 0)
+                    {
+
+                        foreach (MTPControl.ViewModel.FilesViewModel.Info file in files)
+                        {
+                            // Only names ending in lowercase ".zip" are removed, and names ending
+                            // in "log.zip" are kept. The match is case-sensitive.
+                            if (!file.FullName.EndsWith(".zip") || file.FullName.EndsWith("log.zip"))
+                                continue;
+                            // countDeleted is shared by both folders, so there is a 1 s pause
+                            // before every delete except the very first one. The result of each
+                            // delete is ignored.
+                            if (countDeleted > 0)
+                            {
+                                System.Threading.Thread.Sleep(1000);
+                            }
+                            bool success = await DeleteFromDevice(Utility.mtpPathCombine(DordaZo.Helpers.Constants.MTPSharedPatchesFolderLocation, file.FileName), true);
+                            countDeleted++;
+                        }
+
+                        // The backup folder is only scanned when the main patch folder returned at
+                        // least one file.
+                        files = await Program.mtpMainViewModel.GetFileListAsync(DordaZo.Helpers.Constants.MTPSharedPatchesBackupFolderLocation);
+                        if (files != null && files.Count > 0)
+                        {
+                            foreach (MTPControl.ViewModel.FilesViewModel.Info file in files)
+                            {
+                                if (!file.FullName.EndsWith(".zip") || file.FullName.EndsWith("log.zip"))
+                                    continue;
+                                if (countDeleted > 0)
+                                {
+                                    System.Threading.Thread.Sleep(1000);
+                                }
+                                bool success = await DeleteFromDevice(Utility.mtpPathCombine(DordaZo.Helpers.Constants.MTPSharedPatchesBackupFolderLocation, file.FileName), true);
+                                countDeleted++;
+                            }
+                        }
+                    }
+
+                }
+
+                // The old lock is removed before any archive is copied and written again only at
+                // the end. The device therefore never sees a lock while new archives are still
+                // arriving.
+                List<MTPControl.ViewModel.FilesViewModel.Info> lockFiles = await Program.mtpMainViewModel.GetFileListAsync(DordaZo.Helpers.Constants.MTPSharedOutboxLocation, lockFileName);
+                if (lockFiles != null && lockFiles.Count > 0)
+                {
+                    bool success = await DeleteFromDevice(Utility.mtpPathCombine(DordaZo.Helpers.Constants.MTPSharedOutboxLocation, lockFileName), true);
+                }
+                int count = 0;
+                foreach (PatchArchive archive in archives)
+                {
+                    string appPath = System.IO.Path.Combine(DordaZo.Helpers.Utility.getSettings("appSettings", "PatchStorePath"), archive.FileName);
+                    // A patch missing from the local store is skipped and does not count toward
+                    // the result.
+                    if (!System.IO.File.Exists(appPath))
+                    {
+                        await Utility.Log("File " + archive.FileName + " was not found on the server!");
+                        SyncLogger("File " + archive.FileName + " was not found on the server!");
+                        continue;
+
+                    }
+                    // count grows only on a successful copy, so the 2 s pause starts after the
+                    // first archive that actually arrived.
+                    if (count > 0)
+                    {
+                        System.Threading.Thread.Sleep(2000);
+                    }
+                    // Calls the Copy command on the file
+                    bool success = await Task.Run(() => (Program.mtpMainViewModel.CopyToDevice(appPath, Utility.mtpPathCombine(DordaZo.Helpers.Constants.MTPSharedInboxLocation, archive.FileName), false, null, true))).ConfigureAwait(false);
+                    if (success)
+                    {
+                        count++;
+                        SyncLogger("Archived Patch [" + archive.FileName + "] was copied to the device successfully!");
+                    }
+                    else
+                    {
+                        SyncLogger("Archived Patch [" + archive.FileName + "] was NOT copied to the device!");
+                    }
+                }
+                // The lock holds the request as protobuf JSON. It is written even when no archive
+                // was copied, although the method then returns false.
+                string json = Google.Protobuf.JsonFormatter.Default.Format(request);
+                // Convert the string to a MemoryStream
+                using (MemoryStream jsonStream = Utility.GenerateStreamFromString(json))
+                {
+                    await Task.Delay(200);
+                    await CopyToDevice(jsonStream, Utility.mtpPathCombine(DordaZo.Helpers.Constants.MTPSharedOutboxLocation, lockFileName), true);
+                }
+                return count > 0;
+            }
+            catch (Exception ex)
+            {
+
+                await Utility.Log(ex.Message);
+                return false;
+            }
+        }
+
         private void label6_Click(object sender, EventArgs e)
         {
 

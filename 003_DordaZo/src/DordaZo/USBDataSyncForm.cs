@@ -120,7 +120,7 @@ namespace DordaZo
         {
             if (null != fileUploadService?.FileUploadHandler)
             {
-                fileUploadService.FileUploadHandler.FileSyncComplete += OnFileUploadComplete;
+                fileUploadService.FileUploadHandler.OnFileSyncComplete += OnFileUploadComplete;
 
                 // A control property can hold only one binding. Adding a second "Value" binding
                 // without removing the first throws ArgumentException.
@@ -284,9 +284,9 @@ namespace DordaZo
         {
             // Local name is "{DeviceId}-{Name}" under the download folder. A name containing
             // Identity.xml is kept without the prefix.
-            string destination = Path.Join(Constants.MTPSharedDownloadPath, $"{Program.mtpMainViewModel.Info.ExtraDeviceInfo.DeviceId}-{file.Name}");
+            string destination = Path.Combine(Constants.MTPSharedDownloadPath, $"{Program.mtpMainViewModel.Info.ExtraDeviceInfo.DeviceId}-{file.Name}");
             if (file.Name.Contains("Identity.xml"))
-                destination = Path.Join(Constants.MTPSharedDownloadPath, $"{file.Name}");
+                destination = Path.Combine(Constants.MTPSharedDownloadPath, $"{file.Name}");
 
             return new FileInfo(destination);
         }
