@@ -223,7 +223,7 @@ namespace WebSocketService
                         {
                             receiveResult = await client.Socket.ReceiveAsync(buffer, loopToken);
                         }
-                        catch (Exception)
+                        catch (Exception) when (client.Socket.State == WebSocketState.Open)
                         {
                             continue;
                         }
