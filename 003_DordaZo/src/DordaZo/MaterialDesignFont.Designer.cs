@@ -3,7 +3,7 @@ namespace DordaZo
     static class MaterialDesignFont
     {
         static readonly System.Reflection.Assembly FontAssembly;
-        static readonly System.Lazy<System.Drawing.FontFamily> WinForms;
+        internal static readonly System.Lazy<System.Drawing.FontFamily> WinForms;
 
         private static System.Drawing.FontFamily LodWinFormsFont()
         {

@@ -6,6 +6,9 @@ namespace DordaZo.Extensions
 {
     public partial class PropertyComparer<T> : IComparer<T>
     {
+        private readonly PropertyDescriptor _prop;
+        private readonly ListSortDirection _direction;
+
         public PropertyComparer(PropertyDescriptor prop, ListSortDirection direction)
         {
             _prop = prop;

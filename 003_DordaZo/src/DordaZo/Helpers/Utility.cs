@@ -685,7 +685,7 @@ namespace DordaZo.Helpers
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(payload)
                     {
-                        Arguments = $" restart {string.Join(' ', serviceNames)} ",
+                        Arguments = $" restart {string.Join(" ", serviceNames)} ",
                         UseShellExecute = true
                     });
                 }
@@ -701,7 +701,7 @@ namespace DordaZo.Helpers
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(payload)
                     {
-                        Arguments = $" restart {string.Join(' ', serviceNames)} ",
+                        Arguments = $" restart {string.Join(" ", serviceNames)} ",
                         UseShellExecute = true
                     });
                 }
@@ -1238,8 +1238,8 @@ namespace DordaZo.Helpers
                 throw new ArgumentNullException("plainText");
             var encoding = new System.Text.UTF8Encoding();
             var plain = encoding.GetBytes(plainText);
-            string Key = "YOUR_AES_KEY_HEX"; //32bytes
-            string IV = "YOUR_AES_IV_HEX"; //16bytes
+            string Key = Utility.getSettings("appSettings", "AesKey"); //32bytes
+            string IV = Utility.getSettings("appSettings", "AesIV"); //16bytes
             string result = string.Empty;
             byte[] key = StringToByteArray(Key);
             byte[] iv = StringToByteArray(IV);
@@ -1260,8 +1260,8 @@ namespace DordaZo.Helpers
                     throw new ArgumentNullException("plainText");
 
                 var encoding = new System.Text.UTF8Encoding();
-                string Key = "YOUR_AES_KEY_HEX"; //32bytes
-                string IV = "YOUR_AES_IV_HEX"; //16bytes
+                string Key = Utility.getSettings("appSettings", "AesKey"); //32bytes
+                string IV = Utility.getSettings("appSettings", "AesIV"); //16bytes
 
                 byte[] key = StringToByteArray(Key);
                 byte[] iv = StringToByteArray(IV);

@@ -129,7 +129,7 @@ namespace DordaZo.Models
                 {
                     if (SBH_SyncTime?.Length > 0)
                     {
-                        return DateTime.ParseExact(value: SBH_SyncTime!, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                        return DateTime.ParseExact(SBH_SyncTime!, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                     }
                     else
                         return null;
@@ -151,7 +151,7 @@ namespace DordaZo.Models
                 {
                     if (SBH_ResyncTime?.Length > 0)
                     {
-                        return DateTime.ParseExact(value: SBH_ResyncTime!, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                        return DateTime.ParseExact(SBH_ResyncTime!, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 
                     }
                     else

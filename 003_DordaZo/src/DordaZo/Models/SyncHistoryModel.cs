@@ -114,7 +114,7 @@ namespace DordaZo.Models
                 {
                     if (SH_SyncDate?.Length > 0)
                     {
-                        return DateTime.ParseExact(value: SH_SyncDate!, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                        return DateTime.ParseExact(SH_SyncDate!, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                     }
                     else
                         return null;

@@ -29,6 +29,7 @@ namespace DordaZo.Services
   /// </summary>
   private static UNCAccessWithCredentials unc = null;
 
+  public System.Timers.Timer tmrExport;
   public bool IsServiceRunning;
   public FileSystemWatcher FSWatcher;
   public static bool FileWatcherIsEnabled = true;
@@ -414,10 +415,9 @@ namespace DordaZo.Services
    {
     string FTPaddress = Constants.WingRPCServerUrlFull;
 
-    // Each access creates a new handler and channel for the address in Constants.
-    var httpHandler = new HttpClientHandler();
+    // Each access creates a new channel for the address in Constants (host:port, without the scheme).
     return new InStockgRPCServiceCore.Protos.WinStockService.WinStockServiceClient(
-     Grpc.Net.Client.GrpcChannel.ForAddress(FTPaddress, new Grpc.Net.Client.GrpcChannelOptions { HttpHandler = httpHandler })
+     new Grpc.Core.Channel(new Uri(FTPaddress).Authority, Grpc.Core.ChannelCredentials.Insecure)
      );
    }
   }
@@ -431,9 +431,8 @@ namespace DordaZo.Services
    {
     string FTPaddress = Constants.WingRPCFileTransferUrlFull;
 
-    var httpHandler = new HttpClientHandler();
     return new InStockgRPCFileServiceCore.Protos.WinFileService.WinFileServiceClient
-     (Grpc.Net.Client.GrpcChannel.ForAddress(FTPaddress, new Grpc.Net.Client.GrpcChannelOptions { HttpHandler = httpHandler }));
+     (new Grpc.Core.Channel(new Uri(FTPaddress).Authority, Grpc.Core.ChannelCredentials.Insecure));
    }
   }
  }

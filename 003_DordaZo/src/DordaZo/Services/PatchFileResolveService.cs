@@ -495,7 +495,7 @@ namespace DordaZo.Services
                     case "ro.build.id":
                         dict.Add("buildName", buildElements[i].Attributes[0].Value.ToString());
 
-                        string[]nameFields=buildElements[i].Attributes[0].Value.ToString().Split("-");
+                        string[]nameFields=buildElements[i].Attributes[0].Value.ToString().Split('-');
                         // Only an id with six or more '-' parts yields an update version.
                         // "A-11-B-C-01-MR" gives "01" at index 4, while both example ids above
                         // have five parts and give "NA".

@@ -9,11 +9,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using static DordaZo.Helpers.Utility;
 using DordaZo.Helpers;
 using DordaZo.Models;
+using Message = DordaZo.Models.Message;
 
 namespace DordaZo.Services
 {

@@ -74,12 +74,12 @@ public static class ZipUtility
     private static string ResolveEntryPath(string destDirPath, string entryName)
     {
         string fullDest = Path.GetFullPath(destDirPath);
-        string baseDir = Path.EndsInDirectorySeparator(fullDest)
+        string baseDir = fullDest.EndsWith(Path.DirectorySeparatorChar.ToString())
             ? fullDest
             : Path.GetDirectoryName(fullDest) ?? fullDest;
         // The trailing separator keeps a sibling such as "/data/outside" from matching the prefix
         // "/data/out".
-        if (!Path.EndsInDirectorySeparator(baseDir))
+        if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             baseDir += Path.DirectorySeparatorChar;
         // Plain concatenation, so destDirPath should end with a separator: "/data/out/" +
         // "a/b.txt" gives "/data/out/a/b.txt".
