@@ -26,6 +26,7 @@ namespace DordaZo
         public static AppArchive appArchiveDownloadable = new AppArchive();
         public static QueueTransFileWriter TransFileWriterQueue;
         public static RefFileWatcherServiceHandler RefFileWatcherService = new RefFileWatcherServiceHandler();
+        public static RefWorker Refworker = new RefWorker();
         public static bool SitesEnabled = false;
 
         public static BackgroundWorker backgroundWorker1;

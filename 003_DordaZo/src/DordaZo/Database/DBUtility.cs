@@ -1972,7 +1972,7 @@ namespace DordaZo.Database
         /// <summary>
         /// Deletes the fileinfo rows instead of resetting them. "ALL" is again matched exactly.
         /// </summary>
-        public static async Task<bool> RemoveRefFile(int siteId, string pFilename)
+        public static async Task<bool> RemoveRefFile(int siteId, string pFilename = "ALL")
         {
             Utility.Log("Resetting reference file [" + pFilename + "] to reload*****");
             try

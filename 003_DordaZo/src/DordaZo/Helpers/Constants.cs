@@ -18,6 +18,9 @@ namespace DordaZo.Helpers
             return serv_list;
         }
 
+        // Folder under the device's shared "download" folder where the app keeps its files.
+        public static string InStockSharedDownloadFolder = "instock";
+
         public static string MTPSharedDownloadPath
         {
             get
