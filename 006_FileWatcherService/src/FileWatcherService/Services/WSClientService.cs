@@ -26,7 +26,7 @@ namespace FileWatcherService.Services
                 Constants.ws.Log.Level = LogLevel.Trace;
                 Constants.ws.Log.Output = (logData, text) =>
                 {
-                    Utility.Log($"[WS LOG] {text}");
+                    Utility.Log($"[WS LOG] {logData.Message}");
                 };
 
                 Constants.ws.OnOpen -= OnWSConnect;
