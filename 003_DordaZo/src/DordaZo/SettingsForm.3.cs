@@ -489,6 +489,10 @@ namespace DordaZo
 
         private async void AddRefFileSetting()
         {
+            // The same job as buttonRefFile_Save_Click: every site's reference file entries,
+            // those of a new site included, are stored; then the list of the selected site is shown.
+            buttonRefFile_Save_Click(null);
+            gridRefSettings_DataRefresh();
         }
 
         private void dataGridView_Site_CellDoubleClick(object sender, DataGridViewCellEventArgs e) => this.dataGridView_Site_DataRefresh();
