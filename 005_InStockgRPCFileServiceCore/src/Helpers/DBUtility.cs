@@ -523,7 +523,7 @@ namespace InStockgRPCFileServiceCore.Helpers
                                 model.ShortName = CheckDBNullStr(reader, "ShortName", " ");
                                 model.IsEnabled = CheckDBNullInt32(reader, "IsEnabled");
                                 model.DownloadPath = CheckDBNullStr(reader, "DownloadPath", " ");
-                                model.UploadPath = CheckDBNullStr(reader, "UploadPath", " ");
+                                model.UploadPath = CheckDBNullStr(reader, "UploadPath", ""); // "" when unset, so callers fall back to the UploadPath setting
                                 model.WatchPath = CheckDBNullInt32(reader, "WatchPath");
                                 model.CreateOn = CheckDBNullStr(reader, "CreateOn", " ");
                                 model.UpdateOn = CheckDBNullStr(reader, "UpdateOn", " ");
