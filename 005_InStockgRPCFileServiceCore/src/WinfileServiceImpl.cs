@@ -206,7 +206,7 @@ namespace InStockgRPCFileServiceCore
                             Buffer.BlockCopy(_file_bytes, _offset, _file_chunk, 0, numBytesRead);
                             _offset += numBytesRead;
                             _chunk.ChunkSize = numBytesRead;
-                            _chunk.Data = Google.Protobuf.ByteString.CopyFrom(_file_chunk);
+                            _chunk.Data = Google.Protobuf.ByteString.CopyFrom(_file_chunk, 0, numBytesRead);
 
                             _logger.LogInformation("Sending data chunk of {numBytesRead} bytes", numBytesRead);
                             await responseStream.WriteAsync(_chunk).ConfigureAwait(false);

@@ -26,14 +26,14 @@ namespace WinFileServiceTests
             return await call.ResponseAsync;
         }
 
-        /// <summary>Joins the chunks, each cut to its ChunkSize.</summary>
+        /// <summary>Joins the chunks' data, as a device writes them.</summary>
         async Task<string> Download(DownloadFileRequest request)
         {
             using var call = f.Client.downloadFile(request);
             Assert.Equal("2", (await call.ResponseHeadersAsync).GetValue("api-version"));
             var all = new List<byte>();
             while (await call.ResponseStream.MoveNext(CancellationToken.None))
-                all.AddRange(call.ResponseStream.Current.Data.Take(call.ResponseStream.Current.ChunkSize));
+                all.AddRange(call.ResponseStream.Current.Data);
             return Encoding.UTF8.GetString(all.ToArray());
         }
 
@@ -61,9 +61,10 @@ namespace WinFileServiceTests
         [Fact]
         public async Task DownloadFile_sends_a_copy_of_the_sites_own_db3()
         {
-            File.WriteAllText(Path.Combine(f.PathOf("DatabasePath"), "1_inStockClientDB.db3"), "site one database");
+            string siteOne = string.Concat(Enumerable.Repeat("site one database\n", 6000)); // two 64 KiB chunks, the last one partial
+            File.WriteAllText(Path.Combine(f.PathOf("DatabasePath"), "1_inStockClientDB.db3"), siteOne);
             File.WriteAllText(Path.Combine(f.PathOf("DatabasePath"), "3_inStockClientDB.db3"), "site three database");
-            Assert.Equal("site one database", await Download(new DownloadFileRequest { FMetadata = Meta("inStockClientDB.db3", "DatabasePath", "DEV1", "guid-1") }));
+            Assert.Equal(siteOne, await Download(new DownloadFileRequest { FMetadata = Meta("inStockClientDB.db3", "DatabasePath", "DEV1", "guid-1") }));
             Assert.Equal("site three database", await Download(new DownloadFileRequest { FMetadata = Meta("inStockClientDB.db3", "DatabasePath", "DEV3", "guid-3") }));
             Assert.True(File.Exists(Path.Combine(f.PathOf("DatabasePath"), "1_inStockClientDBguid-1.db3.temp")));
         }
