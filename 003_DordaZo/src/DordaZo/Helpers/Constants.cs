@@ -219,10 +219,10 @@ namespace DordaZo.Helpers
         public static WebSocketSharp.WebSocket ws;
         public static bool isConnected = false;
 
-        // Rest Server URL
-        public static string RestServer = "https://licensing.example";
-        public static string RestUrl = "https://licensing.example/app/crm/licencemgr";
-        public static string RestStoreUrl = "https://licensing.example/app/crm/appstore";
+        // Rest Server URL (Settings.xml key LicenceServer, when set, names the server)
+        public static string RestServer = Utility.getSettings("appSettings", "LicenceServer") is { Length: > 0 } licenceServer ? licenceServer : "https://licensing.example";
+        public static string RestUrl = RestServer + "/app/crm/licencemgr";
+        public static string RestStoreUrl = RestServer + "/app/crm/appstore";
 
         public const string oracleRawPrivateKey = "<AES_PRIVATE_KEY_HEX>";
         public const string oracleRawSharedIV = "<AES_SHARED_IV_HEX>";
