@@ -1,4 +1,3 @@
-using Grpc.Net.Client;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -81,7 +80,7 @@ namespace DordaZo
                 if (localIps.Count == 1)
                 {
                     SaveSettings("IPAddress", localIps[0]);
-                    setIPAddress(ipAddress);
+                    setIPAddress(localIps[0]);
                 } else
                 {
                     this.ShowOwnedMessageBox("Ip Address needs to be set and save in the settings!", "Settings", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -909,9 +908,9 @@ namespace DordaZo
             }
 
 
-            if (this.gridDevices.IsCurrentCellDirty == true)
+            if (this.gridServices.IsCurrentCellDirty == true)
             {
-                this.gridDevices.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                this.gridServices.CommitEdit(DataGridViewDataErrorContexts.Commit);
             }
         }
 

@@ -1,9 +1,7 @@
 using FontAwesome.Sharp;
-using INI;
-using DordaZo.ApiClient;
+using DordaZo.Database;
 using DordaZo.Helpers;
 using DordaZo.Models;
-using DordaZo.Protos;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -580,6 +578,347 @@ namespace DordaZo
                 {
                     gridSyncHist_Refresh();
                 });
+            }
+        }
+
+        /// <summary>
+        /// Reloads the device list into the grid and sets each row's action icons. With
+        /// refreshCombos the three device pickers are refilled as well, but only when the set of
+        /// devices has changed, so a pick in progress is not disturbed. Can be called from any
+        /// thread.
+        /// </summary>
+        public async void gridDevices_DataRefresh(bool refreshCombos = false)
+        {
+            if (this.IsDisposed) return;
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(() => gridDevices_DataRefresh(refreshCombos)));
+                return;
+            }
+            if (gridDevicesBusy || viewModel == null) return;
+
+            gridDevicesBusy = true;
+            try
+            {
+                await viewModel.LoadDevicesAsync();
+
+                Bitmap auth = SetMaterialIcon("Auth");
+                Bitmap noAuth = SetMaterialIcon("NoAuth");
+                Bitmap camera = SetMaterialIcon("Camera");
+                Bitmap logFile = SetMaterialIcon("LogFile");
+                Bitmap database = SetMaterialIcon("Database");
+                Bitmap info = SetMaterialIcon("Info");
+                Bitmap delete = SetMaterialIcon("Delete");
+                foreach (DataGridViewRow row in gridDevices.Rows)
+                {
+                    if (row.DataBoundItem is not DeviceModel device) continue;
+                    row.Cells["DV_Authenticate"].Value = device.DV_IsAuthorized == 1 ? auth : noAuth;
+                    row.Cells["DV_ReqScreenAction"].Value = camera;
+                    row.Cells["DV_ReqLogAction"].Value = logFile;
+                    row.Cells["DV_ReqDBAction"].Value = database;
+                    row.Cells["DV_ShowInfoAction"].Value = info;
+                    row.Cells["DV_DelDeviceAction"].Value = delete;
+                    // A device that has not reported yet counts as offline.
+                    if (row.Cells["DV_VirtualStatus"].Value == null)
+                    {
+                        row.Cells["DV_VirtualStatus"].Value = "Offline";
+                        SetBitmapToCell(row.Cells, "DV_Status", "Offline");
+                    }
+                }
+
+                if (refreshCombos)
+                {
+                    string devicesKey = string.Join("|", deviceBindingList.Select(d => d.DV_GUID + ":" + d.DV_DeviceId));
+                    if (devicesKey != _deviceCombosKey)
+                    {
+                        _deviceCombosKey = devicesKey;
+                        toolStripComboBox1_Refresh(toolStripComboBoxDeviceFiles);
+                        toolStripComboBox1_Refresh(toolStripComboBoxSyncHist);
+                        toolStripComboBox1_Refresh(toolStripComboBoxSyncBatch);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Utility.LogError(ex);
+            }
+            finally
+            {
+                gridDevicesBusy = false;
+            }
+        }
+        private string _deviceCombosKey;
+
+        /// <summary>
+        /// Fills a device picker with "&lt;All Devices&gt;" first and then every device (DeviceId
+        /// shown, DeviceId or GUID as value, as the picker's ValueMember says), keeping the
+        /// current pick when it is still there. The refill is flagged so the pickers' change
+        /// handlers do not reload their grids for it.
+        /// </summary>
+        private void toolStripComboBox1_Refresh(ToolStripComboBox combo)
+        {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(() => toolStripComboBox1_Refresh(combo)));
+                return;
+            }
+
+            _isDeviceComboBoxUpdating = true;
+            try
+            {
+                var selected = combo.ComboBox.SelectedValue;
+
+                DataTable data = new DataTable();
+                data.Columns.Add("DeviceId", typeof(string));
+                data.Columns.Add("GUID", typeof(string));
+                data.Rows.Add("<All Devices>", "<All Devices>");
+                foreach (var device in DBUtility.LoadAllDeviceRec().Result)
+                {
+                    data.Rows.Add(device.DV_DeviceId, device.DV_GUID);
+                }
+
+                combo.ComboBox.DataSource = data;
+                if (selected != null)
+                {
+                    combo.ComboBox.SelectedValue = selected;
+                }
+                if (combo.ComboBox.SelectedIndex < 0 && data.Rows.Count > 0)
+                {
+                    combo.ComboBox.SelectedIndex = 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                Utility.LogError(ex);
+            }
+            finally
+            {
+                _isDeviceComboBoxUpdating = false;
+            }
+        }
+
+        /// <summary>
+        /// Asks for the authorisation of every device that is not authorised yet. Runs in the
+        /// background; Utility.CheckDeviceAuth decides (licence server when authorisation is
+        /// required, else locally) and refreshes the grid.
+        /// </summary>
+        private void gridDevices_AuthStatusCheck()
+        {
+            Task.Run(async () =>
+            {
+                try
+                {
+                    foreach (var device in await DBUtility.LoadAllDeviceRec())
+                    {
+                        if (device.DV_IsAuthorized != 1)
+                        {
+                            await Utility.CheckDeviceAuth(device.DV_DeviceId, device.DV_GUID, device.DV_AppVersion);
+                        }
+                    }
+                    gridDevices_DataRefresh(false);
+                }
+                catch (Exception ex)
+                {
+                    await Utility.LogError(ex);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Removes the device record (matched by GUID) and reloads the grid.
+        /// </summary>
+        private void gridDevices_DeleteRec(string guid, string devId, string vstatus)
+        {
+            if (DBUtility.DeleteDeviceRecord(guid))
+            {
+                Utility.Log($"Device [{devId}] ({vstatus}) removed by user");
+            }
+            else
+            {
+                this.ShowOwnedMessageBox("Database is busy, please try again later.", "Busy", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            gridDevices_DataRefresh(true);
+        }
+
+        /// <summary>
+        /// Switches the device between active and inactive (the stored value is the opposite of
+        /// isActive) and reloads the grid.
+        /// </summary>
+        private void gridDevices_ActiveDeactive(string devId, int isActive)
+        {
+            if (DBUtility.ActiveDeactiveDevice(devId, isActive))
+            {
+                Utility.Log($"Device [{devId}] set {(isActive == 1 ? "inactive" : "active")} by user");
+            }
+            gridDevices_DataRefresh(false);
+        }
+
+        private void iconToolStripButton6_Click(object sender, EventArgs e)
+        {
+            gridDevices_DataRefresh(true);
+        }
+
+        /// <summary>
+        /// Shows each reference file's load state (fileinfo.datastatus: 0 Ready, 1 Error,
+        /// 2 Loading, 3 Pending, -1 Not-loaded) and its reload icon. Runs after every reload of
+        /// the list.
+        /// </summary>
+        private void RefreshRefFileGridPresentation()
+        {
+            if (this.IsDisposed) return;
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(() => RefreshRefFileGridPresentation()));
+                return;
+            }
+            // The status columns are added by gridFileInfo_Prepare on load.
+            if (!gridFileInfo.Columns.Contains("RF_Status") || !gridFileInfo.Columns.Contains("RF_ReloadFileAction"))
+                return;
+
+            Bitmap reload = SetMaterialIcon("Refresh");
+            foreach (DataGridViewRow row in gridFileInfo.Rows)
+            {
+                if (row.DataBoundItem is not RefFileInfoModel file) continue;
+                string status;
+                switch (file.RF_DataStatus)
+                {
+                    case 0: status = "Ready"; break;
+                    case 1: status = "Error"; break;
+                    case 2: status = "Loading"; break;
+                    case 3: status = "Pending"; break;
+                    default: status = "Not-loaded"; break;
+                }
+                row.Cells["RF_Status"].Value = status;
+                row.Cells["RF_ReloadFileAction"].Value = reload;
+            }
+        }
+
+        /// <summary>
+        /// Binds the batch columns by name and adds the re-sync action column. SBH_BatchId must
+        /// stay the second column: the re-sync click reads the batch id from cell 1.
+        /// </summary>
+        private void gridSyncBatchHist_Prepare(bool init = false)
+        {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(() => gridSyncBatchHist_Prepare(init)));
+                return;
+            }
+
+            if (!gridSyncBatchHist.Columns.Contains("SBH_ReSyncAction"))
+            {
+                DataGridViewImageColumn reSync = new()
+                {
+                    HeaderText = "Re-Sync",
+                    Name = "SBH_ReSyncAction",
+                    ReadOnly = true,
+                    Resizable = DataGridViewTriState.False,
+                    AutoSizeMode = DataGridViewAutoSizeColumnMode.None,
+                    Width = 60,
+                    MinimumWidth = 6
+                };
+                gridSyncBatchHist.Columns.Add(reSync);
+            }
+
+            gridSyncBatchHist.AutoGenerateColumns = false;
+            gridSyncBatchHist.Columns["SBH_SiteShortName"].DataPropertyName = "SBH_SiteShortName";
+            gridSyncBatchHist.Columns["SBH_BatchId"].DataPropertyName = "SBH_BatchId";
+            gridSyncBatchHist.Columns["SBH_DeviceId"].DataPropertyName = "SBH_DeviceId";
+            gridSyncBatchHist.Columns["SBH_GUID"].DataPropertyName = "SBH_GUID";
+            gridSyncBatchHist.Columns["SBH_OrigFileName"].DataPropertyName = "SBH_OrigFileName";
+            gridSyncBatchHist.Columns["SBH_OrgFileName"].DataPropertyName = "SBH_OrigFileName";
+            gridSyncBatchHist.Columns["SBH_SyncDateTime"].DataPropertyName = "SBH_SyncDateTime";
+            gridSyncBatchHist.Columns["SBH_ResyncDateTime"].DataPropertyName = "SBH_ResyncDateTime";
+            gridSyncBatchHist.Columns["SBH_ResyncCount"].DataPropertyName = "SBH_ResyncCount";
+            gridSyncBatchHist.Columns["SBH_ResyncEnabled"].DataPropertyName = "SBH_ResyncEnable";
+            gridSyncBatchHist.Columns["SBH_FilePath"].DataPropertyName = "SBH_FilePath";
+            gridSyncBatchHist.Columns["SBH_TempFileName"].DataPropertyName = "SBH_TempFileName";
+            gridSyncBatchHist.Columns["SBH_SiteId"].DataPropertyName = "SBH_SiteId";
+
+            List<String> toUnHide = new()
+                { "SBH_SiteShortName", "SBH_BatchId", "SBH_DeviceId", "SBH_OrigFileName", "SBH_SyncDateTime", "SBH_ResyncDateTime", "SBH_ResyncCount", "SBH_ReSyncAction" };
+            foreach (DataGridViewColumn col in gridSyncBatchHist.Columns)
+            {
+                col.Visible = toUnHide.Contains(col.Name);
+                if (col.Name != "SBH_ReSyncAction")
+                    col.SortMode = DataGridViewColumnSortMode.Automatic;
+                col.ReadOnly = true;
+            }
+
+            if (init)
+            {
+                Task.Delay(500).ContinueWith((t) =>
+                {
+                    gridSyncBatchHist_Refresh();
+                });
+            }
+        }
+
+        /// <summary>
+        /// Offers the Activate button until the copy is registered, and again whenever the
+        /// registration status changes.
+        /// </summary>
+        private void SetAuthOptions()
+        {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(() => SetAuthOptions()));
+                return;
+            }
+            buttonAppActivate.Enabled = Program.AuthenticationStatusEventHandler.Status != EnumRegisterStatus.Registered;
+            if (!_authOptionsWatched)
+            {
+                _authOptionsWatched = true;
+                Program.AuthenticationStatusEventHandler.PropertyChanged += (_, _) => SetAuthOptions();
+            }
+        }
+        private bool _authOptionsWatched;
+
+        /// <summary>
+        /// Loads the embedded icon fonts into IconUtility's collection in its order (0 Awesome,
+        /// 1 Material, 2 RibbonIcon, 3 Ionic). A font that is not embedded is logged and skipped;
+        /// the icons drawn from it then stay blank.
+        /// </summary>
+        private void setFontCollection()
+        {
+            if (IconUtility.pfc.Families.Length > 0) return;
+            string[] fonts = { "fontawesome-webfont.ttf", "materialdesignicons-webfont.ttf", "ribbonicons.ttf", "ionicons.ttf" };
+            string[] embedded = GetType().Assembly.GetManifestResourceNames();
+            foreach (var font in fonts)
+            {
+                string name = embedded.FirstOrDefault(n => n.EndsWith(font, StringComparison.OrdinalIgnoreCase));
+                if (name == null)
+                {
+                    Utility.Log($"Icon font [{font}] is not embedded, its icons stay blank");
+                    continue;
+                }
+                try
+                {
+                    IconUtility.setFontCollection(this, name);
+                }
+                catch (Exception ex)
+                {
+                    Utility.LogError(ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gives the toolbar buttons their icons; their text stays as the fallback.
+        /// </summary>
+        private void setToolbars()
+        {
+            Bitmap refresh = SetMaterialIcon("Refresh");
+            foreach (ToolStripItem button in new ToolStripItem[] { iconToolStripButton1, iconToolStripButton2, iconToolStripButton3,
+                iconToolStripButton4, iconToolStripButton5, iconToolStripButton6, iconToolStripButton7 })
+            {
+                if (refresh != null) button.Image = refresh;
+            }
+            Bitmap download = SetMaterialIcon("Download");
+            if (download != null)
+            {
+                toolStripButton1.Image = download;
+                toolStripSplitDropButton.Image = download;
             }
         }
     }

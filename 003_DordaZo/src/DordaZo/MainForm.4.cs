@@ -2,7 +2,6 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using MediaDevices;
 using DordaZo.Helpers;
 using DordaZo.Models;
-using DordaZo.Wcf;
 using System.Data;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
@@ -17,9 +16,7 @@ using System.Threading.Tasks;
 using DordaZo.Services;
 using FontAwesome.Sharp;
 using System.Data.SqlClient;
-using DordaZo.Data;
 using DordaZo.Database;
-using DordaZo.External.Models;
 using System.Runtime.CompilerServices;
 using System.Drawing;
 using System.ServiceProcess;
@@ -196,7 +193,7 @@ namespace DordaZo
         /// </summary>
         private void timer_Tick(object sender, EventArgs e)
         {
-            if(QueueTransFileWriter.loadCredSettings(woSetting: true).Result.IsDHServiceDisabled == 1){
+            if(QueueTransFileWriter.loadCredSettings(silent: true).Result.IsDHServiceDisabled == 1){
                 // TimerProcessAlternate flips on every tick, so StartPrSetTasks starts only on
                 // every other tick. For example, it starts on ticks 1 and 3 but not on ticks 2 and
                 // 4.
@@ -283,6 +280,24 @@ namespace DordaZo
             {
                 messageServiceButton.Text = "Message Service Disconnected";
             }
+        }
+
+        /// <summary>
+        /// Adds a time-stamped line to the message log box; can be called from any thread.
+        /// </summary>
+        public void MsgLogger(string msg)
+        {
+            if (this.IsDisposed) return;
+            if (InvokeRequired)
+            {
+                BeginInvoke(new MethodInvoker(() =>
+                {
+                    MsgLogger(msg);
+                }));
+                return;
+            }
+            richTextBox1.AppendText($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {msg}{Environment.NewLine}");
+            richTextBox1.ScrollToCaret();
         }
 
         #endregion Cross-thread Invokes

@@ -1,11 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
 using FontAwesome.Sharp;
 using DordaZo.Database;
-using DordaZo.Grpc;
 using DordaZo.Helpers;
 using DordaZo.Models;
 using DordaZo.Services;
-using DordaZo.Services.Sync;
 using DordaZo.ViewModel;
 using Microsoft.VisualBasic;
 using System;

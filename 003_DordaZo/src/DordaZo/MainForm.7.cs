@@ -2,7 +2,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using DordaZo.Helpers;
 using DordaZo.Models;
 using DordaZo.Properties;
-using InStockGrpcClient;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MediaDevices;
 using QRCoder;
@@ -21,7 +20,7 @@ namespace DordaZo
         /// Off the UI thread, this posts gridFileInfo_Refresh and returns at once, so the returned
         /// task completes before that refresh runs.
         /// </summary>
-        private async Task RefreshRefFileGrid()
+        private async Task gridFileInfo_Refresh()
         {
             if (this.InvokeRequired)
             {
@@ -71,12 +70,12 @@ namespace DordaZo
         #endregion
 
         #region - Log Files Tab -
-        private async void RefreshServerLogFilesGridAsync()
+        private async void gridServerLogFiles_Refresh()
         {
             if (this.InvokeRequired)
             {
                 Console.WriteLine("Unable to refresh Device Files******");
-                this.BeginInvoke((MethodInvoker)(async () => { RefreshServerLogFilesGridAsync(); }));
+                this.BeginInvoke((MethodInvoker)(async () => { gridServerLogFiles_Refresh(); }));
                 return;
             }
 
@@ -151,7 +150,7 @@ namespace DordaZo
         /// Acts only on clicks in the "ServiceAction" column. Cells 0 and 1 supply the service name
         /// and its current status.
         /// </summary>
-        private async void PerformServices(object sender, DataGridViewCellEventArgs e)
+        private async void gridServices_CellContentClick_1(object sender, DataGridViewCellEventArgs e)
         {
             if (this.InvokeRequired)
             {
@@ -169,7 +168,7 @@ namespace DordaZo
                         string serviceName = dataGridView.Rows[e.RowIndex].Cells[0].Value.ToString();
                         string serviceStatus = dataGridView.Rows[e.RowIndex].Cells[1].Value.ToString();
 
-                        bool isRefreshScreen = await Utility.PowerToggleAsync(serviceName, serviceStatus, isRefreshScreen: false);
+                        bool isRefreshScreen = await Utility.PowerToggleAsync(serviceName, serviceStatus, silent: false);
                         // This blocks the calling thread for 2000 ms before the service grid is
                         // re-read.
                         System.Threading.Thread.Sleep(2000);
@@ -182,7 +181,7 @@ namespace DordaZo
 
         #region - Sync History Tab -
 
-        private async void RefreshSyncBatchHistGridAsync()
+        private async void gridSyncBatchHist_Refresh()
         {
             if (this.InvokeRequired)
             {
@@ -236,7 +235,7 @@ namespace DordaZo
                 Utility.LogError(ex);
             }
         }
-        private async void RefreshSyncHistGridAsync()
+        private async void gridSyncHist_Refresh()
         {
             if (this.InvokeRequired)
             {
@@ -283,19 +282,5 @@ namespace DordaZo
             }
         } 
         #endregion
-
-        /// <summary>
-        /// A non-numeric or missing site value skips the reload. Unlike RefreshRefFileGrid, this
-        /// path does not restore the saved sort.
-        /// </summary>
-        private async void toolStripComboBoxRefSite_SelectedIndexChanged(object sender, EventArgs e)
-        {
-            if (toolStripComboBoxRefSite.ComboBox.SelectedValue != null
-                && int.TryParse(toolStripComboBoxRefSite.ComboBox.SelectedValue.ToString(), out int selectedSiteId))
-            {
-                await viewModel.LoadRefFilesAsync(selectedSiteId);
-                RefreshRefFileGridPresentation();
-            }
-        }
     }
 }

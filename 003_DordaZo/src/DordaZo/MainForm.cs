@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using FontAwesome.Sharp;
-using DordaZo.Backend.Protos;
-using DordaZo.Data;
 using DordaZo.Database;
 using DordaZo.Helpers;
-using DordaZo.Middleware;
 using DordaZo.Models;
 using DordaZo.Services;
 using DordaZo.ViewModel;
@@ -19,7 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Reflection.Metadata;
 using System.Security;
 using System.Security.Policy;
 using System.Text.Json.Nodes;
@@ -65,6 +61,13 @@ namespace DordaZo
 
         BindingSource clientFilesBinding = new BindingSource();
         BindingSource serverLogsBinding = new BindingSource();
+
+        // The view model's lists behind the grids; the form refreshes and reconciles them.
+        private BindingList<DeviceModel> deviceBindingList;
+        private BindingList<BackendServices> bindingServiceList;
+        private BindingList<RefFileInfoModel> bindingReFileList;
+        private ThreadSafeSortableBindingList<SyncHistoryModel> bindingSyncHistList;
+        private ThreadSafeSortableBindingList<SyncBatchHistoryModel> bindingSyncBatchHistList;
 
         private bool _isDeviceComboBoxUpdating;
 
@@ -280,15 +283,15 @@ namespace DordaZo
                 viewModel.ReferenceFilesRefreshed += (_,_)=> RefreshRefFileGridPresentation();
 
 
-                // Both sync history views start with the same "<All-Devices>" filter value.
-                viewModel.GetSyncHistoryDataCommand.Execute("<All-Devices>");
+                // Both sync history views start with the same "<All Devices>" filter value.
+                viewModel.GetSyncHistoryDataCommand.Execute("<All Devices>");
                 bindingSyncHistList = viewModel.SyncHistoryListColl;
 
                 bindingSyncHistSource.DataSource = bindingSyncHistList;
                 gridSyncHist.AutoGenerateColumns = false;
                 gridSyncHist.DataSource = bindingSyncHistSource;
 
-                viewModel.GetSyncBatchHistoryDataCommand.Execute("<All-Devices>");
+                viewModel.GetSyncBatchHistoryDataCommand.Execute("<All Devices>");
                 bindingSyncBatchHistList = viewModel.SyncBatchHistoryListColl;
 
                 bindingSyncBatchHistSource.DataSource = bindingSyncBatchHistList;

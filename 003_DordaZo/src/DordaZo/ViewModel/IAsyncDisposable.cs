@@ -1,5 +1,4 @@
 using System;
-using DordaZo.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace DordaZo.ViewModel

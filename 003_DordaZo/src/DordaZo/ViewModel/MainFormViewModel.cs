@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DordaZo.DataService;
 using DordaZo.DataServices;
 using DordaZo.Database;
 using DordaZo.Extensions;
@@ -8,7 +7,6 @@ using DordaZo.Helpers;
 using DordaZo.Models;
 using DordaZo.Models.Api;
 using DordaZo.Services;
-using DordaZo.View;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -27,7 +25,7 @@ using WebSocketSharp;
 
 namespace DordaZo.ViewModel;
 
-public partial class MainFormViewModel : ObservableObject, IAsyncDisposable
+public partial class MainFormViewModel : ObservableObject, System.IAsyncDisposable
 {
     /// <summary>
     /// Shared by the sync history and sync batch history loads, so only one of them queries at a
@@ -52,8 +50,8 @@ public partial class MainFormViewModel : ObservableObject, IAsyncDisposable
         private set => SetProperty(ref _selectedRefSiteId, value);
     }
 
-    private string _selectedSBHDevice = "<All-Devices>";
-    private string _selectedSHDevice = "<All-Devices>";
+    private string _selectedSBHDevice = "<All Devices>";
+    private string _selectedSHDevice = "<All Devices>";
 
     public BindingList<DeviceModel> DeviceListColl = new BindingList<DeviceModel>();
 
@@ -658,6 +656,16 @@ public partial class MainFormViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Stops the refresh timer when the form closes, so no tick starts a load for a closed form.
+    /// </summary>
+    public Task StopAsync()
+    {
+        timer.Stop();
+        timer.Tick -= timer_Tick;
+        return Task.CompletedTask;
+    }
+
     public async ValueTask DisposeAsync()
     {
         // The timer is stopped and detached before the semaphores are disposed, so no new tick can
@@ -729,7 +737,7 @@ public partial class MainFormViewModel : ObservableObject, IAsyncDisposable
             row["FullName"] = item.FullName;
             row["Name"] = item.Name;
             row["CreateTime"] = item.CreationTime;
-            row["Length"] = Math.Ceiling((double)item.Length / 1024);
+            row["Length"] = item.Length; // already in KB
             dataTable.Rows.Add(row);
         }
 
