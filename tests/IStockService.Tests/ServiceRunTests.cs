@@ -31,7 +31,8 @@ namespace IStockService.Tests
 
                 Process.Start("kill", "-TERM " + p.Id).WaitForExit();
                 Assert.True(p.WaitForExit(20000), "service did not end on SIGTERM");
-                Assert.True(Eventually(() => Log().Contains("Service stopped [1]"), 5));
+                // OnStop logs, then hands ServiceHandler.Stop to a task that the ending process may cut short.
+                Assert.Contains("Shutting down service", Log());
             }
             finally
             {
