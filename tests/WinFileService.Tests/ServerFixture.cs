@@ -39,6 +39,13 @@ namespace WinFileServiceTests
             File.WriteAllText(Path.Combine(mainPath, "Settings.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration><appSettings>\n" +
                 string.Concat(settings.Select(v => $"<add key=\"{v.Key}\" value=\"{v.Value}\" />\n")) + "</appSettings></configuration>\n");
 
+            // A transaction file marked for re-sync before the start, for the background service.
+            Directory.CreateDirectory(PathOf("DatabasePath"));
+            Directory.CreateDirectory(PathOf("Site1Upload"));
+            File.WriteAllText(PathOf("b1.tmp"), "marked before start");
+            Exec("CREATE TABLE DeviceTrans (BatchId INTEGER PRIMARY KEY AUTOINCREMENT, synctime varchar(30) , deviceId varchar(20), deviceguid varchar(30), fileName varchar(100), filePath varchar(150), origFileName vrchar(100), origFilePath vrchar(150), resynctime varchar(30), resynccount INT, resyncenable INT, SiteId INTEGER)");
+            Exec("insert into DeviceTrans (deviceId, fileName, filePath, origFileName, origFilePath, resynccount, resyncenable) values ('DEV1', 'b1.tmp', ?, 'B1.txt', ?, 0, 1)", Dir, PathOf("Site1Upload"));
+
             // tests/WinFileService.Tests/bin/<Configuration>/net10.0 -> 005_InStockgRPCFileServiceCore/bin/<Configuration>/net10.0
             var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
             string root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
@@ -54,7 +61,6 @@ namespace WinFileServiceTests
 
             channel = GrpcChannel.ForAddress("http://127.0.0.1:" + FTPort);
             Client = new WinFileService.WinFileServiceClient(channel);
-            Directory.CreateDirectory(PathOf("Site1Upload"));
             Exec("insert into Site (Id, SiteName, ShortName, IsEnabled, DownloadPath, UploadPath) values (1, 'Main', 'MN', 1, 'd', ?), (2, 'Branch', 'BR', 1, 'd', ''), (3, 'Other', 'OT', 1, 'e', ?)",
                  PathOf("Site1Upload"), PathOf("Missing"));
             Exec("insert into devices values (1, 'DEV1', 'guid-1', '1', 1, 1, '', '', 1), (2, 'DEV2', 'guid-2', '1', 1, 1, '', '', 2), (3, 'DEV3', 'guid-3', '1', 1, 1, '', '', 3)");

@@ -142,6 +142,13 @@ namespace WinFileServiceTests
         }
 
         [Fact]
+        public void Background_service_requeues_rows_marked_before_the_start()
+        {
+            Assert.Equal("marked before start", ServerFixture.WaitForFile(Path.Combine(f.PathOf("Site1Upload"), "B1.txt")));
+            Assert.Equal(1L, Convert.ToInt64(f.Exec("select resynccount from DeviceTrans where origFileName='B1.txt' and resyncenable=0")));
+        }
+
+        [Fact]
         public void CheckPathAccessWithCredentials_answers_for_the_device_sites_upload_folder()
         {
             Assert.Equal("True", Check("UploadPath", "0", "guid-1"));
