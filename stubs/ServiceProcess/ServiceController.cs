@@ -19,16 +19,15 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController : IDisposable
+    public class ServiceController
     {
+        private readonly string ServiceName;
         private ServiceControllerStatus? status;
 
         public ServiceController(string name)
         {
             ServiceName = name;
         }
-
-        public string ServiceName { get; }
 
         /// <summary>Read once, then cached until Refresh, Start, Stop or WaitForStatus, as the framework does.</summary>
         public ServiceControllerStatus Status
@@ -65,8 +64,6 @@ namespace System.ServiceProcess
                 Thread.Sleep(100);
             }
         }
-
-        public void Dispose() { }
 
         private string EntryPath()
         {
