@@ -842,7 +842,7 @@ namespace DordaZo.Database
                                 // App_control row.
                                 if (appc.TZName == null || appc.TZName.Length == 0)
                                 {
-                                    string tzname = TimeZoneConverter.TZConvert.WindowsToIana(TimeZoneInfo.Local.Id);
+                                    string tzname = TimeZoneConverter.TZConvert.TryWindowsToIana(TimeZoneInfo.Local.Id, out string ianaName) ? ianaName : TimeZoneInfo.Local.Id; // off Windows the local id is already IANA
                                     appc.TZName = tzname;
                                     sqlComm.CommandText = "update App_control set TZName='" + tzname + "'";
                                     sqlComm.ExecuteNonQuery();
@@ -896,7 +896,7 @@ namespace DordaZo.Database
                                 freeDaysApp.Control_Settings = "";
                                 freeDaysApp.ThemeMode = "Default";
                                 freeDaysApp.ServerName = "";
-                                string tzname = TimeZoneConverter.TZConvert.WindowsToIana(TimeZoneInfo.Local.Id);
+                                string tzname = TimeZoneConverter.TZConvert.TryWindowsToIana(TimeZoneInfo.Local.Id, out string ianaName) ? ianaName : TimeZoneInfo.Local.Id; // off Windows the local id is already IANA
                                 freeDaysApp.TZName = tzname;
                                 var refsettings =await GetDefaultRefFileSettings();
                                 freeDaysApp.RefFile_Settings = refsettings;

@@ -302,10 +302,18 @@ namespace DordaZo.Helpers
         public static string GetProcessorID()
         {
             string cpuid = "";
-            ManagementObjectCollection moc = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor").Get();
-            foreach (ManagementObject mo in moc)
+            try
             {
-                cpuid = (string)mo["ProcessorId"];
+                ManagementObjectCollection moc = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor").Get();
+                foreach (ManagementObject mo in moc)
+                {
+                    cpuid = (string)mo["ProcessorId"];
+                }
+            }
+            catch (Exception ex)
+            {
+                // Without WMI (e.g. under Mono) the id stays empty.
+                LogError(ex);
             }
 
             return cpuid;
