@@ -159,7 +159,7 @@ namespace DordaZo
             this.splitContainer2.Panel1.Controls.Add(this.groupBox5);
             this.splitContainer2.Panel2.Controls.Add(this.groupBox6);
             this.splitContainer2.Size = new System.Drawing.Size(720, 661);
-            this.splitContainer2.SplitterDistance = 420;
+            this.splitContainer2.SplitterDistance = 440;
             this.splitContainer2.TabIndex = 0;
             // 
             // groupBox5

@@ -795,7 +795,7 @@ namespace DordaZo
                 // To copy from a byte[]:
                 MemoryStream stream = new MemoryStream(System.Text.Encoding.ASCII.GetBytes($"rtc:{System.TimeZoneInfo.Local.BaseUtcOffset.Add(System.DateTimeOffset.UtcNow.Second >= 90 ? TimeSpan.FromSeconds(300) : TimeSpan.FromSeconds(400)):hh\\:mm}"));
 
-                await this.CopyToDevice(stream, Constants.MTPSharedInboxLocation + @"draft.conf", true, 1);
+                await this.CopyToDevice(stream, Constants.MTPSharedInboxLocation + @"\draft.conf", true, 1);
             }
             return true;
         }
