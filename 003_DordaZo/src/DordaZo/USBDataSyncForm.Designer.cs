@@ -294,7 +294,6 @@ namespace DordaZo
             this.btnUsbSendRefData.Location = new System.Drawing.Point(10, 22);
             this.btnUsbSendRefData.Name = "btnUsbSendRefData";
             this.btnUsbSendRefData.Size = new System.Drawing.Size(140, 28);
-            this.btnUsbSendRefData.Enabled = false;
             this.btnUsbSendRefData.Text = "Send RefData";
             this.btnUsbSendRefData.Click += new System.EventHandler(this.btnUsbSendRefData_Click);
             // 
