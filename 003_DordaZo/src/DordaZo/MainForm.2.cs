@@ -255,6 +255,11 @@ namespace DordaZo
                         // fileinfo is emptied completely rather than reassigned to the new site.
                         qry = $"delete from fileinfo";
                         DBUtility.ExecuteQry("SERVER", qry);
+                    }).ContinueWith(aa => {
+                        // The new site is offered in the reference-file site picker, and the
+                        // devices show under it.
+                        InvokeSiteComboBoxRefresh();
+                        gridDevices_DataRefresh(true);
                     });
 
 

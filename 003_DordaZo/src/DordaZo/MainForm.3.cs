@@ -431,7 +431,7 @@ namespace DordaZo
             gridFileInfo.Columns[1].DataPropertyName = "RF_RowId";
             gridFileInfo.Columns[2].DataPropertyName = "RF_FileName";
             gridFileInfo.Columns[3].DataPropertyName = "RF_UpdateOnDateTime";
-            gridFileInfo.Columns[4].DataPropertyName = "RF_Hashcode";
+            gridFileInfo.Columns[4].DataPropertyName = "RF_HashCode";
             gridFileInfo.Columns[5].DataPropertyName = "RF_FileSize";
             // N0 adds group separators and no decimals. For example, 1234567 shows as "1,234,567"
             // under an en-US culture.
@@ -526,7 +526,7 @@ namespace DordaZo
             gridSyncHist.Columns[0].DataPropertyName = "SH_RowId";
             // The property names must match the model members exactly as written. A column whose
             // name does not resolve shows empty cells.
-            gridSyncHist.Columns[1].DataPropertyName = "SH_Deviceid";
+            gridSyncHist.Columns[1].DataPropertyName = "SH_DeviceId";
             gridSyncHist.Columns[2].DataPropertyName = "SH_GUID";
             gridSyncHist.Columns[3].DataPropertyName = "SH_SiteShortName";
             gridSyncHist.Columns[4].DataPropertyName = "SH_SyncType";
@@ -602,13 +602,14 @@ namespace DordaZo
             {
                 await viewModel.LoadDevicesAsync();
 
-                Bitmap auth = SetMaterialIcon("Auth");
-                Bitmap noAuth = SetMaterialIcon("NoAuth");
-                Bitmap camera = SetMaterialIcon("Camera");
-                Bitmap logFile = SetMaterialIcon("LogFile");
-                Bitmap database = SetMaterialIcon("Database");
-                Bitmap info = SetMaterialIcon("Info");
-                Bitmap delete = SetMaterialIcon("Delete");
+                // An icon that cannot be drawn shows blank.
+                Image auth = (Image)SetMaterialIcon("Auth") ?? Properties.Resources.Blank;
+                Image noAuth = (Image)SetMaterialIcon("NoAuth") ?? Properties.Resources.Blank;
+                Image camera = (Image)SetMaterialIcon("Camera") ?? Properties.Resources.Blank;
+                Image logFile = (Image)SetMaterialIcon("LogFile") ?? Properties.Resources.Blank;
+                Image database = (Image)SetMaterialIcon("Database") ?? Properties.Resources.Blank;
+                Image info = (Image)SetMaterialIcon("Info") ?? Properties.Resources.Blank;
+                Image delete = (Image)SetMaterialIcon("Delete") ?? Properties.Resources.Blank;
                 foreach (DataGridViewRow row in gridDevices.Rows)
                 {
                     if (row.DataBoundItem is not DeviceModel device) continue;
@@ -775,7 +776,7 @@ namespace DordaZo
             if (!gridFileInfo.Columns.Contains("RF_Status") || !gridFileInfo.Columns.Contains("RF_ReloadFileAction"))
                 return;
 
-            Bitmap reload = SetMaterialIcon("Refresh");
+            Image reload = (Image)SetMaterialIcon("Refresh") ?? Properties.Resources.Blank;
             foreach (DataGridViewRow row in gridFileInfo.Rows)
             {
                 if (row.DataBoundItem is not RefFileInfoModel file) continue;
@@ -817,6 +818,7 @@ namespace DordaZo
                     Width = 60,
                     MinimumWidth = 6
                 };
+                reSync.DefaultCellStyle.NullValue = Properties.Resources.Blank;
                 gridSyncBatchHist.Columns.Add(reSync);
             }
 

@@ -117,6 +117,7 @@ namespace DordaZo
             toolStripLabel7 = new ToolStripLabel();
             splitContainer2 = new SplitContainer();
             gridClientDataFiles = new DataGridView();
+            gridClientDataFiles.AutoGenerateColumns = false;
             splitContainer11 = new SplitContainer();
             richTextBox2 = new RichTextBox();
             DeviceCapturedImage = new PictureBox();
@@ -129,6 +130,7 @@ namespace DordaZo
             toolStripLabel6 = new ToolStripLabel();
             splitContainer1 = new SplitContainer();
             gridServerLogFiles = new DataGridView();
+            gridServerLogFiles.AutoGenerateColumns = false;
             richTextBox3 = new RichTextBox();
             tabPage5 = new TabPage();
             splitContainer5 = new SplitContainer();
@@ -295,27 +297,35 @@ namespace DordaZo
             gridDevices.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             gridDevices.MultiSelect = false;
             DV_SiteShortName.Name = "DV_SiteShortName";
+            DV_SiteShortName.DataPropertyName = "DV_SiteShortName";
             DV_SiteShortName.HeaderText = "Site";
             DV_RowId.Name = "DV_RowId";
+            DV_RowId.DataPropertyName = "DV_RowId";
             DV_RowId.HeaderText = "Id";
             DV_DeviceId.Name = "DV_DeviceId";
+            DV_DeviceId.DataPropertyName = "DV_DeviceId";
             DV_DeviceId.HeaderText = "Device";
             DV_GUID.Name = "DV_GUID";
+            DV_GUID.DataPropertyName = "DV_GUID";
             DV_GUID.HeaderText = "GUID";
             DV_AppVersion.Name = "DV_AppVersion";
+            DV_AppVersion.DataPropertyName = "DV_AppVersion";
             DV_AppVersion.HeaderText = "App Version";
             DV_IsActive.Name = "DV_IsActive";
+            DV_IsActive.DataPropertyName = "DV_IsActive";
             DV_IsActive.HeaderText = "Active";
             DV_IsAuthorized.Name = "DV_IsAuthorized";
+            DV_IsAuthorized.DataPropertyName = "DV_IsAuthorized";
             DV_IsAuthorized.HeaderText = "Authorized";
             DV_SiteId.Name = "DV_SiteId";
+            DV_SiteId.DataPropertyName = "DV_SiteId";
             DV_SiteId.HeaderText = "Site Id";
             DV_VirtualStatus.Name = "DV_VirtualStatus";
             DV_VirtualStatus.HeaderText = "Status";
             foreach (DataGridViewImageColumn col in new[] { DV_Authenticate, DV_ReqScreenAction, DV_ReqLogAction, DV_ReqDBAction, DV_ShowInfoAction, DV_DelDeviceAction, DV_Status })
             {
                 col.Width = 30;
-                col.DefaultCellStyle.NullValue = null;
+                col.DefaultCellStyle.NullValue = Properties.Resources.Blank;
             }
             DV_Authenticate.Name = "DV_Authenticate";
             DV_Authenticate.HeaderText = "Auth";
@@ -467,24 +477,34 @@ namespace DordaZo
             gridFileInfo.RowHeadersVisible = false;
             gridFileInfo.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             RF_SiteShortName.Name = "RF_SiteShortName";
+            RF_SiteShortName.DataPropertyName = "RF_SiteShortName";
             RF_SiteShortName.HeaderText = "Site";
             RF_RowId.Name = "RF_RowId";
+            RF_RowId.DataPropertyName = "RF_RowId";
             RF_RowId.HeaderText = "Id";
             RF_FileName.Name = "RF_FileName";
+            RF_FileName.DataPropertyName = "RF_FileName";
             RF_FileName.HeaderText = "File Name";
             RF_UpdateOnDateTime.Name = "RF_UpdateOnDateTime";
+            RF_UpdateOnDateTime.DataPropertyName = "RF_UpdateOnDateTime";
             RF_UpdateOnDateTime.HeaderText = "Last Update";
             RF_HashCode.Name = "RF_HashCode";
+            RF_HashCode.DataPropertyName = "RF_HashCode";
             RF_HashCode.HeaderText = "Hash";
             RF_FileSize.Name = "RF_FileSize";
+            RF_FileSize.DataPropertyName = "RF_FileSize";
             RF_FileSize.HeaderText = "File Size (KB)";
             RF_Total_Records.Name = "RF_Total_Records";
+            RF_Total_Records.DataPropertyName = "RF_Total_Records";
             RF_Total_Records.HeaderText = "Total Records";
             RF_Loaded_Records.Name = "RF_Loaded_Records";
+            RF_Loaded_Records.DataPropertyName = "RF_Loaded_Records";
             RF_Loaded_Records.HeaderText = "Loaded Records";
             RF_DataStatus.Name = "RF_DataStatus";
+            RF_DataStatus.DataPropertyName = "RF_DataStatus";
             RF_DataStatus.HeaderText = "Data Status";
             RF_SiteId.Name = "RF_SiteId";
+            RF_SiteId.DataPropertyName = "RF_SiteId";
             RF_SiteId.HeaderText = "Site Id";
             // gridFileInfo_Prepare binds columns 0-9 by position and adds RF_Status and RF_ReloadFileAction.
             gridFileInfo.Columns.AddRange(new DataGridViewColumn[] { RF_SiteShortName, RF_RowId, RF_FileName, RF_UpdateOnDateTime, RF_HashCode,
@@ -524,22 +544,31 @@ namespace DordaZo
             gridSyncHist.RowHeadersVisible = false;
             gridSyncHist.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             SH_RowId.Name = "SH_RowId";
+            SH_RowId.DataPropertyName = "SH_RowId";
             SH_RowId.HeaderText = "Id";
             SH_DeviceId.Name = "SH_DeviceId";
+            SH_DeviceId.DataPropertyName = "SH_DeviceId";
             SH_DeviceId.HeaderText = "Device";
             SH_GUID.Name = "SH_GUID";
+            SH_GUID.DataPropertyName = "SH_GUID";
             SH_GUID.HeaderText = "GUID";
             SH_SiteShortName.Name = "SH_SiteShortName";
+            SH_SiteShortName.DataPropertyName = "SH_SiteShortName";
             SH_SiteShortName.HeaderText = "Site";
             SH_SyncType.Name = "SH_SyncType";
+            SH_SyncType.DataPropertyName = "SH_SyncType";
             SH_SyncType.HeaderText = "Sync Type";
             SH_SyncDateTime.Name = "SH_SyncDateTime";
+            SH_SyncDateTime.DataPropertyName = "SH_SyncDateTime";
             SH_SyncDateTime.HeaderText = "Sync Time";
             SH_FileName.Name = "SH_FileName";
+            SH_FileName.DataPropertyName = "SH_FileName";
             SH_FileName.HeaderText = "File Name";
             SH_RowsCount.Name = "SH_RowsCount";
+            SH_RowsCount.DataPropertyName = "SH_RowsCount";
             SH_RowsCount.HeaderText = "Total Records";
             SH_FileSize.Name = "SH_FileSize";
+            SH_FileSize.DataPropertyName = "SH_FileSize";
             SH_FileSize.HeaderText = "File Size (KB)";
             // gridSyncHist_Prepare binds columns 0-8 by position.
             gridSyncHist.Columns.AddRange(new DataGridViewColumn[] { SH_RowId, SH_DeviceId, SH_GUID, SH_SiteShortName, SH_SyncType, SH_SyncDateTime,
@@ -587,30 +616,43 @@ namespace DordaZo
             gridSyncBatchHist.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             gridSyncBatchHist.MultiSelect = false;
             SBH_SiteShortName.Name = "SBH_SiteShortName";
+            SBH_SiteShortName.DataPropertyName = "SBH_SiteShortName";
             SBH_SiteShortName.HeaderText = "Site";
             SBH_BatchId.Name = "SBH_BatchId";
+            SBH_BatchId.DataPropertyName = "SBH_BatchId";
             SBH_BatchId.HeaderText = "Batch";
             SBH_DeviceId.Name = "SBH_DeviceId";
+            SBH_DeviceId.DataPropertyName = "SBH_DeviceId";
             SBH_DeviceId.HeaderText = "Device";
             SBH_GUID.Name = "SBH_GUID";
+            SBH_GUID.DataPropertyName = "SBH_GUID";
             SBH_GUID.HeaderText = "GUID";
             SBH_OrigFileName.Name = "SBH_OrigFileName";
+            SBH_OrigFileName.DataPropertyName = "SBH_OrigFileName";
             SBH_OrigFileName.HeaderText = "File Name";
             SBH_SyncDateTime.Name = "SBH_SyncDateTime";
+            SBH_SyncDateTime.DataPropertyName = "SBH_SyncDateTime";
             SBH_SyncDateTime.HeaderText = "Sync Time";
             SBH_ResyncDateTime.Name = "SBH_ResyncDateTime";
+            SBH_ResyncDateTime.DataPropertyName = "SBH_ResyncDateTime";
             SBH_ResyncDateTime.HeaderText = "Re-Sync Time";
             SBH_ResyncCount.Name = "SBH_ResyncCount";
+            SBH_ResyncCount.DataPropertyName = "SBH_ResyncCount";
             SBH_ResyncCount.HeaderText = "Re-Syncs";
             SBH_ResyncEnabled.Name = "SBH_ResyncEnabled";
+            SBH_ResyncEnabled.DataPropertyName = "SBH_ResyncEnable";
             SBH_ResyncEnabled.HeaderText = "Re-Sync Enabled";
             SBH_FilePath.Name = "SBH_FilePath";
+            SBH_FilePath.DataPropertyName = "SBH_FilePath";
             SBH_FilePath.HeaderText = "File Path";
             SBH_TempFileName.Name = "SBH_TempFileName";
+            SBH_TempFileName.DataPropertyName = "SBH_TempFileName";
             SBH_TempFileName.HeaderText = "Temp File";
             SBH_SiteId.Name = "SBH_SiteId";
+            SBH_SiteId.DataPropertyName = "SBH_SiteId";
             SBH_SiteId.HeaderText = "Site Id";
             SBH_OrgFileName.Name = "SBH_OrgFileName";
+            SBH_OrgFileName.DataPropertyName = "SBH_OrigFileName";
             SBH_OrgFileName.HeaderText = "Original File";
             // SBH_BatchId stays second: the re-sync click reads the batch id from cell 1.
             gridSyncBatchHist.Columns.AddRange(new DataGridViewColumn[] { SBH_SiteShortName, SBH_BatchId, SBH_DeviceId, SBH_GUID, SBH_OrigFileName,
@@ -661,6 +703,8 @@ namespace DordaZo
             gridClientDataFiles.RowHeadersVisible = false;
             gridClientDataFiles.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             gridClientDataFiles.MultiSelect = false;
+            // The file tables' columns (FullName, Name, CreateTime, Length); the refresh reads them by position.
+            gridClientDataFiles.Columns.AddRange(FileListColumns());
             gridClientDataFiles.CellContentClick += gridClientLogFiles_CellContentClick;
             splitContainer11.Dock = DockStyle.Fill;
             splitContainer11.Name = "splitContainer11";
@@ -714,6 +758,7 @@ namespace DordaZo
             gridServerLogFiles.RowHeadersVisible = false;
             gridServerLogFiles.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             gridServerLogFiles.MultiSelect = false;
+            gridServerLogFiles.Columns.AddRange(FileListColumns());
             gridServerLogFiles.CellContentClick += gridLogFiles_CellContentClick_1;
             richTextBox3.Dock = DockStyle.Fill;
             richTextBox3.Name = "richTextBox3";
@@ -731,10 +776,22 @@ namespace DordaZo
             ClientSize = new Size(1280, 800);
             Controls.Add(splitContainerFullForm);
             Name = "MainForm";
-            StartPosition = FormStartPosition.CenterScreen;
+            StartPosition = FormStartPosition.Manual;
+            Location = new Point(0, 0);
             Text = "InStock Admin Console";
             Load += MainForm_Load;
             ResumeLayout(false);
+        }
+
+        private static DataGridViewColumn[] FileListColumns()
+        {
+            return new DataGridViewColumn[]
+            {
+                new DataGridViewTextBoxColumn { Name = "FullName", DataPropertyName = "FullName", HeaderText = "Full Name", Visible = false },
+                new DataGridViewTextBoxColumn { Name = "Name", DataPropertyName = "Name", HeaderText = "File Name", Width = 200 },
+                new DataGridViewTextBoxColumn { Name = "CreateTime", DataPropertyName = "CreateTime", HeaderText = "Date Time", Width = 130 },
+                new DataGridViewTextBoxColumn { Name = "Length", DataPropertyName = "Length", HeaderText = "File Size (KB)" },
+            };
         }
     }
 }
