@@ -27,6 +27,8 @@ namespace DordaZo.Services
                     ws.OnOpen += OnWSConnect;
                     ws.OnClose -= OnWSClosed;
                     ws.OnClose += OnWSClosed;
+                    ws.OnMessage -= OnWSMessage;
+                    ws.OnMessage += OnWSMessage;
                     await Utility.Log($"Connecting to Message server [{Constants.WSURL}]");
                     _ = Task.Run(() =>
                     {
@@ -40,6 +42,10 @@ namespace DordaZo.Services
                             Constants.ws = null;
                         }
                     });
+                }
+                else
+                {
+                    ReportStatus(true);
                 }
             }
             catch (Exception ex)
@@ -65,12 +71,35 @@ namespace DordaZo.Services
             var login = JsonConvert.SerializeObject(new Message("01") { From = "Admin", To = "Admin", Content = "Online" });
             Utility.Log("Sending MsgServer login info: " + login);
             MessageHandler.Send(login);
+            ReportStatus(true);
         }
 
         private static void OnWSClosed(object sender, EventArgs e)
         {
             Constants.isConnected = false;
             Utility.Log("Message server disconnected");
+            ReportStatus(false);
         }
+
+        /// <summary>
+        /// Log-on ("01") and log-off ("02") notices set the sender's device status; other messages go to the
+        /// main window's message box.
+        /// </summary>
+        private static async void OnWSMessage(object sender, MessageEventArgs e)
+        {
+            if (e.Data == null || !(e.Data.StartsWith("{") && e.Data.EndsWith("}"))) return;
+            var msg = await MessageHandler.ResolveIncommingMessage(e.Data, true);
+            var form = MainWindow();
+            if (msg.Type == "99" || form == null) return;
+            if (msg.Type == "01" || msg.Type == "02")
+                form.SetDeviceStatus(msg.From, msg.Content);
+            else
+                form.MsgLogger($"[{msg.From}] {msg.Content}");
+        }
+
+        // The main window marshals the status to its own thread, so it is called from the pool.
+        private static void ReportStatus(bool loggedin) => Task.Run(() => MainWindow()?.messgaeServiceStatus(loggedin));
+
+        private static MainForm MainWindow() => Application.OpenForms.OfType<MainForm>().FirstOrDefault();
     }
 }
