@@ -31,6 +31,8 @@ namespace DordaZo.Helpers
 
 
             Bitmap img = new Bitmap(w, h);
+            // The icon fonts are not embedded (blank placeholders): the icon stays blank.
+            if (pfc.Families.Length < 2) { return img; }
 
             Font fnt = new Font(pfc.Families[1], fs, FontStyle.Regular);
 
@@ -84,6 +86,7 @@ namespace DordaZo.Helpers
 
             //image to draw a glyph on
             Bitmap img = new Bitmap(w, h);
+            if (pfc.Families.Length < 1) { return img; }
             Font fnt = new Font(pfc.Families[0], fs, FontStyle.Regular); //0(Awesome),1(Material),2(RibboIcon),3(Ionic)
             Graphics graph = Graphics.FromImage(img);
 
