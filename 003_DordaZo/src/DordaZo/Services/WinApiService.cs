@@ -618,6 +618,7 @@ namespace DordaZo.Services
                             app.Manufacturer= manufact;
                             app.MinSupportedSDK= minSDK;
                             app.DeviceModel = devicemodel;
+                            app.AndroidVer = androidver;
                             app.VersionCode = vcode;
                             app.VersionName = vname;
                             app.PatchCreateTime = packageCreateTime;
