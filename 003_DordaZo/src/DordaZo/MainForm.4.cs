@@ -316,6 +316,8 @@ namespace DordaZo
                 }));
                 return;
             }
+            // SetDeviceStatus calls this on the UI thread.
+            iconToolStripButton6.PerformClick();
         }
         /// <summary>
         /// Errors while writing the appSettings key are shown to the user instead of being thrown.
