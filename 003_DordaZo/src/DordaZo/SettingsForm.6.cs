@@ -21,8 +21,8 @@ namespace DordaZo
             StringBuilder errorMsg = new StringBuilder();
             string outFile = string.Empty;
             string destPath = string.Empty, fileName = String.Empty;
-            destPath = Utility.getSettings("appSettings", "MainPath");
-            destPath = Path.Combine(destPath, "patches");
+            // Patch files are kept in PatchPath, the folder the file service and the USB copy read them from.
+            destPath = Utility.getSettings("appSettings", "PatchPath");
             try
             {
                 using (OpenFileDialog openFileDialog = new OpenFileDialog())
