@@ -1,9 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -14,29 +13,15 @@ using Xunit;
 namespace WebSocketService.Tests
 {
     /// <summary>The built message server, started as the program runs it, with its own Settings.xml in a temp folder.</summary>
-    public sealed class MessageServer : IDisposable
+    public sealed class MessageServer : ServerProcess
     {
-        public readonly string Dir = Directory.CreateTempSubdirectory("msgserver-").FullName;
-        public readonly int Port;
-        public readonly Process Process;
+        public readonly int Port = FreePort();
 
-        public MessageServer()
+        public MessageServer() : base("msgserver-")
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             // App.config's MainPath "." makes the server read Settings.xml from its working folder.
-            File.WriteAllText(Path.Combine(Dir, "Settings.xml"),
-                $"<configuration><appSettings><add key=\"MsgPort\" value=\"{Port}\" /><add key=\"LogPath\" value=\"{Dir}\" /></appSettings></configuration>");
-            Process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "WebSocketService.dll")) { WorkingDirectory = Dir });
-            using var http = new HttpClient();
-            for (int i = 0; i < 100; i++)
-            {
-                try { http.GetAsync($"http://127.0.0.1:{Port}/health").Wait(); return; }
-                catch { Thread.Sleep(100); }
-            }
-            throw new Exception("message server did not start");
+            WriteConfig("Settings.xml", new Dictionary<string, string> { ["MsgPort"] = Port.ToString(), ["LogPath"] = Dir });
+            Start(Path.Combine(AppContext.BaseDirectory, "WebSocketService.dll"), $"http://127.0.0.1:{Port}/health");
         }
 
         public async Task<Client> Connect(string name)
@@ -44,13 +29,6 @@ namespace WebSocketService.Tests
             var c = new Client(name);
             await c.Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/"), CancellationToken.None);
             return c;
-        }
-
-        public void Dispose()
-        {
-            if (!Process.HasExited) Process.Kill();
-            Process.WaitForExit();
-            Directory.Delete(Dir, true);
         }
     }
 
