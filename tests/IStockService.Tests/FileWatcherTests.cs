@@ -47,17 +47,22 @@ namespace IStockService.Tests
             Row(ServerDb, $"select datastatus, total_records, loaded_records, skipped_records from fileinfo where SiteId = {site} and filename = '{name}'");
 
         [Fact]
-        public void A_short_row_is_passed_over_and_a_row_with_a_bad_id_voids_its_whole_file()
+        public void A_short_row_is_passed_over_and_counted_as_skipped_and_a_row_with_a_bad_id_voids_its_whole_file()
         {
             var fh = Site(11);
-            Deliver(fh, "product.txt", "1\tQ1\tS1\tG1\t1mg\tTab\t10\tB1\r\n2\tshort\r\n3\tQ3\tS3\tG3\t3mg\tCap\t30\tB3\r\n");
-            Assert.Equal("0|3|2|1", FileRow(11, "product.txt"));
-            Assert.Equal("1,3", Row(ClientDb(11), "select group_concat(ProductId) from Product"));
+            Deliver(fh, "product.txt", "1\tQ1\tS1\tG1\t1mg\tTab\t10\tB1\r\n2\tshort\r\n3\tQ3\tS3\tG3\t3mg\tCap\t30\tB3\r\n4\tQ4\tS4\tG4\t4mg\tCap\t40\tB4\r\n");
+            Assert.Equal("0|4|3|1", FileRow(11, "product.txt"));
+            Assert.Equal("1,3,4", Row(ClientDb(11), "select group_concat(ProductId) from Product"));
             Assert.True(File.Exists(Path.Combine(fh.G_processPath, "product.txt")));
+            // A short row at the end is skipped too.
+            Deliver(fh, "cst_cntr.txt", "C1\tWard\r\nshort\r\n");
+            Assert.Equal("0|2|1|1", FileRow(11, "cst_cntr.txt"));
 
-            // int.Parse throws inside the transaction: nothing of the file is kept, yet the load reports success.
-            Deliver(fh, "str_loc.txt", "10\tWard A\tWA\r\nX\tBad id\tBI\r\n");
-            Assert.Equal("0", Row(ClientDb(11), "select count(*) from StoreLocation"));
+            // int.Parse throws inside the transaction: nothing of the file is kept and the table keeps its old rows,
+            // yet the load reports success.
+            Deliver(fh, "str_loc.txt", "10\tWard A\tWA\r\n");
+            Deliver(fh, "str_loc.txt", "20\tWard B\tWB\r\nX\tBad id\tBI\r\n");
+            Assert.Equal("10", Row(ClientDb(11), "select group_concat(LocationId) from StoreLocation"));
             Assert.StartsWith("0|", FileRow(11, "str_loc.txt"));
         }
 

@@ -101,9 +101,10 @@ namespace FileWatcherService.Helpers
 
                         Utility.Log("Data loading:" + _fileName);
                         MessageHandler.SendMessageToAdmin("Loading data from File " + _fileName);
-                        // The DELETE runs on its own, outside the insert transaction opened by the
-                        // loader. If the loader later throws and rolls back, the table stays
-                        // empty.
+                        // The DELETE runs in this transaction, and the loader's own transaction
+                        // nests in it: if the loader throws, nothing is committed and the table
+                        // keeps its old rows.
+                        var transaction = con.BeginTransaction();
                         cmd.CommandText = "DELETE FROM " + _tableName;
                         cmd.ExecuteNonQuery();
                         // Sets the AUTOINCREMENT counter back to zero so new ids start again at 1.
@@ -146,6 +147,7 @@ namespace FileWatcherService.Helpers
                                 break;
                             default: break;
                         }
+                        transaction.Commit();
 
                         con.Close();
                         
@@ -240,12 +242,9 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                // Worked example of the skipped total: a short first line makes
-                                // records 1; the next valid row gives records 2 and loaded 1,
-                                // adding 1; the one after gives records 3 and loaded 2, adding 1
-                                // again. The total becomes 2, because the running gap is added
-                                // again on every inserted row.
-                                skp_rec = skp_rec + records - ldd_rec;
+                                // Skipped is the rows read so far less the rows loaded; it is
+                                // worked out once more after the loop for short rows at the end.
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 // Progress is reported after every 11 inserted rows. These figures
                                 // describe rows not yet committed and stay in fileinfo even if the
@@ -261,6 +260,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();                      
                     }
                 }
@@ -333,7 +333,7 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                skp_rec = skp_rec + records - ldd_rec;
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 if (counter > 10)
                                 {
@@ -346,6 +346,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();
                     }
                 }
@@ -394,7 +395,7 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                skp_rec = skp_rec + records - ldd_rec;
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 if (counter > 10)
                                 {
@@ -407,6 +408,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();                        
                     }
                 }
@@ -451,7 +453,7 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                skp_rec = skp_rec + records - ldd_rec;
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 if (counter > 10)
                                 {
@@ -464,6 +466,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();                        
                     }
                 }
@@ -514,7 +517,7 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                skp_rec = skp_rec + records - ldd_rec;
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 if (counter > 10)
                                 {
@@ -527,6 +530,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();  
                        
                     }
@@ -576,7 +580,7 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                skp_rec = skp_rec + records - ldd_rec;
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 if (counter > 10)
                                 {
@@ -589,6 +593,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();                      
                     }
                 }
@@ -632,7 +637,7 @@ namespace FileWatcherService.Helpers
                                 str_rec = command.ExecuteNonQuery();
                                 records++;
                                 ldd_rec = ldd_rec + str_rec;
-                                skp_rec = skp_rec + records - ldd_rec;
+                                skp_rec = records - ldd_rec;
                                 counter++;
                                 if (counter > 10)
                                 {
@@ -645,6 +650,7 @@ namespace FileWatcherService.Helpers
                                 records++;
                             }
                         }
+                        skp_rec = records - ldd_rec;
                         transaction.Commit();
                         
                     }
