@@ -5,7 +5,7 @@ namespace DordaZo.Helpers
     /// <summary>
     /// Turns the binary XML of an APK's AndroidManifest.xml (string pool + start/end tag chunks) back into
     /// text XML. Attribute names are written without their namespace prefix; an attribute without a string
-    /// value is written as "resourceID 0x..." with its typed data.
+    /// value is written as its number when typed as an integer (versionCode), else as "resourceID 0x..." with its data.
     /// </summary>
     public class AndroidDecompress
     {
@@ -44,12 +44,13 @@ namespace DordaZo.Helpers
                     {
                         int attrNameSi = LEW(xml, off + 1 * 4);
                         int attrValueSi = LEW(xml, off + 2 * 4);
+                        int attrType = xml[off + 3 * 4 + 3]; // 0x10 decimal, 0x11 hex integer
                         int attrResId = LEW(xml, off + 4 * 4);
                         off += 5 * 4;
                         string attrName = CompXmlString(xml, sitOff, stOff, attrNameSi);
                         string attrValue = attrValueSi != -1
                             ? CompXmlString(xml, sitOff, stOff, attrValueSi)
-                            : "resourceID 0x" + attrResId.ToString("x");
+                            : attrType == 0x10 || attrType == 0x11 ? attrResId.ToString() : "resourceID 0x" + attrResId.ToString("x");
                         sb.Append(' ').Append(attrName).Append("=\"").Append(Utility.XmlEscape(attrValue, true)).Append('"');
                     }
                     sb.Append('>');
