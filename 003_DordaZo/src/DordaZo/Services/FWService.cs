@@ -396,14 +396,13 @@ namespace DordaZo.Services
   {
    get
    {
-    var FTPaddress = "fileserver.example";
-    int FTPort=7000;
+    // Settings.xml key FileServer ("host:port"), when set, names the server
+    var FTPaddress = Utility.getSettings("appSettings", "FileServer") is { Length: > 0 } fileServer ? fileServer : "fileserver.example:7000";
 
     AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2UnencryptedSupport", true);
     return new GRPCSpringbootService.FileService.FileServiceClient(
        new Grpc.Core.Channel(
         FTPaddress,
-        FTPort,
          Grpc.Core.ChannelCredentials.Insecure
         ));
    }
