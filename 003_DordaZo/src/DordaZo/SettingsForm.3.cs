@@ -266,8 +266,8 @@ namespace DordaZo
         private void buttonCheckUpdateCloud_Click(object sender, EventArgs e)
         {
             // A check is only allowed when no handler exists yet or the last download has
-            // finished.
-            if (this.fdh == null || this.fdh.fileDownloadHandler == null || this.fdh.fileDownloadHandler.Finished)
+            // finished or failed.
+            if (this.fdh == null || this.fdh.fileDownloadHandler == null || this.fdh.fileDownloadHandler.Finished || this.fdh.fileDownloadHandler.Cancelled)
             {
                 // .Result blocks the UI thread until the cloud check returns.
                 AppArchive result = Utility.CheckAppsUpdate((string)this.comboBoxApps.SelectedValue, false).Result;
@@ -350,9 +350,9 @@ namespace DordaZo
         private void OnFileDownloadComplete(object sender, EventArgs e)
         {
             // The event can arrive before the transfer ends, so nothing happens until isFinished
-            // is set.
+            // or, for a failed download, isCancelled is set.
             FileDownloadCloudHandler downloadCloudHandler = (FileDownloadCloudHandler)sender;
-            if (!downloadCloudHandler.isFinished)
+            if (!downloadCloudHandler.isFinished && !downloadCloudHandler.isCancelled)
                 return;
             if (!downloadCloudHandler.isCancelled)
             {

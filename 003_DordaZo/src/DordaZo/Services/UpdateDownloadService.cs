@@ -31,9 +31,9 @@ namespace DordaZo.Services
 
         public bool AddFile(string p_filepath, string filename,int filesize)
         {
-            // A new download replaces the old one only once it has finished. Otherwise the current
-            // one is kept and false is returned.
-            if(fileDownloadHandler == null || fileDownloadHandler.Finished == true)
+            // A new download replaces the old one only once it has finished or failed. Otherwise the
+            // current one is kept and false is returned.
+            if(fileDownloadHandler == null || fileDownloadHandler.Finished == true || fileDownloadHandler.Cancelled)
             {
                 fileDownloadHandler = new FileDownloadCloudHandler(p_filepath, filename, filesize);
                 return true;
