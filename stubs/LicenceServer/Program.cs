@@ -17,33 +17,40 @@ var store = new Dictionary<string, string>(); // app name -> file in appFolder; 
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
-Console.WriteLine($"Licence server stand-in refusing all requests on port {port}");
+Console.WriteLine($"Licence server stand-in on port {port}: licences refused, app store unpaid (app folder {appFolder})");
 while (true)
 {
     var context = await listener.GetContextAsync();
     var request = context.Request;
     var path = request.Url?.AbsolutePath ?? "";
-    var body = "{\"Status\":\"Refused\",\"Message\":\"Licence refused\"}";
-    context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
+    var (status, body) = (403, "{\"Status\":\"Refused\",\"Message\":\"Licence refused\"}");
     try
     {
         if (request.HttpMethod == "PUT" && path == "/stand-in/store")
         {
             store[request.QueryString["appname"] ?? ""] = Path.GetFileName(request.QueryString["file"] ?? "");
-            (context.Response.StatusCode, body) = (200, "{}");
+            (status, body) = (200, "{}");
         }
         else if (path.EndsWith("/appstore/appinfo") && store.TryGetValue(request.Headers["appname"] ?? "", out var file))
-            (context.Response.StatusCode, body) = (200, AppInfo(request.Headers["appname"]!, Path.Combine(appFolder, file)));
+            (status, body) = (200, AppInfo(request.Headers["appname"]!, Path.Combine(appFolder, file)));
     }
     catch (Exception ex)
     {
-        (context.Response.StatusCode, body) = (500, JsonSerializer.Serialize(new { Message = ex.Message }));
+        (status, body) = (500, JsonSerializer.Serialize(new { Message = ex.Message }));
     }
-    Console.WriteLine($"{request.HttpMethod} {path}: {context.Response.StatusCode}");
-    var bytes = Encoding.UTF8.GetBytes(body);
-    context.Response.ContentType = "application/json";
-    context.Response.OutputStream.Write(bytes);
-    context.Response.Close();
+    Console.WriteLine($"{request.HttpMethod} {path}: {status}");
+    try
+    {
+        var bytes = Encoding.UTF8.GetBytes(body);
+        context.Response.StatusCode = status;
+        context.Response.ContentType = "application/json";
+        context.Response.OutputStream.Write(bytes);
+        context.Response.Close();
+    }
+    catch (ObjectDisposedException)
+    {
+        // Already answered by HttpListener itself (411 for a PUT without Content-Length).
+    }
 }
 
 // The app store's answer for one file, in the shape RestService.GetAppInfo reads ({"items":[...]}).
