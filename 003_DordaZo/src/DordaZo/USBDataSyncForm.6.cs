@@ -244,7 +244,7 @@ namespace DordaZo
                                     {
                                         Program.mtpMainViewModel.Info.ExtraDeviceInfo.IsValidAppInstalled = true;
                                         this.SyncLogger("Pushing Authorisation to " + Program.mtpMainViewModel.Info.ExtraDeviceInfo.DeviceId);
-                                        this.ExportDeviceAuthToDevice(x.Result);
+                                        this.PushAuthToDevice(x.Result);
                                     }
                                     else
                                     {

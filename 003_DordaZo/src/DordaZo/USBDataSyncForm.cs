@@ -634,13 +634,13 @@ namespace DordaZo
                     {
                         if (Program.SelectedDevice != null && Program.mtpMainViewModel.SelectedDevice.IsConnected && Program.mtpMainViewModel.Info.ExtraDeviceInfo.AppName.Contains("VELVATIXInStock"))
                         {
-                            ExportAppSettingsToDevice();
+                            PushAppSettingsFile();
                         }
                     }).ContinueWith((aa) =>
                     {
                         if (Program.SelectedDevice != null && Program.mtpMainViewModel.SelectedDevice.IsConnected && Program.mtpMainViewModel.Info.ExtraDeviceInfo.AppName.Contains("VELVATIXInStock"))
                         {
-                            ExporServerTimeToDevice();
+                            PushServerTime();
                         }
                     }).ContinueWith((aa) =>
                     {
