@@ -288,6 +288,8 @@ namespace DordaZo
             if (file.Name.Contains("Identity.xml"))
                 destination = Path.Combine(Constants.MTPSharedDownloadPath, $"{file.Name}");
 
+            // The listed file is taken from the device's outbox, where its list was found.
+            await CopyFromDevice(Path.Combine(Constants.MTPSharedInboxLocation, file.Name), destination, true);
             return new FileInfo(destination);
         }
 
@@ -661,7 +663,7 @@ namespace DordaZo
                     {
                         if (Program.mtpMainViewModel.Info.ExtraDeviceInfo.AppName.Contains("VELVATIXInStock"))
                         {
-                            ReadDeviceFileList();
+                            CollectFromDevices();
                         }
                     }).ContinueWith((aa) =>
                     {
