@@ -136,7 +136,9 @@ namespace DordaZo
                 string dbName = "inStockClientDB.db3";
                 string lockFileName = "inStockClientDB.lck";
                 string dbPath = Utility.getSettings("appSettings", "DatabasePath");
-                string sourcefilePath = Path.Combine(dbPath, dbName);
+                // The device's site database ("<siteId>_inStockClientDB.db3") goes to the device as dbName.
+                int siteId = (await Database.DBUtility.GetDeviceByDeviceId(Program.mtpMainViewModel.Info.ExtraDeviceInfo.DeviceId)).DV_SiteId;
+                string sourcefilePath = Path.Combine(dbPath, siteId + "_" + dbName);
                 await DeleteFromDevice(Path.Combine(Constants.MTPSharedOutboxLocation, lockFileName), confirmed: false);
                 await Task.Delay(500);
                 return await CopyToDevice(sourcefilePath, Path.Combine(Constants.MTPSharedOutboxLocation, dbName), overwrite: true, 0);
