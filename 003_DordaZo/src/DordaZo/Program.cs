@@ -71,8 +71,8 @@ namespace DordaZo
             if (IsUSBFeatureActive)
             {
                 backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
-                backgroundWorker1.RunWorkerAsync();
                 backgroundWorker1.DoWork += backgroundWorker1_DoWork;
+                backgroundWorker1.RunWorkerAsync();
             }
 
             // Run form for USB device connected main form
