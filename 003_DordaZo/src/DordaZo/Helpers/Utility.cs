@@ -271,7 +271,7 @@ namespace DordaZo.Helpers
                         int authStatus = ovRel.Status.Equals("OK") ? 1 : 0;
                         if (authStatus >= 0)
                         {
-                            DBUtility.AuthorizeDevice(dguid, authStatus);
+                            DBUtility.AuthorizeDevice(dguid, authStatus, false);
                             MainForm frmMain = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
                             // The device grid is refreshed only when the main form is open.
                             if (frmMain != null) frmMain.gridDevices_DataRefresh(false);
@@ -281,7 +281,7 @@ namespace DordaZo.Helpers
                 }
                 else
                 {
-                    DBUtility.AuthorizeDevice(dguid, 1);
+                    DBUtility.AuthorizeDevice(dguid, 1, false);
                 }
             }
             catch (HttpRequestException hre)
