@@ -331,7 +331,13 @@ namespace DordaZo
 
         private void gridServerLogFiles_SelectionChanged(object sender, EventArgs e)
         {
-
+            if (gridServerLogFiles.DataSource != null)
+            {
+                if (gridServerLogFiles.CurrentRow != null && gridServerLogFiles.CurrentRow.Index != -1)
+                    FillRichText(ref richTextBox3, Convert.ToString(gridServerLogFiles.CurrentRow.Cells["FullName"].Value));
+                else
+                    FillRichText(ref richTextBox3, null);
+            }
         }
 
         private void gridClientDataFiles_SelectionChanged(object sender, EventArgs e)
