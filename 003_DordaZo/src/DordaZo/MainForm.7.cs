@@ -147,8 +147,8 @@ namespace DordaZo
         #endregion
 
         /// <summary>
-        /// Acts only on clicks in the "ServiceAction" column. Cells 0 and 1 supply the service name
-        /// and its current status.
+        /// Acts only on clicks in the "ServiceAction" column. Cell 0 supplies the service name and
+        /// the WinServiceDisplayName cell the name the question shows.
         /// </summary>
         private async void gridServices_CellContentClick_1(object sender, DataGridViewCellEventArgs e)
         {
@@ -166,7 +166,7 @@ namespace DordaZo
                     if (sender is DataGridView dataGridView)
                     {
                         string serviceName = dataGridView.Rows[e.RowIndex].Cells[0].Value.ToString();
-                        string serviceStatus = dataGridView.Rows[e.RowIndex].Cells[1].Value.ToString();
+                        string serviceStatus = dataGridView.Rows[e.RowIndex].Cells["WinServiceDisplayName"].Value.ToString();
 
                         bool isRefreshScreen = await Utility.PowerToggleAsync(serviceName, serviceStatus, silent: false);
                         // This blocks the calling thread for 2000 ms before the service grid is
