@@ -96,7 +96,9 @@ namespace DordaZo
         /// Captures the arguments and path before Application.Exit, then pumps messages for one
         /// second so the current forms can close before the new process is started. The static
         /// Closing flag is set first so code reacting to the exit can read it; the default is
-        /// false.
+        /// false. This process then ends itself: under Mono, Application.Exit only posts one quit
+        /// message, which the pumping swallows (and which ends only the Settings dialog's loop when
+        /// called from there), so Application.Run would never return.
         /// </summary>
         public static void restartApp(bool closing = false)
         {
@@ -115,6 +117,7 @@ namespace DordaZo
             }
 
             Process.Start(executablePath, commandLineArgs);
+            Environment.Exit(0);
         }
 
         private static string getCommandLineArgs()
