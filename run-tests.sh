@@ -4,6 +4,8 @@
 # Ends with one line "N passed, N failed".
 set -u
 cd "$(dirname "$0")"
+# Mono's WinForms needs an X display: without one, the whole run goes under one Xvfb.
+if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then exec xvfb-run -a "$0" "$@"; fi
 export MONO_IOMAP=all
 results=$(mktemp -d)
 failed_runs=0
@@ -12,13 +14,11 @@ if ! dotnet build InStock.slnx -v q -nologo; then
 fi
 packages=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: *//')
 xunit_console="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-# Mono's WinForms needs an X display: without one, net48 tests run under Xvfb.
-xvfb=""; [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null && xvfb="xvfb-run -a"
 for proj in tests/*/*.csproj; do
   name=$(basename "$proj" .csproj)
   dir=$(dirname "$proj")
   if grep -q '<TargetFramework>net48</TargetFramework>' "$proj"; then
-    $xvfb mono "$xunit_console" "$dir/bin/Debug/net48/$name.dll" -noshadow -parallel none -xml "$results/$name.xml" || failed_runs=$((failed_runs+1))
+    mono "$xunit_console" "$dir/bin/Debug/net48/$name.dll" -noshadow -parallel none -xml "$results/$name.xml" || failed_runs=$((failed_runs+1))
   else
     dotnet test "$proj" --no-build -nologo --logger "trx;LogFileName=$results/$name.trx" || failed_runs=$((failed_runs+1))
   fi

@@ -29,12 +29,15 @@ namespace FileWatcherService.Helpers
                 ? credentials.UserName
                 : $@"{credentials.Domain}\{credentials.UserName}";
 
+            // A connection that failed (or an API that is missing) leaves nothing for the finalizer to cancel.
+            GC.SuppressFinalize(this);
             var result = WNetAddConnection2(netResource, credentials.Password, userName, 0);
 
             if (result != 0)
             {
                 throw new Win32Exception(result, "Error connecting to remote share");
             }
+            GC.ReRegisterForFinalize(this);
         }
 
         ~ConnectToSharedFolder()

@@ -510,6 +510,7 @@ namespace DordaZo.Tests
             using (var form = SettingsFormTests.Open())
                 Assert.Equal("True|DOM|user1|share-pass", SettingsFormTests.Field<CheckBox>(form, "checkBoxNetworkUploadCredentials").Checked + "|" +
                     string.Join("|", new[] { "textBoxNetCredDomain", "textBoxNetCredUser", "textBoxNetCredPass" }.Select(t => SettingsFormTests.Field<TextBox>(form, t).Text)));
+            SettingsFormTests.Sql("update App_control set NetAccess_Settings = ? where Id = 1", before); // the other path tests run without them
         }
 
         static void Save(int active) => DBUtility.SaveNetCredSettings(Utility.ObjToXML(new SettingsNetCredentials

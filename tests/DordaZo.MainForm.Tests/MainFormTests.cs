@@ -360,6 +360,7 @@ namespace DordaZo.Tests
             Shows("gridSyncHist", "toolStripComboBoxSyncHist", "toolStripComboBox1_SelectionChangeCommitted", "g-HIST-2", "SH_DeviceId", "HIST-2");
             Shows("gridSyncHist", "toolStripComboBoxSyncHist", "toolStripComboBox1_SelectionChangeCommitted", "<All Devices>", "SH_DeviceId", "HIST-1", "HIST-2");
             Shows("gridSyncBatchHist", "toolStripComboBoxSyncBatch", "toolStripComboBoxSyncBatch_SelectionChangeCommitted", "g-HIST-1", "SBH_DeviceId", "HIST-1");
+            Shows("gridSyncBatchHist", "toolStripComboBoxSyncBatch", "toolStripComboBoxSyncBatch_SelectionChangeCommitted", "<All Devices>", "SBH_DeviceId", "HIST-1", "HIST-2");
         }
 
         [Fact]
