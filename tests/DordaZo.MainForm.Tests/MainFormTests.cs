@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -24,12 +21,12 @@ namespace DordaZo.Tests
     {
         public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         public readonly string Scm = Path.Combine(Data.Dir, "scm");
-        public readonly int MsgPort = FreePort();
+        public readonly int MsgPort = Server.FreePort();
         public MainForm Form;
         public DialogResult Answer = DialogResult.No;
         public readonly List<string> Shown = new List<string>();
         public Form LastDialog;
-        Process msgServer;
+        Server msgServer;
         Thread ui;
 
         public MainWindow()
@@ -53,14 +50,9 @@ namespace DordaZo.Tests
             Directory.CreateDirectory(serverDir);
             File.WriteAllText(Path.Combine(serverDir, "Settings.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
                 $"<add key=\"MsgPort\" value=\"{MsgPort}\" /><add key=\"LogPath\" value=\"{serverDir}\" /></appSettings></configuration>");
-            msgServer = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(Repo, "006_FileWatcherService/src/WebSocketService/bin/Debug/net10.0/WebSocketService.dll") + "\"")
-                { WorkingDirectory = serverDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            msgServer.BeginOutputReadLine();
-            msgServer.BeginErrorReadLine();
-            try { Until(() => { try { return new HttpClient().GetAsync($"http://127.0.0.1:{MsgPort}/health").Result.IsSuccessStatusCode; } catch (Exception) { return false; } }, 30000); }
-            catch (TimeoutException) { msgServer.Kill(); throw; }
+            msgServer = new Server(MsgPort, "006_FileWatcherService/src/WebSocketService", "WebSocketService.dll", serverDir);
             Constants.WSURL = $"ws://127.0.0.1:{MsgPort}";
-            Utility.setSettings("appSettings", "AuthPort", FreePort().ToString()); // where no 007 answers
+            Utility.setSettings("appSettings", "AuthPort", Server.FreePort().ToString()); // where no 007 answers
             Control.CheckForIllegalCrossThreadCalls = false; // as Program.Main sets it
 
             var shown = new ManualResetEventSlim();
@@ -114,15 +106,6 @@ namespace DordaZo.Tests
             }
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public void Dispose()
         {
             try { Ui(() => Form.Close()); ui.Join(10000); } catch (Exception) { }
@@ -130,7 +113,7 @@ namespace DordaZo.Tests
             var watchers = typeof(RegistrationStatus).GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance);
             watchers.SetValue(Program.AuthenticationStatusEventHandler, Delegate.Combine(((Delegate)watchers.GetValue(Program.AuthenticationStatusEventHandler))
                 ?.GetInvocationList().Where(h => h.Target != Form).ToArray() ?? new Delegate[0]));
-            try { msgServer.Kill(); msgServer.WaitForExit(5000); } catch (Exception) { }
+            msgServer.Dispose();
             // Let the window's background work end while the working folder is still the data folder (the runner
             // restores its own at the end, where a late read of Settings.xml would seed one): the log stays quiet.
             var log = Directory.GetFiles(Path.Combine(Data.Dir, "Logs"), "dordaZo_*.log").Single();

@@ -8,7 +8,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -548,47 +547,4 @@ namespace DordaZo.Tests
             Utility.setSettings("appSettings", "FTPort", ftPort);
         }
     }
-
-    /// <summary>A built net10.0 program (dotnet &lt;dll&gt;) started in a folder, ready once its port takes connections; killed on dispose.</summary>
-    public sealed class Server : IDisposable
-    {
-        readonly Process process;
-        readonly StringBuilder output = new StringBuilder();
-
-        public Server(int port, string project, string dll, string dir, string args = "")
-        {
-            var bin = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
-            var path = Path.GetFullPath(Path.Combine(Data.SourceDir, "../../..", project, "bin", Path.GetFileName(bin), "net10.0", dll));
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{path}\" {args}")
-            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            for (var end = DateTime.Now.AddSeconds(30); ; Thread.Sleep(100))
-            {
-                try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) { }
-                if (process.HasExited || DateTime.Now > end)
-                {
-                    Dispose();
-                    throw new InvalidOperationException($"{dll} did not start on port {port}:\n{output}");
-                }
-            }
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        public void Dispose()
-        {
-            try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
-        }
-    }
 }
-

@@ -1,15 +1,10 @@
 using System;
-using System.Configuration;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Xml;
 using DordaZo;
 using DordaZo.Database;
 using DordaZo.Helpers;
 using DordaZo.Models.Api;
-using MTPControl.ViewModel;
 using Xunit;
 
 namespace DordaZo.Tests

@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -26,7 +23,7 @@ namespace DordaZo.Tests
         public readonly USBDataSyncForm Form;
         readonly string authPort = Utility.getSettings("appSettings", "AuthPort");
         readonly string mtpVariable = Environment.GetEnvironmentVariable(MediaDevice.RootVariable);
-        Process server;
+        Server server;
         Form host;
 
         public UsbFixture()
@@ -42,20 +39,11 @@ namespace DordaZo.Tests
             Write("Phone1", "outbox/T-0001.txt", "stocktake 1");
             Directory.CreateDirectory(Path.Combine(Mtp, "Phone2", "Internal shared storage"));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = Server.FreePort();
             Utility.setSettings("appSettings", "AuthPort", port.ToString());
-            var dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../007_InStockgRPCServiceCore/bin/Debug/net10.0/InStockgRPCServiceCore.dll"));
-            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\"") { WorkingDirectory = Data.Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            server.OutputDataReceived += (s, e) => { };
-            server.ErrorDataReceived += (s, e) => { };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
+            server = new Server(port, "007_InStockgRPCServiceCore", "InStockgRPCServiceCore.dll", Data.Dir);
             try
             {
-                Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 60, "007 did not start");
                 var ready = new ManualResetEvent(false);
                 var ui = new Thread(() => { host = new Form(); var handle = host.Handle; ready.Set(); Application.Run(host); }) { IsBackground = true };
                 ui.SetApartmentState(ApartmentState.STA);
@@ -137,7 +125,7 @@ namespace DordaZo.Tests
         public void Dispose()
         {
             try { Ui(() => { Form?.Dispose(); host.Close(); return 0; }); } catch (Exception) { }
-            try { server.Kill(); server.WaitForExit(10000); } catch (Exception) { }
+            server?.Dispose();
             Utility.setSettings("appSettings", "AuthPort", authPort);
             Environment.SetEnvironmentVariable(MediaDevice.RootVariable, mtpVariable);
             Program.IsUSBFeatureActive = false;
