@@ -220,13 +220,14 @@ namespace DordaZo.Tests
         }
 
         [Fact]
-        public void Copy_App_sends_the_database_and_the_apps_lock_and_leaves_the_apk_for_the_device_to_fetch()
+        public void Copy_App_sends_the_apk_the_database_and_the_apps_lock()
         {
             Data.Exec(Data.ServerDb, "delete from app_archive");
             Data.Exec(Data.ServerDb, "insert into app_archive (FileName, PackageName, VersionCode, VersionName, PackageCreatetime, ArchiveTime, FileSize, HashCode, AppName, Platform) " +
                 "values ('instock-3.1.apk', 'com.lorvarel.instock', '31', '3.1', '20250101000000', '20250102000000', 3, 'abc', 'VELVATIXInStock', 'Android')");
             Directory.CreateDirectory(Path.Combine(Data.Dir, "App"));
-            File.WriteAllText(Path.Combine(Data.Dir, "App", "instock-3.1.apk"), "apk");
+            var apk = new byte[] { 0x50, 0x4B, 0x03, 0x04, 0x00, 0xFF, 0x0D, 0x0A };
+            File.WriteAllBytes(Path.Combine(Data.Dir, "App", "instock-3.1.apk"), apk);
             File.Delete(UsbFixture.Device("Phone1", "inbox/VELVATIXInStock.lck"));
             usb.Select("Phone1");
             usb.Ui(() => usb.Field<ComboBox>("comboBoxApps").SelectedValue = "VELVATIXInStock");
@@ -235,7 +236,7 @@ namespace DordaZo.Tests
             UsbFixture.Until(() => UsbFixture.Read("Phone1", "inbox/VELVATIXInStock.lck") != null, 15, "the app lock");
             Assert.Contains("<AppArchive><FileName>instock-3.1.apk</FileName>", UsbFixture.Read("Phone1", "inbox/VELVATIXInStock.lck"));
             Assert.Equal(File.ReadAllBytes(Data.ClientDb), File.ReadAllBytes(UsbFixture.Device("Phone1", "inbox/inStockClientDB.db3")));
-            Assert.Empty(Directory.GetFiles(Path.Combine(UsbFixture.Mtp, "Phone1"), "*.apk", SearchOption.AllDirectories));
+            Assert.Equal(apk, File.ReadAllBytes(UsbFixture.Device("Phone1", "inbox/instock-3.1.apk")));
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace DordaZo
         /// <summary>
         /// Returns false when no device or app is given, when the user declines a recopy, when the
         /// package is missing locally, or when the inner block throws. It returns true in every
-        /// other case, including when reference data was not ready.
+        /// other case, including when reference data was not ready or the package upload failed.
         /// </summary>
         private async Task<bool> CopyAppToDevice(AppArchive app, bool silent = true)
         {
@@ -77,7 +77,8 @@ namespace DordaZo
                 try
                 {
                     bool isDBReady = await Task.Run(() => CopyAppListToDevice());
-                    if (isDBReady)
+                    // The package goes to the outbox before the lock, which is written only once it arrived.
+                    if (isDBReady && await Task.Run(() => CopyToDevice(appPath, System.IO.Path.Combine(DordaZo.Helpers.Constants.MTPSharedOutboxLocation, app.FileName))))
                     {
                         var deviceStorageMediaInfo = Program.mtpMainViewModel.Info.ExtraDeviceInfo;
                         var appArchivesXML = Utility.ObjToXML(WinApiService.GetAppInfo(deviceStorageMediaInfo.DeviceId, deviceStorageMediaInfo.GuId).Result).Result;
