@@ -234,6 +234,7 @@ namespace DordaZo.Tests
                 Click(form, "btn_Site_Save_Click");
                 Until(() => Sql("select Id from Site where SiteName = ?", name) != null);
                 var id = int.Parse(Sql("select Id from Site where SiteName = ?", name));
+                Until(() => Field<TextBox>(form, "textBox_SiteId").Text != ""); // the grid reloads after a save and fills the boxes from its first row
 
                 Click(form, "button_SiteSettingNew_Click");
                 Site(form, name.ToLower(), "OTHER", Folder());
