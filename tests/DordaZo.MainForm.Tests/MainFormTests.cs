@@ -411,7 +411,7 @@ namespace DordaZo.Tests
                 Assert.True(ended, "the old console ended");
             }
             var started = Path.Combine(dir, "new");
-            MainWindow.Until(() => File.Exists(started), 30000);
+            MainWindow.Until(() => File.Exists(started) && File.ReadAllLines(started).Length == 2, 30000); // written, not only created
             var lines = File.ReadAllLines(started);
             Assert.Equal(args.Replace("\"", ""), lines[1]);
             try { Process.GetProcessById(int.Parse(lines[0])).WaitForExit(30000); } catch (ArgumentException) { }
