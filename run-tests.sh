@@ -6,7 +6,6 @@ set -u
 cd "$(dirname "$0")"
 # Mono's WinForms needs an X display: without one, the whole run goes under one Xvfb.
 if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then exec xvfb-run -a "$0" "$@"; fi
-export MONO_IOMAP=all
 results=$(mktemp -d)
 failed_runs=0
 if ! dotnet build InStock.slnx -v q -nologo; then
@@ -18,7 +17,10 @@ for proj in tests/*/*.csproj; do
   name=$(basename "$proj" .csproj)
   dir=$(dirname "$proj")
   if grep -q '<TargetFramework>net48</TargetFramework>' "$proj"; then
-    mono "$xunit_console" "$dir/bin/Debug/net48/$name.dll" -noshadow -parallel none -xml "$results/$name.xml" || failed_runs=$((failed_runs+1))
+    # Only the 003 console needs Mono's path mapping (it builds local paths with '\'); it slows Mono, and now and then
+    # Mono crashes at exit under it, so a run that wrote its results counts by them.
+    if [[ $name == DordaZo* ]]; then export MONO_IOMAP=all; else unset MONO_IOMAP; fi
+    mono "$xunit_console" "$dir/bin/Debug/net48/$name.dll" -noshadow -parallel none -xml "$results/$name.xml" || [ -s "$results/$name.xml" ] || failed_runs=$((failed_runs+1))
   else
     dotnet test "$proj" --no-build -nologo --logger "trx;LogFileName=$results/$name.trx" || failed_runs=$((failed_runs+1))
   fi
