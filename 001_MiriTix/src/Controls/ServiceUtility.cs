@@ -100,7 +100,7 @@ namespace MiriTix.Controls
             Utility.Log("Service Restarting");
             try
             {
-                int tickCountStart = 0;
+                int tickCountStart = Environment.TickCount;
                 TimeSpan timeout;
 
                 // A service that is not Running skips the stop and is started directly.
