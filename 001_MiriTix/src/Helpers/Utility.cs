@@ -58,7 +58,8 @@ namespace MiriTix.Helpers
             }
             catch (Exception ex)
             {
-                await LogError(ex);
+                // A failed write cannot be recorded in the same file, so it goes to the debug output.
+                System.Diagnostics.Debug.WriteLine(ex);
             }
             isWriting = false;
         }
