@@ -30,6 +30,8 @@ namespace MiriTix
 
                     // Matching ignores case. An unknown action skips every name and writes nothing
                     // to the log.
+                    try
+                    {
                     if (action.ToLower().Equals("start"))
                     {
                         // Services are handled one at a time in argument order, each with its own
@@ -43,6 +45,11 @@ namespace MiriTix
                     else if (action.ToLower().Equals("restart"))
                     {
                         ServiceUtility.RestartService(serviceName, 2000);
+                    }
+                    }
+                    catch (System.InvalidOperationException ex)
+                    {
+                        Utility.Log($"Could not [{action}] [{serviceName}]: {ex.Message}");
                     }
                 }
             }

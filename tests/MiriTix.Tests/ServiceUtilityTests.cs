@@ -58,12 +58,12 @@ namespace MiriTix.Tests
         }
 
         [Fact]
-        public void An_unknown_service_name_ends_the_run_before_later_names()
+        public void An_unknown_service_name_is_skipped_and_later_names_are_still_handled()
         {
             Register("B", "Stopped");
-            Assert.NotEqual(0, Run("start", "Nope", "B").ExitCode);
-            Assert.Equal("Stopped", StatusOf("B"));
-            // Start and stop read the status before their try block; restart catches it.
+            Assert.Equal(0, Run("start", "Nope", "B").ExitCode);
+            Assert.Equal("Running", StatusOf("B"));
+            // Start and stop read the status before their try block, so Program catches it; restart catches it itself.
             Assert.Throws<InvalidOperationException>(() => ServiceUtility.StopService("Nope", 2000));
             ServiceUtility.RestartService("Nope", 2000);
         }
