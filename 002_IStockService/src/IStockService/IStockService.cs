@@ -69,13 +69,13 @@ namespace IStockService
         {
             Utility.LogShutdownSign();
             Utility.Log("Shutting down service********");
-            // OnStop returns before Stop finishes. Logoff runs after Stop, whether Stop succeeded
+            // OnStop waits for Stop and logoff to finish. Logoff runs after Stop, whether Stop succeeded
             // or threw.
-            _ = Task.Run(() => { return dataService.Stop(); }).ContinueWith(task => {
+            Task.Run(() => { return dataService.Stop(); }).ContinueWith(task => {
                 WSClientService.DoLogoff();
                 Utility.LogShutdownSign();
                 Task.Delay(1000);
-            });
+            }).Wait();
         }
         // Override the Dispose method to ensure proper cleanup
         protected override void Dispose(bool disposing)
