@@ -24,6 +24,7 @@ namespace InStockService
         private List<FWService> fwService;
 
         private Timer timer;
+        private readonly object refreshLock = new object();
         public ObservableCollection<SiteModel> sitesToMonitor { get; set; }
 
         public static ServiceHandler Instance {
@@ -63,7 +64,9 @@ namespace InStockService
                 // The timer starts first, so the first tick comes 10000 ms (10 s) after this
                 // immediate refresh.
                 timer.Start();
-                RefreshSiteService();
+                lock (refreshLock) {
+                    RefreshSiteService();
+                }
             }
             catch (Exception ex)
             {
@@ -73,11 +76,14 @@ namespace InStockService
 
         public bool Stop()
         {
+            timer.Stop();
             int count = 0;
             for (int i = 0; i < sitesToMonitor.Count; i++) {
                 count++;
             }
-            fwService.Clear();
+            lock (refreshLock) {
+                fwService.Clear();
+            }
             Utility.Log(string.Format("Service stopped [{0}]", count));
             return true;
         }
@@ -91,6 +97,9 @@ namespace InStockService
         {
             // Errors are caught here because System.Timers.Timer discards exceptions thrown from
             // Elapsed handlers.
+            if (!System.Threading.Monitor.TryEnter(refreshLock)) {
+                return;
+            }
             try {
                 Console.WriteLine(string.Format("Timer ticked at {0}, Services running {1}", DateTime.Now, fwService.Count));
                 Utility.Log(string.Format("Timer ticked at {0}, Services running {1}", DateTime.Now, fwService.Count));
@@ -101,6 +110,10 @@ namespace InStockService
             catch (Exception ex)
             {
                 Utility.LogError(ex);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(refreshLock);
             }
         }
 
