@@ -844,8 +844,11 @@ namespace DordaZo.Database
                                 {
                                     string tzname = TimeZoneConverter.TZConvert.TryWindowsToIana(TimeZoneInfo.Local.Id, out string ianaName) ? ianaName : TimeZoneInfo.Local.Id; // off Windows the local id is already IANA
                                     appc.TZName = tzname;
-                                    sqlComm.CommandText = "update App_control set TZName='" + tzname + "'";
-                                    sqlComm.ExecuteNonQuery();
+                                    using (SQLiteCommand tzComm = sqlCon.CreateCommand())
+                                    {
+                                        tzComm.CommandText = "update App_control set TZName='" + tzname + "'";
+                                        tzComm.ExecuteNonQuery();
+                                    }
                                 }
                                 
                                 // Control_Settings is stored encrypted. An empty or rejected value
