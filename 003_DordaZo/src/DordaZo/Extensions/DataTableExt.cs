@@ -17,7 +17,7 @@ namespace DordaZo.Extensions
         /// <param name="columnName"></param>
         /// <param name="newType"></param>
         public static void ConvertColumnType<T>(this DataTable dt, string columnName, T newType) where T :
-            Type, IConvertible
+            Type
         {
             using DataColumn dc = new(columnName + "_new", newType);
             // Add the new column which has the new type, and move it to the ordinal of the old column
@@ -28,11 +28,19 @@ namespace DordaZo.Extensions
             dc.SetOrdinal(ordinal);
 
             // Get and convert the values of the old column, and insert them into the new
-            foreach (DataRow dr in dt.Rows)
+            try
             {
-                // A value that can't be converted, such as DBNull, throws here, after the new
-                // column has been added.
-                dr[dc.ColumnName] = Convert.ChangeType(dr[columnName], newType);
+                foreach (DataRow dr in dt.Rows)
+                {
+                    // A value that can't be converted, such as DBNull, throws here; the new
+                    // column is then removed before the exception propagates.
+                    dr[dc.ColumnName] = Convert.ChangeType(dr[columnName], newType);
+                }
+            }
+            catch
+            {
+                dt.Columns.Remove(dc);
+                throw;
             }
 
             // Remove the old column
