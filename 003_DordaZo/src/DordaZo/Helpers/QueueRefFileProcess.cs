@@ -128,6 +128,7 @@ namespace DordaZo.Helpers
                        // The queue is left untouched, so its files wait for a later ProcessQueue
                        // call.
                        await Utility.Log($"ProcessQueue: Data already being loaded!***");
+                       IsProcessing = false;
                        break;
                     }
                     
@@ -140,6 +141,13 @@ namespace DordaZo.Helpers
                     await Utility.LogError(ex);
 
                     MessageHandler.SendMessageToAdmin("ProcessQueue: Error occurred while processing file, Site " + fWservice.siteModel.ShortName + "******");
+
+                    // An error before any load has started leaves the queue for a later call.
+                    if (!IsOwnLoadingSession)
+                    {
+                        IsProcessing = false;
+                        break;
+                    }
                 }
             }
             #pragma warning restore CS8600
