@@ -132,8 +132,7 @@ namespace DordaZo.Helpers
                                 {
                                     await Utility.Log($"ProcessQueue: Processing [{tempResult}]");
 
-                                    // The flag file is created before the data file is created or
-                                    // filled.
+                                    // The flag file is created once the data file is filled.
                                     var checkPathResult = await CheckAndCreateFile(qf);
 
                                     if (checkPathResult != null)
@@ -143,6 +142,7 @@ namespace DordaZo.Helpers
                                         // grows, and processing the same item twice doubles its
                                         // content.
                                         AppendAllBytes(checkPathResult, transContent);
+                                        await CreateFlagFile(qf);
                                     }
                                     else
                                     {
@@ -173,6 +173,7 @@ namespace DordaZo.Helpers
                                 {
                                     byte[] transContent = File.ReadAllBytes(tempResult);
                                     AppendAllBytes(checkPathResult, transContent);
+                                    await CreateFlagFile(qf);
                                 }
                                 else
                                 {
@@ -197,7 +198,7 @@ namespace DordaZo.Helpers
                 {
                     await Utility.LogError(ex);
                     this.IsProcessing = false;
-                    throw new Exception(ex.Message);
+                    return;
                 }
             }
 
@@ -206,28 +207,34 @@ namespace DordaZo.Helpers
         }
 
         /// <summary>
-        /// Returns the target data path, or null after logging a failure. The flag name swaps every
-        /// ".txt" for ".flg", so "T01.txt" becomes "T01.flg". A name without ".txt" gives a flag
-        /// path equal to the data path.
+        /// The flag name swaps every ".txt" for ".flg", so "T01.txt" becomes "T01.flg". A name
+        /// without ".txt" gives a flag path equal to the data path.
+        /// </summary>
+        private async Task CreateFlagFile(QueueTransFileModel qf)
+        {
+            var flag = qf.OriginalFileName.Replace(".txt", ".flg");
+            var newFlagPath = Path.Combine(TransUploadPath, flag);
+            // An existing flag is left untouched.
+            if (!File.Exists(newFlagPath))
+            {
+                var fs1 = File.Create(newFlagPath);
+                fs1.Close();
+                await Utility.Log($"CheckAndCreateFile: File [{newFlagPath}] created");
+            }
+            else
+            {
+                await Utility.Log($"CheckAndCreateFile: File [{newFlagPath}] exists");
+            }
+        }
+
+        /// <summary>
+        /// Returns the target data path, or null after logging a failure.
         /// </summary>
         private async Task<string> CheckAndCreateFile(QueueTransFileModel qf)
         {
             var newPath = Path.Combine(TransUploadPath, qf.OriginalFileName);
-            var flag = qf.OriginalFileName.Replace(".txt", ".flg");
-            var newFlagPath = Path.Combine(TransUploadPath, flag);
             try
             {
-                // An existing flag is left untouched.
-                if (!File.Exists(newFlagPath))
-                {
-                    var fs1 = File.Create(newFlagPath);
-                    fs1.Close();
-                    await Utility.Log($"CheckAndCreateFile: File [{newFlagPath}] created");
-                }
-                else
-                {
-                    await Utility.Log($"CheckAndCreateFile: File [{newFlagPath}] exists");
-                }
                 if (!File.Exists(newPath))
                 {
                     // Created empty; the caller appends the content.
