@@ -118,6 +118,7 @@ namespace DordaZo.Helpers.RefData
                         Utility.Log($"Data loading:{_fileName}");
                         MessageHandler.SendMessageToAdmin($"Loading data from File {_fileName}");
 
+                        SQLiteTransaction tran = con.BeginTransaction();
                         // delete table data for the file being imported
                         command.CommandText = $"DELETE FROM {_tableName}";
                         command.ExecuteNonQuery();
@@ -159,6 +160,7 @@ namespace DordaZo.Helpers.RefData
                                 await ProcessProduct(con);
                                 break;
                         }
+                        tran.Commit();
                         con.Close();
                     }
                     Utility.Log($"Data load finished:{_fileName}");
@@ -717,8 +719,8 @@ namespace DordaZo.Helpers.RefData
         /// <summary>
         /// Cleans one field before it is bound. Null or empty input is returned unchanged. All
         /// commas are removed first. A value that begins and ends with a double quote is then
-        /// returned with its quotes. Any other value has its double quotes turned into spaces, is
-        /// trimmed, and has single quotes doubled. Example: O'Brien, Ltd becomes O''Brien Ltd, and
+        /// returned with its quotes. Any other value has its double quotes turned into spaces and is
+        /// trimmed. Example: O'Brien, Ltd becomes O'Brien Ltd, and
         /// "A,B" becomes "AB". A single " character counts as both starting and ending with a
         /// quote, so it is returned as it is.
         /// </summary>
@@ -735,7 +737,7 @@ namespace DordaZo.Helpers.RefData
                     }
                 }
                 str = str.Replace('"', ' ').Trim();
-                return str.Replace("'", "''");
+                return str;
             }
             return str;
         }
