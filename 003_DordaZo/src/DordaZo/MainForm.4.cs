@@ -594,6 +594,7 @@ namespace DordaZo
                     // user close and the hidden branch below handles it next time.
                     _USBDeviceFormInstance.FormClosing += (s, e) =>
                     {
+                        if (e.CloseReason != CloseReason.UserClosing) return;
                         e.Cancel = true;
                         _USBDeviceFormInstance.Hide();
                     };
