@@ -163,7 +163,7 @@ namespace DordaZo
             {
                 if (gridServices.Columns[e.ColumnIndex].Name == "ServiceAction")
                 {
-                    if (sender is DataGridView dataGridView)
+                    if (e.RowIndex >= 0 && sender is DataGridView dataGridView)
                     {
                         string serviceName = dataGridView.Rows[e.RowIndex].Cells[0].Value.ToString();
                         string serviceStatus = dataGridView.Rows[e.RowIndex].Cells["WinServiceDisplayName"].Value.ToString();
