@@ -343,7 +343,7 @@ namespace DordaZo
         #region"DataGridView Methods"
         /// <summary>
         /// Every handler here is attached with +=, so calling this more than once would run each
-        /// handler once per call. Only SqlException is caught; any other exception goes up to the
+        /// handler once per call. Only SQLiteException is caught; any other exception goes up to the
         /// caller.
         /// </summary>
         private void PopulateDataGridView()
@@ -443,7 +443,7 @@ namespace DordaZo
                 #endregion
                 toolStripButton1.Margin = new Padding(20, 0, 20, 0);
             }
-            catch (SqlException e)
+            catch (SQLiteException e)
             {
                 Utility.LogError(e);
                 ShowOwnedMessageBox("Something went wrong. Please contact Contoso Systems Inc.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
