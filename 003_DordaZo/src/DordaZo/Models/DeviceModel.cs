@@ -8,7 +8,7 @@ namespace DordaZo.Models
     /// Device record with change notification on setters that go through SetField and on DV_SiteId;
     /// the list, site and battery properties are recomputed on every read.
     /// </summary>
-    public class DeviceModel
+    public class DeviceModel : INotifyPropertyChanged
     {
         private int _rowId;
         private string _deviceId = string.Empty;
