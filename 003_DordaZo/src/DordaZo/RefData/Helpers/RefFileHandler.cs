@@ -60,6 +60,8 @@ namespace DordaZo.RefData.Helpers
                     IsFileCopying = true;
 
                     Task t = Task.Run(async () => {
+                      try
+                      {
 
                         if (! Directory.Exists(this.G_downloadPath))
                         {
@@ -152,6 +154,12 @@ namespace DordaZo.RefData.Helpers
                         MessageHandler.SendMessageToAdmin($"Copying files is completed for site [{this.siteModel.ShortName}]!");
 
                         IsFileCopying = false;
+                      }
+                      catch (Exception ex)
+                      {
+                        await Utility.LogError(ex);
+                        IsFileCopying = false;
+                      }
                     });
 
                     // The copy runs in the background. This reports only whether that task has
@@ -729,7 +737,7 @@ namespace DordaZo.RefData.Helpers
         {
             try
             {
-                IEnumerable<string> fileEntries = Directory.EnumerateFiles(G_manualQueueFilesPath); 
+                IEnumerable<string> fileEntries = Directory.EnumerateFiles(G_manualQueueFilesPath).ToList(); 
 
                 foreach (string currentFile in fileEntries)
                 {
@@ -752,7 +760,7 @@ namespace DordaZo.RefData.Helpers
                     }
                 }
 
-                // Every file present at this second scan is deleted whether or not it parsed, so a
+                // Every file found in the scan above is deleted whether or not it parsed, so a
                 // queue file that fails to parse is not tried again.
                 foreach (string currentFile in fileEntries)
                 {
