@@ -199,7 +199,7 @@ namespace DordaZo.Services
                             canceltoken.ThrowIfCancellationRequested();
                             Console.WriteLine(((int)file.Position / (MFileSize == 0 ? 1 : MFileSize)) * 100d);
 
-                            downloaded += (int)file.Position;
+                            downloaded = (int)file.Position;
                             if (report)
                             {
                                 // For example, 32768 bytes written of a 65536-byte file gives 0.5
@@ -233,7 +233,7 @@ namespace DordaZo.Services
 
                 // This runs on every exit, including the early returns. The target is deleted
                 // first because File.Copy without overwrite throws when it exists.
-                if (!Cancelled)
+                if (!Cancelled && MFileSize != 0)
                 {
                     if (File.Exists(file_path))
                     {
