@@ -117,9 +117,8 @@ namespace DordaZo.Services
         {
             get => isFinished;
             // The event fires every time the value is set to true, not only when it changes. The
-            // upload paths set Finished more than once, and the error and empty-file paths also
-            // set Cancelled, so subscribers can receive OnFileSyncComplete two or three times per
-            // upload.
+            // error and empty-file paths also set Cancelled, so subscribers receive
+            // OnFileSyncComplete twice for a failed upload.
             set
             {
                 isFinished = value;
@@ -376,8 +375,11 @@ namespace DordaZo.Services
                         finally
                         {
                             // This runs after the returns and throws above as well, so Finished is
-                            // set on every path that opened the file.
-                            Finished = true;
+                            // set on every path that opened the file, once.
+                            if (!isFinished)
+                            {
+                                Finished = true;
+                            }
                             fileStream.Close();
                         }
                     }
@@ -558,7 +560,10 @@ namespace DordaZo.Services
                         }
                         finally
                         {
-                            Finished = true;
+                            if (!isFinished)
+                            {
+                                Finished = true;
+                            }
                             fileStream.Close();
                         }
                     }
@@ -611,9 +616,8 @@ namespace DordaZo.Services
         {
             bool res = true;
             var resLoad = await UploadTransFileAsync(progress, _canceltoken, false);
-            // The upload methods return only 0 or 1, and that value is compared against the file
-            // size given to the constructor.
-            if (resLoad < MFileSize)
+            // The upload methods return only 0 or 1, and 0 means the file was not sent.
+            if (resLoad < 1)
             {
                 res = false;
             }
@@ -624,9 +628,8 @@ namespace DordaZo.Services
         {
             bool res = true;
             var resLoad = await UploadFileAsync(progress, _canceltoken, false);
-            // The same comparison against MFileSize applies to the value returned by
-            // UploadFileAsync.
-            if (resLoad < MFileSize)
+            // The same check applies to the value returned by UploadFileAsync.
+            if (resLoad < 1)
             {
                 res = false;
             }
