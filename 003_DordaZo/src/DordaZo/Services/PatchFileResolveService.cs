@@ -150,8 +150,8 @@ namespace DordaZo.Services
         {
             string content = string.Empty;
 
-            var zipInputStream = new ZipInputStream(File.OpenRead(patchFilePath));
-            var zipFile = new ZipFile(new FileStream(patchFilePath, FileMode.Open, FileAccess.Read));
+            using var zipInputStream = new ZipInputStream(File.OpenRead(patchFilePath));
+            using var zipFile = new ZipFile(new FileStream(patchFilePath, FileMode.Open, FileAccess.Read));
             try
             {
                 ZipEntry? zipEntry;
@@ -403,8 +403,8 @@ namespace DordaZo.Services
             // parsing the empty content then fails.
             string content = string.Empty;
 
-            var zipInputStream = new ZipInputStream(File.OpenRead(filePath));
-            var zipFile = new ZipFile(new FileStream(filePath, FileMode.Open, FileAccess.Read));
+            using var zipInputStream = new ZipInputStream(File.OpenRead(filePath));
+            using var zipFile = new ZipFile(new FileStream(filePath, FileMode.Open, FileAccess.Read));
 
             try
             {
