@@ -142,15 +142,23 @@ namespace DordaZo.Services
             {
                 foreach (var fWService in RefFileWatcherServices)
                 {
-                    if (fWService.FSWatcher == null)
+                    try
                     {
-                        fWService.loadCredentials();
-                        Utility.Log($"Start monitoring for site {fWService.siteModel.ShortName}");
-                        MessageHandler.SendMessageToAdmin($"Service Started for site {fWService.siteModel.ShortName}");
-                        await fWService.StartAsync(false);
+                        if (fWService.FSWatcher == null)
+                        {
+                            fWService.loadCredentials();
+                            Utility.Log($"Start monitoring for site {fWService.siteModel.ShortName}");
+                            MessageHandler.SendMessageToAdmin($"Service Started for site {fWService.siteModel.ShortName}");
+                            await fWService.StartAsync(false);
+                        }
+                        else
+                            fWService.loadCredentials();
                     }
-                    else
-                        fWService.loadCredentials();
+                    catch (Exception e)
+                    {
+                        Utility.Log($"Start monitoring failed for site {fWService.siteModel.ShortName}");
+                        Utility.LogError(e);
+                    }
                 }
             });
 
