@@ -430,43 +430,41 @@ namespace DordaZo.Services
                         var app = new Api_AppArchive();
 
 
-                        // Array.Exists checks whether any element has the key, not the current
-                        // one. Each element must therefore carry every key that any sibling
-                        // carries. Otherwise the indexer throws KeyNotFoundException, which ends
-                        // the loop through the general catch.
-                        if (Array.Exists(nodes, key => key.ContainsKey("FileName")))
+                        // Each key is read only when the current element carries it; otherwise
+                        // the default value above is kept.
+                        if (node.ContainsKey("FileName"))
                         {
                             filename = node["FileName"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("PackageName")))
+                        if (node.ContainsKey("PackageName"))
                         {
                             packagename = node["PackageName"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("VersionCode")))
+                        if (node.ContainsKey("VersionCode"))
                         {
                             versioncode = node["VersionCode"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("VersionName")))
+                        if (node.ContainsKey("VersionName"))
                         {
                             verisioname = node["VersionName"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("PackageCreateTime")))
+                        if (node.ContainsKey("PackageCreateTime"))
                         {
                             packageCreateTime = node["PackageCreateTime"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("ArchiveTime")))
+                        if (node.ContainsKey("ArchiveTime"))
                         {
                             archiveTime = node["ArchiveTime"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("FileSize")))
+                        if (node.ContainsKey("FileSize"))
                         {
                             fsize = node["FileSize"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("Hashcode")))
+                        if (node.ContainsKey("Hashcode"))
                         {
                             hashcode = node["Hashcode"];
                         }
@@ -512,8 +510,8 @@ namespace DordaZo.Services
 
 
         /// <summary>
-        /// Same parsing rules as GetAppInfo. Keys present on any element must be present on all of
-        /// them, and entries with an empty FileName are skipped.
+        /// Same parsing rules as GetAppInfo. Keys missing from an element keep their defaults, and
+        /// entries with an empty FileName are skipped.
         /// </summary>
         public static async Task<List<PatchArchive>> GetPatchInfo(PatchInfoRequest req)
         {
@@ -556,56 +554,56 @@ namespace DordaZo.Services
 
                         var app = new PatchArchive();
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("FileName")))
+                        if (node.ContainsKey("FileName"))
                         {
                             filename = node["FileName"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("BuildName")))
+                        if (node.ContainsKey("BuildName"))
                         {
                             buildname = node["BuildName"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("Manufacturer")))
+                        if (node.ContainsKey("Manufacturer"))
                         {
                             manufact = node["Manufacturer"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("MinSupportedSDK")))
+                        if (node.ContainsKey("MinSupportedSDK"))
                         {
                             minSDK = node["MinSupportedSDK"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("DeviceModel")))
+                        if (node.ContainsKey("DeviceModel"))
                         {
                             devicemodel = node["DeviceModel"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("AndroidVer")))
+                        if (node.ContainsKey("AndroidVer"))
                         {
                             androidver = node["AndroidVer"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("VersionCode")))
+                        if (node.ContainsKey("VersionCode"))
                         {
                             vcode = node["VersionCode"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("VersionName")))
+                        if (node.ContainsKey("VersionName"))
                         {
                             vname = node["VersionName"];
                         }
 
-                        if (Array.Exists(nodes, key => key.ContainsKey("PatchCreateTime")))
+                        if (node.ContainsKey("PatchCreateTime"))
                         {
                             packageCreateTime = node["PatchCreateTime"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("ArchiveTime")))
+                        if (node.ContainsKey("ArchiveTime"))
                         {
                             createTime = node["ArchiveTime"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("FileSize")))
+                        if (node.ContainsKey("FileSize"))
                         {
                             fsize = node["FileSize"];
                         }
-                        if (Array.Exists(nodes, key => key.ContainsKey("Hashcode")))
+                        if (node.ContainsKey("Hashcode"))
                         {
                             hashcode = node["Hashcode"];
                         }
