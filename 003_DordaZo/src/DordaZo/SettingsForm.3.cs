@@ -105,12 +105,10 @@ namespace DordaZo
                 dateTime2 = settingsForm.dateTimePickerTaskScheduleTime.Value;
                 string longTimeString1 = dateTime2.ToLongTimeString();
                 string s1 = shortDateString1 + " " + longTimeString1;
-                // The string is built with the current culture's short date and long time, then
-                // parsed with this fixed invariant pattern. Parsing only succeeds where those
-                // formats match d/MM/yyyy and h:mm:ss tt; otherwise ParseExact throws. For
-                // example, a time shown as 2:07:09 PM ends in 140709 in the stored yyyyMMddHHmmss
+                // The schedule date is combined with the time of day from the time picker. For
+                // example, a time of 2:07:09 PM ends in 140709 in the stored yyyyMMddHHmmss
                 // value.
-                DateTime exact1 = DateTime.ParseExact(s1, "d/MM/yyyy h:mm:ss tt", (IFormatProvider)CultureInfo.InvariantCulture);
+                DateTime exact1 = date1.Date + settingsForm.dateTimePickerTaskScheduleTime.Value.TimeOfDay;
                 task.TaskDateTime = exact1.ToString("yyyyMMddHHmmss");
                 task.TaskRemarks = settingsForm.textBoxTaskRemarks.Text;
                 // There is no null check for the status combo above, so a selection is assumed
@@ -128,7 +126,7 @@ namespace DordaZo
                 // The restriction window takes the schedule date plus the time of day from this
                 // picker, so begin and end always fall on the scheduled day. The order of begin
                 // and end is not compared here.
-                dateTime1 = DateTime.ParseExact(s2, "d/MM/yyyy h:mm:ss tt", (IFormatProvider)CultureInfo.InvariantCulture);
+                dateTime1 = date2 + settingsForm.dateTimePickerTaskTimeRestBegin.Value.TimeOfDay;
                 task.TaskRestrictTimeBegin = dateTime1.ToString("yyyyMMddHHmmss");
                 DateTime date3 = date1.Date;
                 dateTime2 = settingsForm.dateTimePickerTaskTimeRestEnd.Value;
@@ -136,7 +134,7 @@ namespace DordaZo
                 dateTime2 = settingsForm.dateTimePickerTaskTimeRestEnd.Value;
                 string longTimeString3 = dateTime2.ToLongTimeString();
                 string s3 = shortDateString3 + " " + longTimeString3;
-                dateTime1 = DateTime.ParseExact(s3, "d/MM/yyyy h:mm:ss tt", (IFormatProvider)CultureInfo.InvariantCulture);
+                dateTime1 = date3 + settingsForm.dateTimePickerTaskTimeRestEnd.Value.TimeOfDay;
                 task.TaskRestrictTimeEnd = dateTime1.ToString("yyyyMMddHHmmss");
                 await DBUtility.SaveScheduleTask(task);
                 settingsForm.ShowOwnedMessageBox("Schedule Task has been created successfully.\nRemember Status must be active, so devices can sync the task.", "Schedule Task");
@@ -426,19 +424,19 @@ namespace DordaZo
         /// <summary>
         /// The patch's own Android version is forced checked. Versions above it cannot be checked,
         /// and lower ones toggle freely. With version 11, item 11 stays checked, 12 stays
-        /// unchecked, and 9 or 10 can change. Values come from the list's selected item, and both
+        /// unchecked, and 9 or 10 can change. Values come from the item being changed, and both
         /// sides must parse as integers.
         /// </summary>
         private void checkedListBoxAndroidVersions_ItemCheck(object sender, ItemCheckEventArgs e)
         {
             CheckedListBox checkedListBox = (CheckedListBox)sender;
-            if (this.comboBoxAndroidVer.SelectedItem == null || checkedListBox.SelectedItem == null)
+            if (this.comboBoxAndroidVer.SelectedItem == null || checkedListBox.Items[e.Index] == null)
                 return;
-            if (int.Parse(checkedListBox.SelectedItem.ToString()) == int.Parse(this.comboBoxAndroidVer.SelectedItem.ToString()))
+            if (int.Parse(checkedListBox.Items[e.Index].ToString()) == int.Parse(this.comboBoxAndroidVer.SelectedItem.ToString()))
                 e.NewValue = CheckState.Checked;
             else
             {
-                if (int.Parse(checkedListBox.SelectedItem.ToString()) <= int.Parse(this.comboBoxAndroidVer.SelectedItem.ToString()))
+                if (int.Parse(checkedListBox.Items[e.Index].ToString()) <= int.Parse(this.comboBoxAndroidVer.SelectedItem.ToString()))
                     return;
                 e.NewValue = CheckState.Unchecked;
             }
