@@ -195,16 +195,17 @@ namespace DordaZo
                 // containing the path text counts as existing and is not created.
                 if (destPath != "" && !Program.mtpMainViewModel.Info.ExtraDeviceInfo.AllFiles.ToLower().Contains(destPath.ToLower()))
                 {
-                    string currentPath = "\\Disk3";
+                    string currentPath = destPath.StartsWith("\\") ? "" : "\\Disk3";
 
-                    // Each segment of destPath is appended under \Disk3 in turn, so "A\B" checks
+                    // Each segment of destPath is appended in turn, under \Disk3 for a relative
+                    // path or under the root for a path starting with "\", so "A\B" checks
                     // \Disk3\A and then \Disk3\A\B, creating only the missing levels in that
                     // order.
                     string[] splitPath = destPath.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
                     int levelCount = 0;
                     foreach (string folderLevelName in splitPath)
                     {
-                        string newPath = Path.Combine(currentPath, folderLevelName);
+                        string newPath = currentPath + "\\" + folderLevelName;
 
                         levelCount++;
                         //check if folder exists in mobile
