@@ -29,7 +29,7 @@ namespace DordaZo
         /// Pushes the first patch archive the server returns to the device's install location for
         /// request.ModelName, then writes the description file to the outbox under lockFileName.
         /// Returns false when no device is selected, no patch info comes back, the user answers No,
-        /// the package is missing under PatchPath, or the inner copy throws.
+        /// the package is missing under PatchPath, the upload fails, or either block throws.
         /// </summary>
         private async Task<bool> TryCopyAppToDevice(InStockgRPCServiceCore.Protos.PatchInfoRequest request, string lockFileName)
         {
@@ -106,6 +106,7 @@ namespace DordaZo
                     {
                         SyncLogger("App [" + fileName + "] was NOT copied to the device!");
                         progressBarMarquee.Visible = false;
+                        return false;
                     }
                 }
                 catch (Exception ex2)
@@ -120,6 +121,7 @@ namespace DordaZo
                 Console.WriteLine(ex.ToString());
                 Utility.LogError(ex);
                 SyncLogger("Reference data is not ready!,\\nplease try again later.");
+                return false;
             }
 
             return true;
