@@ -114,11 +114,13 @@ namespace DordaZo
                         Utility.Log("File [" + file.Name + "] added to List " + Program.mtpMainViewModel?.Info.ExtraDeviceInfo?.DeviceId);
                         // The file is deleted from the device only when the copy to the download
                         // path succeeded, so a failed copy leaves it there for the next
-                        // collection.
+                        // collection and out of the lists read below.
                         if (await CopyFromDevice(file.FullName, Constants.MTPSharedDownloadPath + "\\" + file.Name, true))
                         {
                             await DeleteFromDevice(file.FullName, true);
                         }
+                        else
+                            fileLists.Remove(fileList);
                     }
                     //-------------------
                     //Waiting for the transferTask to be complete
@@ -265,7 +267,10 @@ namespace DordaZo
                 }
                 else
                 {
-                    Program.mtpMainViewModel.Info.ExtraDeviceInfo.IsValidAppInstalled = false;
+                    if (Program.mtpMainViewModel.Info.ExtraDeviceInfo != null)
+                    {
+                        Program.mtpMainViewModel.Info.ExtraDeviceInfo.IsValidAppInstalled = false;
+                    }
                     // Visible drives mean file transfer works but the identity file is absent; no
                     // drives mean the device is not in file transfer mode.
                     if (Program.mtpMainViewModel.Drive?.Drives.Count > 0)
