@@ -181,6 +181,8 @@ namespace DordaZo
                 Task.Run(() =>
                 {
                     var matchedDevice = Program.mtpMainViewModel.Devices.FirstOrDefault((MediaDevice device) => device == Program.SelectedDevice);
+                    Invoke(new MethodInvoker(() =>
+                    {
                     listBoxMTPDevices.SelectedItem = matchedDevice;
                     if (matchedDevice == null)
                     {
@@ -191,6 +193,7 @@ namespace DordaZo
                         textBoxManufacturer.Text = string.Empty;
                         textBoxModel.Text = string.Empty;
                     }
+                    }));
                 });
             }
         }
@@ -604,11 +607,14 @@ namespace DordaZo
                         if (Program.mtpMainViewModel.SelectedDevice.IsConnected)
                         {
                             StartMarquee(true);
+                            this.Invoke(new MethodInvoker(() =>
+                            {
                             textBoxDeviceId.Text = Program.mtpMainViewModel.Info.ExtraDeviceInfo.DeviceId;
                             textBoxDeviceGUID.Text = Program.mtpMainViewModel.Info.ExtraDeviceInfo.GuId;
                             textBoxDeviceSerialNo.Text = Program.mtpMainViewModel.SelectedDevice.SerialNumber;
                             textBoxManufacturer.Text = Program.mtpMainViewModel.SelectedDevice.Manufacturer;
                             textBoxModel.Text = Program.mtpMainViewModel.SelectedDevice.Model;
+                            }));
                             return;
                         }
                         else
@@ -626,11 +632,14 @@ namespace DordaZo
 
                         // Reached only when the device was not connected and the single reconnect
                         // attempt failed.
+                        this.Invoke(new MethodInvoker(() =>
+                        {
                         textBoxDeviceId.Text = string.Empty;
                         textBoxDeviceGUID.Text = string.Empty;
                         textBoxDeviceSerialNo.Text = string.Empty;
                         textBoxManufacturer.Text = string.Empty;
                         textBoxModel.Text = string.Empty;
+                        }));
                         return;
                     }).ContinueWith((aa) =>
                     {
@@ -693,7 +702,7 @@ namespace DordaZo
                     {
                         await Task.Delay(2000).ContinueWith((aa) =>
                         {
-                            setDeviceValidIcon(Program.mtpMainViewModel.Info.ExtraDeviceInfo.IsValidAppInstalled);
+                            this.Invoke(new MethodInvoker(() => setDeviceValidIcon(Program.mtpMainViewModel.Info.ExtraDeviceInfo.IsValidAppInstalled)));
                         });
                     }
                     else
