@@ -58,6 +58,8 @@ namespace IStockCommService
             }
         }
 
+        private static readonly object logLock = new object();
+
         public void Log(string str)
         {
             // Entries go to the folder named by the DatabasePath appSettings key. A new file
@@ -66,16 +68,19 @@ namespace IStockCommService
             StreamWriter sw;
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string filepath = Path.Combine(path, "Comm_" + DateTime.Now.ToString("yyyyMM") + ".log");
-            if (!File.Exists(filepath))
+            lock (logLock)
             {
-                sw = File.CreateText(filepath);
+                if (!File.Exists(filepath))
+                {
+                    sw = File.CreateText(filepath);
+                    sw.Close();
+                }
+                using (sw = File.AppendText(filepath))
+                {
+                    sw.WriteLine(now + "\t" + str);
+                }
                 sw.Close();
             }
-            using (sw = File.AppendText(filepath))
-            {
-                sw.WriteLine(now + "\t" + str);
-            }
-            sw.Close();
         }
     }
 }
