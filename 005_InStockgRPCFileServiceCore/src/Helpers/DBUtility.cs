@@ -151,8 +151,11 @@ namespace InStockgRPCFileServiceCore.Helpers
                     com.ExecuteNonQuery();
                     com.CommandText = commandText;
                     com.ExecuteNonQuery();
-                    // Only column names read from the old table are listed, so old and new tables
-                    // are paired by name, not by position.
+                    // Only the columns that both tables have are listed, so old and new tables are
+                    // paired by name, not by position, and a column dropped from the definition is
+                    // left out.
+                    com.CommandText = "select group_concat(name) from pragma_table_info('" + table + "') where upper(name) in (select upper(name) from pragma_table_info('tmp_" + table + "'))";
+                    lstrFields = Convert.ToString(com.ExecuteScalar());
                     com.CommandText = $"insert into {table} ({lstrFields}) select {lstrFields} from tmp_{table}";
                     com.ExecuteNonQuery();
                     com.CommandText =  "drop table tmp_" + table;
@@ -594,7 +597,7 @@ namespace InStockgRPCFileServiceCore.Helpers
                             model = new Devices();
                             // Columns are read by position and rely on the devices column order in
                             // VerifyTables; validateTable rebuilds tables in that same order.
-                            // Convert.ToInt32 throws on a NULL value in any of the int columns
+                            // Convert.ToInt32 throws on a NULL value in the other int columns
                             // read here, so those columns need stored values.
                             model.RowId = Convert.ToInt32(reader[0]);
                             model.DeviceId = Convert.ToString(reader[1]);
@@ -604,7 +607,7 @@ namespace InStockgRPCFileServiceCore.Helpers
                             model.IsAuthorized = Convert.ToInt32(reader[5]);
                             model.LastInfo = Convert.ToString(reader[6]);
                             model.LastBatteryInfo = Convert.ToString(reader[7]);
-                            model.SiteId =Convert.ToInt32(reader[8]);
+                            model.SiteId =CheckDBNullInt32(reader, 8);
                         }
                     }
                     con.Close();
