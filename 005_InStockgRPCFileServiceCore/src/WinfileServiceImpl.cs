@@ -90,7 +90,7 @@ namespace InStockgRPCFileServiceCore
                         {
                             await Utility.LogError(ex);
                             success = false;
-                            break;
+                            throw;
                         }
 
                         success = true;
@@ -109,6 +109,7 @@ namespace InStockgRPCFileServiceCore
             catch (Exception ex)
             {
                 await Utility.LogError(ex);
+                throw new RpcException(new Status(StatusCode.Internal, ex.Message));
             }
         }
 
@@ -338,7 +339,7 @@ namespace InStockgRPCFileServiceCore
                 devLog.ReSyncCount = 0;
                 devLog.ReSyncTime = string.Empty;
                 devLog.ReSyncEnable = 0;
-                devLog.SiteId = device.GetSite.Id;
+                devLog.SiteId = device.GetSite?.Id ?? device.SiteId;
                 DBUtility.AddExportHistory(DeviceId, deviceGUID, devLog);
 
                 await Task.Delay(50);
