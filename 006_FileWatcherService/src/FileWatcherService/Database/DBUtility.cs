@@ -194,9 +194,10 @@ namespace FileWatcherService.Database
                     com.ExecuteNonQuery();
                     com.CommandText = commandText;
                     com.ExecuteNonQuery();
-                    // Copies back only the column names read from the old table, so columns new to
-                    // the definition start as NULL. A column dropped from the definition no longer
-                    // exists in the new table, which makes this insert fail.
+                    // Copies back only the columns that exist in both the old and the new table, so
+                    // columns new to the definition start as NULL and dropped columns are left out.
+                    com.CommandText = "select group_concat(name) from pragma_table_info('" + table + "') where upper(name) in (select upper(name) from pragma_table_info('tmp_" + table + "'))";
+                    sColumnsList = Convert.ToString(com.ExecuteScalar());
                     com.CommandText = "insert into " + table + " (" + sColumnsList + ") select " + sColumnsList + " from tmp_" + table;
                     com.ExecuteNonQuery();
                     com.CommandText = "drop table tmp_" + table;
@@ -226,7 +227,7 @@ namespace FileWatcherService.Database
         {
             // Each key is passed to validateTable as the table name, so column changes are
             // migrated only when the key matches the table name in its CREATE text.
-            string[] tables = { "COSTCENTRE", "STORELOCATION", "PRODUCT", "PRODUCTUOM", "IMPRESTLIST", "IMPRESTITEM", "IMPRESTLOCATION", "DISTCREDIT", "FREERETURN", "GOODSREC", "IMPREST", "ORDERS", "REQUEST", "STOCKTAKE" };
+            string[] tables = { "COSTCENTRE", "STORELOCATION", "PRODUCT", "PRODUCTUOM", "IMPRESTLIST", "IMPRESTITEM", "IMPRESTLOCATION", "DISTCREDIT", "FREERETURN", "GOODSRECEIPT", "IMPREST", "ORDERS", "REQUEST", "STOCKTAKE" };
             // This runs only after the file exists, so the nested connection call does not create
             // it again.
             using (SQLiteConnection con = CreateClientDBConnection(siteId))
@@ -272,7 +273,7 @@ namespace FileWatcherService.Database
                             case "FREERETURN":
                                 command.CommandText = "CREATE TABLE IF NOT EXISTS FreeReturn (Id integer primary key autoincrement not null ,ReturnType varchar ,StoreLocId integer ,ProductId integer ,Cdate varchar ,Qpacks integer ,Qunits integer )";
                                 break;
-                            case "GOODSREC":
+                            case "GOODSRECEIPT":
                                 command.CommandText = "CREATE TABLE IF NOT EXISTS GoodsReceipt (Id integer primary key autoincrement not null ,OrderId varchar ,OrderItemId integer ,StoreLocId integer ,ProductId integer ,Cdate varchar ,Qpacks integer ,Qunits integer )";
                                 break;
                             case "IMPREST":
