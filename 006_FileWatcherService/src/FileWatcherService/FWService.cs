@@ -16,7 +16,7 @@ namespace FileWatcherService
         /************************************* Class Variable*************************************************/
         private static UNCAccessWithCredentials unc = null;
         private static bool IsFileCopying = false;
-        private static bool SuppressChangeEvent = false;
+        private volatile bool SuppressChangeEvent = false;
         public FileSystemWatcher FSWatcher;
         public bool IsServiceRunning;
         public FileProcessQueue FileQueue;
