@@ -95,7 +95,7 @@ namespace FileWatcherService.Helpers
                     // The share connection lasts only for this using block.
                     using (new ConnectToSharedFolder(G_downloadPath, nc))
                     {
-                        return Task.Run(async () =>
+                        await Task.Run(async () =>
                         {
                             // Both folders are checked before anything is copied. If either is
                             // missing, the whole run is cancelled and IsFileCopying is cleared.
@@ -179,13 +179,14 @@ namespace FileWatcherService.Helpers
                             MessageHandler.SendMessageToAdmin("Copying files is completed for site [" + siteModel.ShortName + "]!");
                             IsFileCopying = false;
                             return;
-                        }).IsCompleted;
+                        });
+                        return true;
                     }
                 }
                 else
                 {
                     // Same flow as the credential branch, without connecting to a share.
-                    return Task.Run(async () =>
+                    await Task.Run(async () =>
                       {
                           if (!System.IO.Directory.Exists(G_downloadPath))
                           {
@@ -257,7 +258,8 @@ namespace FileWatcherService.Helpers
                           MessageHandler.SendMessageToAdmin("Copying files is completed for site [" + siteModel.ShortName + "]!");
                           IsFileCopying = false;
                           return;
-                      }).IsCompleted;
+                      });
+                    return true;
                 }
             }
             catch (Exception e)
@@ -919,7 +921,7 @@ namespace FileWatcherService.Helpers
                                 // item.
                                 SiteModel sModel = await DBUtility.GetSiteById(qf.SiteId);
                                 FileHandler fileHandler = new FileHandler(sModel);
-                                await Task.Delay(1000).ContinueWith(p => fileHandler.CopyFiles(qf.FileName))
+                                await Task.Delay(1000).ContinueWith(p => fileHandler.CopyFiles(qf.FileName)).Unwrap()
                                     .ContinueWith(p =>
                                     {
                                         Utility.Log($"ProcessQueue: Processing [{qf.FileName}] is finished, Site {fWservice.siteModel.ShortName}");
@@ -951,9 +953,15 @@ namespace FileWatcherService.Helpers
                     catch (Exception e)
                     {
                         // An error ends only this iteration. The loop carries on with the next
-                        // item.
+                        // item, unless it came before any load started: a later ProcessQueue call,
+                        // such as the one AddtoQueue schedules, then tries again.
                         await Utility.LogError(e);
                         MessageHandler.SendMessageToAdmin("ProcessQueue: Error occurred while processing file, Site " + fWservice.siteModel.ShortName + "******");
+                        if (!IsOwnLoadingSession)
+                        {
+                            IsProcessing = false;
+                            break;
+                        }
                     }
                 }
 
