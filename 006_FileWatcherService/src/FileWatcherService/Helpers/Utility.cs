@@ -124,8 +124,12 @@ namespace FileWatcherService.Helpers
             }
             catch (Exception e)
             {
-                Log("getSettings: Error on parameters [" + section + "], [" + sKey + "]*********");
-                Utility.LogError(e);
+                // Log itself reads LogPath, so a failure on that key is not logged.
+                if (sKey != "LogPath")
+                {
+                    Log("getSettings: Error on parameters [" + section + "], [" + sKey + "]*********");
+                    Utility.LogError(e);
+                }
                 return string.Empty;
             }
         }
