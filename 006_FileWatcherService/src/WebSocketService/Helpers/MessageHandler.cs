@@ -8,12 +8,13 @@ namespace WebSocketService.Helpers
     public static class MessageHandler
     {
         static private String lastMessage = "";
-        private static Message message;
+        private static readonly object lastMessageLock = new object();
 
         public static async System.Threading.Tasks.Task<Message> ResolveIncommingMessage(String strMsg)
         {
             try
             {
+                lock (lastMessageLock)
                 if (lastMessage.Equals(strMsg))
                 {
                     return new Message("99");
@@ -23,7 +24,7 @@ namespace WebSocketService.Helpers
                     var j = JsonConvert.DeserializeObject(strMsg);
                     JObject parsedObject = JObject.Parse(strMsg);
 
-                    message = new Message();
+                    var message = new Message();
                     message.MsgID = (string)parsedObject["MsgID"];
                     message.Type = (string)parsedObject["Type"];
                     message.From = (string)parsedObject["From"];
