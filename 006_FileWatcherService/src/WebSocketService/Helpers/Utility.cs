@@ -137,8 +137,11 @@ namespace WebSocketService.Helpers
             }
             catch (Exception ex)
             {
-                Utility.Log("getSettings: Error on parameters [" + section + "], [" + sKey + "]*********");
-                Utility.LogError(ex);
+                if (sKey != "LogPath")
+                {
+                    Utility.Log("getSettings: Error on parameters [" + section + "], [" + sKey + "]*********");
+                    Utility.LogError(ex);
+                }
                 return string.Empty;
             }
         }
