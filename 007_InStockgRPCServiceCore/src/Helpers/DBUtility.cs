@@ -388,9 +388,11 @@ namespace InStockgRPCServiceCore.Helpers
                     com.CommandText = commandText;
                     com.ExecuteNonQuery();
 
-                    // Columns new to the definition are filled with NULL in the copied rows. A
-                    // column that exists in the old table but not in the new definition makes this
-                    // insert fail.
+                    // Only the columns that both tables have are copied. Columns new to the
+                    // definition are filled with NULL in the copied rows, and a column dropped from
+                    // it is left out.
+                    com.CommandText = "select group_concat(name) from pragma_table_info('" + table + "') where upper(name) in (select upper(name) from pragma_table_info('tmp_" + table + "'))";
+                    oldfields = Convert.ToString(com.ExecuteScalar());
                     com.CommandText = $"insert into {table} ({oldfields}) select {oldfields} from tmp_{table}";
                     com.ExecuteNonQuery();
 
