@@ -151,6 +151,10 @@ namespace InStockgRPCServiceCore.Helpers
             }
             catch (Exception ex)
             {
+                if (sKey == "LogPath")
+                {
+                    return string.Empty;
+                }
                 Utility.Log($"Error on values for:Section[{section}] Key[{sKey}]******");
                 Utility.LogError(ex).Wait();
                 return string.Empty;
