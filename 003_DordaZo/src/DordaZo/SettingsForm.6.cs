@@ -286,10 +286,9 @@ namespace DordaZo
                 DateTime dateR = default(DateTime);
                 DateTime dateSel = dateTimePickerTaskScheduleDate.Value;
                 DateTime timeSel = dateTimePickerTaskScheduleTime.Value;
-                // The current culture's short date and long time must render in the "d/MM/yyyy
-                // h:mm:ss tt" pattern, otherwise ParseExact throws here. Nothing in this handler
-                // catches that. A selected time of "2:07:09 PM" ends in "140709" after formatting.
-                dateR = DateTime.ParseExact(dateSel.ToShortDateString() + " " + timeSel.ToLongTimeString(), "d/MM/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
+                // The selected date plus the selected time of day. A selected time of "2:07:09 PM"
+                // ends in "140709" after formatting.
+                dateR = dateSel.Date + timeSel.TimeOfDay;
                 // Stored as "yyyyMMddHHmmss" in 24-hour form.
                 task.TaskDateTime = dateR.ToString("yyyyMMddHHmmss");
                 task.TaskRemarks = textBoxTaskRemarks.Text;
@@ -298,9 +297,9 @@ namespace DordaZo
                 // The restriction begin and end take only the time from their pickers and always
                 // the date from the schedule date picker. Both are stored on the same day as the
                 // task.
-                dateR = DateTime.ParseExact(dateSel.ToShortDateString() + " " + dateTimePickerTaskTimeRestBegin.Value.ToLongTimeString(), "d/MM/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
+                dateR = dateSel.Date + dateTimePickerTaskTimeRestBegin.Value.TimeOfDay;
                 task.TaskRestrictTimeBegin = dateR.ToString("yyyyMMddHHmmss");
-                dateR = DateTime.ParseExact(dateSel.ToShortDateString() + " " + dateTimePickerTaskTimeRestEnd.Value.ToLongTimeString(), "d/MM/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
+                dateR = dateSel.Date + dateTimePickerTaskTimeRestEnd.Value.TimeOfDay;
                 task.TaskRestrictTimeEnd = dateR.ToString("yyyyMMddHHmmss");
 
                 await DBUtility.SaveScheduleTask(task);
