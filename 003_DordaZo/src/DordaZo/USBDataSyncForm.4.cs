@@ -19,8 +19,8 @@ namespace DordaZo
     {
         /// <summary>
         /// Returns false when no device or app is given, when the user declines a recopy, when the
-        /// package is missing locally, or when the inner block throws. It returns true in every
-        /// other case, including when reference data was not ready or the package upload failed.
+        /// package is missing locally, when reference data was not ready or the package upload
+        /// failed, or when either block throws.
         /// </summary>
         private async Task<bool> CopyAppToDevice(AppArchive app, bool silent = true)
         {
@@ -103,6 +103,7 @@ namespace DordaZo
                     {
                         SyncLogger("App [" + app.AppName + "] was NOT copied to the device!");
                         progressBarMarquee.Visible = false;
+                        return false;
                     }
                 }
                 catch (Exception ex)
@@ -117,6 +118,7 @@ namespace DordaZo
                 Console.WriteLine(ex.ToString());
                 Utility.LogError(ex);
                 SyncLogger("Reference data is not ready!,\\nplease try again later.");
+                return false;
             }
             return true;
         }
