@@ -826,8 +826,8 @@ namespace FileWatcherService.Helpers
 
         /// <summary>
         /// Removes every comma. A value wrapped in double quotes at both ends is returned with its
-        /// quotes. Otherwise quotes become spaces, the value is trimmed and single quotes are
-        /// doubled. Null and empty strings come back unchanged. A lone double quote counts as
+        /// quotes. Otherwise quotes become spaces and the value is trimmed. Null and empty strings
+        /// come back unchanged. A lone double quote counts as
         /// wrapped, because its first and last characters are the same.
         /// </summary>
         private string Escape(string str)
@@ -845,9 +845,7 @@ namespace FileWatcherService.Helpers
                             return str;
                     }
                     str = str.Replace('"', ' ').Trim();
-                    // Doubling happens even though the values are bound as parameters, so a single
-                    // quote in the input is stored as two.
-                    return str.Replace("\'", "\'\'");
+                    return str;
                 }
             }
             return str;
