@@ -5,7 +5,7 @@ namespace InStockgRPCFileServiceCore.Helpers
 {
     /// <summary>
     /// Writes the queued transaction files where they go: each item's temp file (TempFilePath/TempFileName) is appended
-    /// to OriginalFileName in OriginalFilePath, with a flag file (".txt" -> ".flg") beside it, as the console's
+    /// to OriginalFileName in OriginalFilePath, then a flag file (".txt" -> ".flg") beside it, as the console's
     /// QueueTransFileWriter does. A UNC path is opened with the stored credentials when upload credentials are active.
     /// </summary>
     public class FileWriterQueue
@@ -77,14 +77,14 @@ namespace InStockgRPCFileServiceCore.Helpers
             }
             var newPath = Path.Combine(qf.OriginalFilePath, qf.OriginalFileName);
             var newFlagPath = Path.Combine(qf.OriginalFilePath, qf.OriginalFileName.Replace(".txt", ".flg"));
-            if (!File.Exists(newFlagPath))
-            {
-                File.Create(newFlagPath).Close();
-            }
             using (var stream = new FileStream(newPath, FileMode.Append, FileAccess.Write))
             {
                 var bytes = File.ReadAllBytes(tempFile);
                 stream.Write(bytes, 0, bytes.Length);
+            }
+            if (!File.Exists(newFlagPath))
+            {
+                File.Create(newFlagPath).Close();
             }
             await Utility.Log($"ProcessQueue: [{tempFile}] written to [{newPath}]");
         }
