@@ -984,12 +984,12 @@ namespace InStockgRPCServiceCore.Helpers
                             device.GUID = Convert.ToString(reader[2]);
                             device.AppVersion = Convert.ToString(reader[3]);
                             // Convert.ToInt32 throws on a NULL column, so a device row with NULL
-                            // isActive, isAuthorized or SiteId throws.
+                            // isActive or isAuthorized throws.
                             device.IsActive = Convert.ToInt32(reader[4]);
                             device.IsAuthorized = Convert.ToInt32(reader[5]);
                             device.LastInfo = Convert.ToString(reader[6]);
                             device.LastBatteryInfo = Convert.ToString(reader[7]);
-                            device.SiteId = Convert.ToInt32(reader[8]);
+                            device.SiteId = CheckDBNullInt32(reader, 8);
                         }
                     }
                     con.Close();
