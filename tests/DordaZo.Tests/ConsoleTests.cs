@@ -102,6 +102,12 @@ namespace DordaZo.Tests
             var trial = Data.Row(Data.ServerDb, "select Control_Settings from App_control where Id = 1");
             try
             {
+                // A row from an older version, without a time zone name: the name is filled in and the licence still reads.
+                Data.Exec(Data.ServerDb, "update App_control set TZName = '' where Id = 1");
+                Utility.GetAppStatusFromDB();
+                Assert.Equal(EnumRegisterStatus.Trial, Program.AuthenticationStatusEventHandler.Status);
+                Assert.NotEqual("", Data.Row(Data.ServerDb, "select TZName from App_control where Id = 1"));
+
                 Assert.True(DBUtility.VerifyAndSaveAppControlEncryptedSetting(Utility.EncryptStringAES(Licence("Trial", DateTime.Now.ToString("yyyyMMdd")))).Result);
                 Utility.GetAppStatusFromDB();
                 Assert.Equal(EnumRegisterStatus.Expired, Program.AuthenticationStatusEventHandler.Status);

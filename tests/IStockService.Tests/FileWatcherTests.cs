@@ -57,6 +57,9 @@ namespace IStockService.Tests
             // A short row at the end is skipped too.
             Deliver(fh, "cst_cntr.txt", "C1\tWard\r\nshort\r\n");
             Assert.Equal("0|2|1|1", FileRow(11, "cst_cntr.txt"));
+            // A quote in a field is stored as it is: the values are bound as parameters.
+            Deliver(fh, "cst_cntr.txt", "C2\tSt Mary's\r\n");
+            Assert.Equal("St Mary's", Row(ClientDb(11), "select Description from CostCentre"));
 
             // int.Parse throws inside the transaction: nothing of the file is kept and the table keeps its old rows,
             // yet the load reports success.
