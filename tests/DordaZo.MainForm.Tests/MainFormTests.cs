@@ -304,6 +304,13 @@ namespace DordaZo.Tests
             Assert.Equal(new[] { "Do you want to reload reference file: [product.txt]?" }, shown);
             MainWindow.Until(() => Copied("product.txt"));
             Assert.Equal("old", RefFile("str_loc.txt"));
+
+            // A load that fails on a bad line keeps the table's old rows.
+            Data.Exec(Data.ClientDb, "delete from StoreLocation; insert into StoreLocation (LocationId, Description, Name) values (10, 'Ward A', 'WA')");
+            File.WriteAllText(Path.Combine(Data.Dir, "Download", "str_loc.txt"), "20\tWard B\tWB\r\nX\tBad id\tBI\r\n");
+            Click("gridFileInfo", "gridFileInfo_CellContentClick", "RF_ReloadFileAction", RowOf("gridFileInfo", "RF_FileName", "str_loc.txt"), DialogResult.Yes);
+            MainWindow.Until(() => Copied("str_loc.txt") && Data.Row(Data.ServerDb, "select datastatus from fileinfo where SiteId = 1 and filename = 'str_loc.txt'") == "0");
+            Assert.Equal("10", Data.Row(Data.ClientDb, "select group_concat(LocationId) from StoreLocation"));
         }
 
         [Fact]
