@@ -31,8 +31,9 @@ namespace IStockService.Tests
 
                 Process.Start("kill", "-TERM " + p.Id).WaitForExit();
                 Assert.True(p.WaitForExit(20000), "service did not end on SIGTERM");
-                // OnStop logs, then hands ServiceHandler.Stop to a task that the ending process may cut short.
+                // OnStop waits for ServiceHandler.Stop, so the process ends only after it.
                 Assert.Contains("Shutting down service", Log());
+                Assert.Contains("Service stopped [1]", Log());
             }
             finally
             {
