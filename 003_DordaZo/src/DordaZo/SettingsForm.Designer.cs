@@ -6,7 +6,7 @@ namespace DordaZo
         #region Windows Form Designer generated code
 
         /// <summary>
-        /// Creates the controls declared in SettingsForm.cs. Dispose is in SettingsForm.3.cs.
+        /// Creates the controls declared in SettingsForm.cs. Dispose is in SettingsForm.PatchStoreAndSites.cs.
         /// </summary>
         private void InitializeComponent()
         {
