@@ -39,18 +39,18 @@ namespace DordaZo
 
         private void ClearPatchFileEntry()
         {
-            this.textBoxRowId.Text = (string)null;
-            this.textBoxPatchFileName.Text = (string)null;
-            this.textBoxPatchVersion.Text = (string)null;
-            this.comboBoxDeviceModel.SelectedIndex = this.comboBoxDeviceModel.FindStringExact((string)null);
-            this.comboBoxAndroidVer.SelectedItem = (object)null;
-            this.textBoxPatchArchiveDate.Text = (string)null;
-            this.textBoxPatchHashCode.Text = (string)null;
+            this.textBoxRowId.Text = null;
+            this.textBoxPatchFileName.Text = null;
+            this.textBoxPatchVersion.Text = null;
+            this.comboBoxDeviceModel.SelectedIndex = this.comboBoxDeviceModel.FindStringExact(null);
+            this.comboBoxAndroidVer.SelectedItem = null;
+            this.textBoxPatchArchiveDate.Text = null;
+            this.textBoxPatchHashCode.Text = null;
             this.buttonPatchFileLoad.Enabled = true;
             this.comboBoxDeviceModel.Enabled = true;
             this.comboBoxAndroidVer.Enabled = true;
-            this.textBoxManufacturer.Text = (string)null;
-            this.textBoxBuildName.Text = (string)null;
+            this.textBoxManufacturer.Text = null;
+            this.textBoxBuildName.Text = null;
             // All version checks are cleared, and the list stays disabled for a new entry.
             for (int index = 0; index < this.checkedListBoxAndroidVersions.Items.Count; index++)
                 this.checkedListBoxAndroidVersions.SetItemChecked(index, false);
@@ -60,11 +60,11 @@ namespace DordaZo
 
         private void ClearSiteEntry()
         {
-            this.textBox_SiteId.Text = (string)null;
-            this.textBox_SiteName.Text = (string)null;
-            this.textBox_SiteShortName.Text = (string)null;
-            this.textBox_SiteDownloadPath.Text = (string)null;
-            this.textBox_SiteUploadPath.Text = (string)null;
+            this.textBox_SiteId.Text = null;
+            this.textBox_SiteName.Text = null;
+            this.textBox_SiteShortName.Text = null;
+            this.textBox_SiteDownloadPath.Text = null;
+            this.textBox_SiteUploadPath.Text = null;
             this.checkBox_SiteIsEnabled.Checked = true;
             this.checkBox_SiteWatchPath.Checked = true;
         }
@@ -74,15 +74,15 @@ namespace DordaZo
             SettingsForm settingsForm = this;
             if (settingsForm.comboBoxTaskDeviceModel.SelectedItem == null)
             {
-                int num1 = (int)MessageBox.Show("Please select Device Model before proceeding!");
+                MessageBox.Show("Please select Device Model before proceeding!");
             }
             else if (settingsForm.comboBoxTaskAndroidVer.SelectedItem == null)
             {
-                int num2 = (int)MessageBox.Show("Please select Android Version before proceeding!");
+                MessageBox.Show("Please select Android Version before proceeding!");
             }
             else if (settingsForm.comboBoxTaskType.SelectedItem == null)
             {
-                int num3 = (int)MessageBox.Show("Please select Task Type before proceeding!");
+                MessageBox.Show("Please select Task Type before proceeding!");
             }
             else
             {
@@ -100,11 +100,6 @@ namespace DordaZo
                 DateTime dateTime1 = new DateTime();
                 DateTime date1 = settingsForm.dateTimePickerTaskScheduleDate.Value;
                 date1 = date1.Date;
-                DateTime dateTime2 = settingsForm.dateTimePickerTaskScheduleTime.Value;
-                string shortDateString1 = date1.ToShortDateString();
-                dateTime2 = settingsForm.dateTimePickerTaskScheduleTime.Value;
-                string longTimeString1 = dateTime2.ToLongTimeString();
-                string s1 = shortDateString1 + " " + longTimeString1;
                 // The schedule date is combined with the time of day from the time picker. For
                 // example, a time of 2:07:09 PM ends in 140709 in the stored yyyyMMddHHmmss
                 // value.
@@ -118,22 +113,12 @@ namespace DordaZo
                 // These values are computed and saved even when the restriction box is unchecked;
                 // IsRestrictTimeApplied is the only flag telling them apart.
                 DateTime date2 = date1.Date;
-                dateTime2 = settingsForm.dateTimePickerTaskTimeRestBegin.Value;
-                string shortDateString2 = date2.ToShortDateString();
-                dateTime2 = settingsForm.dateTimePickerTaskTimeRestBegin.Value;
-                string longTimeString2 = dateTime2.ToLongTimeString();
-                string s2 = shortDateString2 + " " + longTimeString2;
                 // The restriction window takes the schedule date plus the time of day from this
                 // picker, so begin and end always fall on the scheduled day. The order of begin
                 // and end is not compared here.
                 dateTime1 = date2 + settingsForm.dateTimePickerTaskTimeRestBegin.Value.TimeOfDay;
                 task.TaskRestrictTimeBegin = dateTime1.ToString("yyyyMMddHHmmss");
                 DateTime date3 = date1.Date;
-                dateTime2 = settingsForm.dateTimePickerTaskTimeRestEnd.Value;
-                string shortDateString3 = date3.ToShortDateString();
-                dateTime2 = settingsForm.dateTimePickerTaskTimeRestEnd.Value;
-                string longTimeString3 = dateTime2.ToLongTimeString();
-                string s3 = shortDateString3 + " " + longTimeString3;
                 dateTime1 = date3 + settingsForm.dateTimePickerTaskTimeRestEnd.Value.TimeOfDay;
                 task.TaskRestrictTimeEnd = dateTime1.ToString("yyyyMMddHHmmss");
                 await DBUtility.SaveScheduleTask(task);
@@ -144,15 +129,15 @@ namespace DordaZo
 
         private void ClearScheduleTaskEntry()
         {
-            this.textBoxTaskId.Text = (string)null;
+            this.textBoxTaskId.Text = null;
             // "ALL" must exist as an item in both combos for these defaults to select anything.
-            this.comboBoxTaskDeviceModel.SelectedItem = (object)"ALL";
-            this.comboBoxTaskAndroidVer.SelectedItem = (object)"ALL";
-            this.comboBoxTaskType.SelectedItem = (object)null;
+            this.comboBoxTaskDeviceModel.SelectedItem = "ALL";
+            this.comboBoxTaskAndroidVer.SelectedItem = "ALL";
+            this.comboBoxTaskType.SelectedItem = null;
             this.dateTimePickerTaskScheduleDate.Value = DateTime.Now;
             this.dateTimePickerTaskScheduleTime.Value = DateTime.Now;
-            this.textBoxTaskRemarks.Text = (string)null;
-            this.comboBoxTaskStatus.SelectedItem = (object)0;
+            this.textBoxTaskRemarks.Text = null;
+            this.comboBoxTaskStatus.SelectedItem = 0;
         }
 
         private void button1_Click(object sender, EventArgs e) => this.ClearScheduleTaskEntry();
@@ -257,8 +242,8 @@ namespace DordaZo
             dataTable.Columns.Add("AppName", typeof(string));
             dataTable.Columns.Add("AppDispName", typeof(string));
             foreach (KeyValuePair<string, string> keyValuePair in list)
-                dataTable.Rows.Add((object)keyValuePair.Key, (object)keyValuePair.Value);
-            this.comboBoxApps.DataSource = (object)dataTable;
+                dataTable.Rows.Add(keyValuePair.Key, keyValuePair.Value);
+            this.comboBoxApps.DataSource = dataTable;
         }
 
         private void buttonCheckUpdateCloud_Click(object sender, EventArgs e)
@@ -337,7 +322,7 @@ namespace DordaZo
                         this.textBoxDownloadLocation.DataBindings.Remove(binding);
                     // OnPropertyChanged lets the box follow TempFilePath as the handler raises
                     // changes while downloading.
-                    this.textBoxDownloadLocation.DataBindings.Add("Text", (object)this.fdh.fileDownloadHandler, "TempFilePath", true, DataSourceUpdateMode.OnPropertyChanged);
+                    this.textBoxDownloadLocation.DataBindings.Add("Text", this.fdh.fileDownloadHandler, "TempFilePath", true, DataSourceUpdateMode.OnPropertyChanged);
                     await this.fdh.StartAsync(UpdatesFileDownloadProgress);
                 }
                 else
@@ -355,7 +340,7 @@ namespace DordaZo
             if (!downloadCloudHandler.isCancelled)
             {
                 FileInfo fileInfo = new FileInfo(Path.Combine(downloadCloudHandler.MFilePath, downloadCloudHandler.MFileName));
-                int num = (int)MessageBox.Show("File [" + fileInfo.FullName + "] downloaded successfully !");
+                MessageBox.Show("File [" + fileInfo.FullName + "] downloaded successfully !");
                 // "invalid" keeps a null into Contains from throwing. The match is by substring,
                 // so an authorized entry only has to contain the package name.
                 string apkPackage = Program.appArchiveDownloadable.PackageName != null ? Program.appArchiveDownloadable.PackageName : "invalid";
@@ -364,7 +349,7 @@ namespace DordaZo
             }
             else
             {
-                int num = (int)MessageBox.Show("File download failed!");
+                MessageBox.Show("File download failed!");
             }
         }
 
@@ -377,7 +362,7 @@ namespace DordaZo
             set
             {
                 this._progress = value;
-                PropertyChanged?.Invoke((object)this, new PropertyChangedEventArgs("Progress"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Progress"));
             }
         }
 
@@ -392,7 +377,7 @@ namespace DordaZo
             // Only the download path and password are required; user and domain may be empty.
             if (this.textBox_SiteDownloadPath.Text == null || this.textBox_SiteDownloadPath.Text.Length == 0 || this.textBoxNetCredPass.Text == null || this.textBoxNetCredPass.Text.Length == 0)
             {
-                int num1 = (int)MessageBox.Show("Please provide credentials to test the connection!");
+                MessageBox.Show("Please provide credentials to test the connection!");
             }
             else
             {
