@@ -261,7 +261,7 @@ namespace DordaZo
         /// <summary>
         /// Posts the status label update to the UI thread.
         /// </summary>
-        public void messgaeServiceStatus(Boolean loggedin)
+        public void messageServiceStatus(Boolean loggedin)
         {
             if (InvokeRequired)
             {

@@ -278,13 +278,13 @@ namespace DordaZo
 
         }
 
-        private void gridSyndBatchHist_SelectionChanged(object? sender, EventArgs e)
+        private void gridSyncBatchHist_SelectionChanged(object? sender, EventArgs e)
         {
             if (this.InvokeRequired)
             { // this is worker thread
                 // This uses Invoke, so it waits for the UI thread, while the other handlers here
                 // queue the call with BeginInvoke.
-                this.Invoke(new MethodInvoker(() => gridSyndBatchHist_SelectionChanged(sender, e)));
+                this.Invoke(new MethodInvoker(() => gridSyncBatchHist_SelectionChanged(sender, e)));
                 return;
             }
 

@@ -420,7 +420,7 @@ namespace DordaZo
                 #endregion
 
                 #region"Sync Files Tab"
-                this.gridSyncBatchHist.SelectionChanged += gridSyndBatchHist_SelectionChanged;
+                this.gridSyncBatchHist.SelectionChanged += gridSyncBatchHist_SelectionChanged;
                 this.gridSyncBatchHist.DataError += this.gridSyncBatchHist_DataError;
                 this.gridSyncBatchHist.CellFormatting += this.gridSyncBatchHist_CellFormatting;
                 gridSyncBatchHist_Prepare(false);

@@ -31,7 +31,7 @@ namespace DordaZo
         /// Returns false when no device is selected, no patch info comes back, the user answers No,
         /// the package is missing under PatchPath, the upload fails, or either block throws.
         /// </summary>
-        private async Task<bool> TryCopyAppToDevice(InStockgRPCServiceCore.Protos.PatchInfoRequest request, string lockFileName)
+        private async Task<bool> TryCopyPatchToDevice(InStockgRPCServiceCore.Protos.PatchInfoRequest request, string lockFileName)
         {
             if (listBoxMTPDevices.SelectedItem == null)
             {

@@ -106,7 +106,7 @@ namespace DordaZo
                             return;
                         }
 
-                        await this.TryCopyAppToDevice(patchInfoRequest, "patchfile.lck");
+                        await this.TryCopyPatchToDevice(patchInfoRequest, "patchfile.lck");
                     }
                     else
                         MessageBox.Show("Request file [patchinfo.req] was not found on the device!", "File Not Found", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -261,7 +261,7 @@ namespace WebSocketService
 
                             if (isorginalmessage)
                             {
-                                incomingMsg = await MessageHandler.ResolveIncommingMessage(fullMessage);
+                                incomingMsg = await MessageHandler.ResolveIncomingMessage(fullMessage);
                             }
 
                             if (client.SocketUser == null || client.SocketUser == "")

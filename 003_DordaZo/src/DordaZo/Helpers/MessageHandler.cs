@@ -17,7 +17,7 @@ namespace DordaZo.Helpers
         /// <summary>
         /// Parses a JSON message; a repeat of the last server message comes back as type "99".
         /// </summary>
-        public static async Task<Message> ResolveIncommingMessage(string strMsg, bool isServerCall = false)
+        public static async Task<Message> ResolveIncomingMessage(string strMsg, bool isServerCall = false)
         {
             Message msgReceived = new Message();
             try

@@ -88,7 +88,7 @@ namespace DordaZo.Services
         private static async void OnWSMessage(object sender, MessageEventArgs e)
         {
             if (e.Data == null || !(e.Data.StartsWith("{") && e.Data.EndsWith("}"))) return;
-            var msg = await MessageHandler.ResolveIncommingMessage(e.Data, true);
+            var msg = await MessageHandler.ResolveIncomingMessage(e.Data, true);
             var form = MainWindow();
             if (msg.Type == "99" || form == null) return;
             if (msg.Type == "01" || msg.Type == "02")
@@ -98,7 +98,7 @@ namespace DordaZo.Services
         }
 
         // The main window marshals the status to its own thread, so it is called from the pool.
-        private static void ReportStatus(bool loggedin) => Task.Run(() => MainWindow()?.messgaeServiceStatus(loggedin));
+        private static void ReportStatus(bool loggedin) => Task.Run(() => MainWindow()?.messageServiceStatus(loggedin));
 
         private static MainForm MainWindow() => Application.OpenForms.OfType<MainForm>().FirstOrDefault();
     }

@@ -125,7 +125,7 @@ namespace DordaZo.Services
                             {
                                 // Object Message
                                 // Device To Admin Key
-                                message = MessageHandler.ResolveIncommingMessage(data, true).Result;
+                                message = MessageHandler.ResolveIncomingMessage(data, true).Result;
                             }
 
                             //Update User of Socket

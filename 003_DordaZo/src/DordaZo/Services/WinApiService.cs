@@ -421,7 +421,7 @@ namespace DordaZo.Services
                         string filename = "";
                         string packagename = "";
                         string versioncode = "";
-                        string verisioname = "";
+                        string versionname = "";
                         string packageCreateTime="";
                         string archiveTime="";
                         string fsize="";
@@ -449,7 +449,7 @@ namespace DordaZo.Services
 
                         if (node.ContainsKey("VersionName"))
                         {
-                            verisioname = node["VersionName"];
+                            versionname = node["VersionName"];
                         }
 
                         if (node.ContainsKey("PackageCreateTime"))
@@ -476,7 +476,7 @@ namespace DordaZo.Services
                             app.FileName = filename;
                             app.PackageName = packagename;
                             app.VersionCode = versioncode;
-                            app.VersionName = verisioname;
+                            app.VersionName = versionname;
                             app.PackageCreateTime= packageCreateTime;
                             app.ArchiveTime= archiveTime;
                             // FileSize defaults to "" here, so an element without a FileSize value

@@ -54,7 +54,7 @@ namespace FileWatcherService.Helpers
         /// </summary>
         /// <param name="strMsg">String receieved from the server</param>
         /// <returns>Message model</returns>
-        public static async Task<Message> ResolveIncommingMessage(string strMsg, bool isServerCall = false)
+        public static async Task<Message> ResolveIncomingMessage(string strMsg, bool isServerCall = false)
         {
             Message msgReceived = new Message();
             try

@@ -109,7 +109,7 @@ namespace FileWatcherService.Services
                 if (e.Data.StartsWith("{") && e.Data.EndsWith("}")) bJSONMessage = true;
                 if (bJSONMessage)
                 {
-                    var msg = await MessageHandler.ResolveIncommingMessage(e.Data, true);
+                    var msg = await MessageHandler.ResolveIncomingMessage(e.Data, true);
                     if (msg.Type != "99")
                     {
                         Utility.Log($"Message received from [{msg.From}], type[{msg.Type}], content[{msg.Content}]");

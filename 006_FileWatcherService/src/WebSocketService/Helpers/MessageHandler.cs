@@ -10,7 +10,7 @@ namespace WebSocketService.Helpers
         static private String lastMessage = "";
         private static readonly object lastMessageLock = new object();
 
-        public static async System.Threading.Tasks.Task<Message> ResolveIncommingMessage(String strMsg)
+        public static async System.Threading.Tasks.Task<Message> ResolveIncomingMessage(String strMsg)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace WebSocketService.Helpers
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error in ResolveIncommingMessage: " + ex.Message);
+                Console.WriteLine("Error in ResolveIncomingMessage: " + ex.Message);
                 return new Message("10");
             }
         }
