@@ -108,7 +108,7 @@ namespace DordaZo.Helpers
                             await Task.Delay(1000).ContinueWith(p =>
                             {
                                 return fileHandler.CopyFiles(qf.FileName, false);
-                            }).ContinueWith(l =>
+                            }).Unwrap().ContinueWith(l =>
                             {
                                 Utility.Log("ProcessQueue: Processing [" + qf.FileName + "] is finished");
                                 MessageHandler.SendMessageToAdmin("ProcessQueue: Processing [" + qf.FileName + "] is finished, Site " + fWservice.siteModel.ShortName);

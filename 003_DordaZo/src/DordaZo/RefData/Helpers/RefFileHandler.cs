@@ -162,8 +162,9 @@ namespace DordaZo.RefData.Helpers
                       }
                     });
 
-                    // The copy runs in the background. This reports only whether that task has
-                    // already finished at this instant, not whether any files were copied.
+                    // The copy runs on the thread pool, and the returned task ends with it; the
+                    // result says only that the task finished, not whether any files were copied.
+                    await t;
                     return  t.IsCompleted;
                    
                 }
