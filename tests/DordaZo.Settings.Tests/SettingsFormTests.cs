@@ -37,14 +37,18 @@ namespace DordaZo.Tests
         }
 
         [Fact]
-        public void Path_and_port_saves_store_an_existing_folder_and_the_port_and_a_missing_folder_is_refused()
+        public void Path_and_port_saves_store_an_existing_folder_and_the_port_and_a_missing_folder_is_refused_and_no_address_selected_keeps_the_saved_one()
         {
             var saved = File.ReadAllText(Path.Combine(Data.Dir, "Settings.xml"));
             try
             {
+                Utility.setSettings("appSettings", "IPAddress", "192.0.2.1"); // no local address, so none is selected
                 using (var dialogs = new Dialogs())
                 using (var form = Open())
                 {
+                    Click(form, "IPAddressSave_Button_Click"); // nothing changed, so no restart
+                    Assert.Equal("192.0.2.1", Utility.getSettings("appSettings", "IPAddress"));
+
                     var folder = Folder();
                     Set(form, "downloadFolder_TextBox", folder);
                     Click(form, "downloadFolderSave_Button_Click");
@@ -146,6 +150,9 @@ namespace DordaZo.Tests
                 dialogs.File = Apk(Path.Combine(dir, "other.apk"), "com.other.app", 7, "0.7");
                 Click(form, "apkLoad_Button_Click");
                 Assert.Equal("App [com.other.app] cannot be added here!", dialogs.Texts.Last());
+                dialogs.File = Apk(Path.Combine(dir, "part.apk"), "com.lorvarel", 7, "0.7");
+                Click(form, "apkLoad_Button_Click");
+                Assert.Equal("App [com.lorvarel] cannot be added here!", dialogs.Texts.Last());
                 dialogs.File = Apk(Path.Combine(dir, "instock.zip"), "com.lorvarel.instock", 42, "1.2.3");
                 Click(form, "apkLoad_Button_Click");
                 Assert.Equal("Wrong file selected, Only Apps [.apk] are allowed", dialogs.Texts.Last());
@@ -158,6 +165,25 @@ namespace DordaZo.Tests
                 Assert.Equal(File.ReadAllBytes(dialogs.File), File.ReadAllBytes(stored));
                 Assert.Equal($"VELVATIXInStock|com.lorvarel.instock|42|1.2.3|{Hash(stored)}",
                              Sql("select AppName, PackageName, VersionCode, VersionName, Hashcode from App_Archive where FileName = ?", name));
+
+                // The archived file itself, loaded again: it stays, and so does its row.
+                dialogs.Texts.Clear();
+                dialogs.File = stored;
+                Click(form, "apkLoad_Button_Click");
+                Until(() => dialogs.Texts.Contains("New version successfully loaded\n and available from the device"));
+                Assert.True(File.Exists(stored));
+                Assert.NotNull(Sql("select RowId from App_Archive where FileName = ?", name));
+
+                // A failed database save is reported, not shown as loaded.
+                dialogs.Texts.Clear();
+                Sql("alter table App_Archive rename to App_Archive_Off");
+                try
+                {
+                    Click(form, "apkLoad_Button_Click");
+                    Until(() => dialogs.Texts.Contains("Unable to save the app to the database!"));
+                }
+                finally { Sql("alter table App_Archive_Off rename to App_Archive"); }
+                Assert.DoesNotContain("New version successfully loaded\n and available from the device", dialogs.Texts);
 
                 var grid = Field<DataGridView>(form, "gridViewAppStoreFiles");
                 Until(() => Row(grid, 2, name) >= 0);
@@ -254,6 +280,14 @@ namespace DordaZo.Tests
                 Click(form, "btn_Site_Save_Click");
                 Until(() => Sql("select filename from fileinfo where SiteId = ?", id) == null);
                 Assert.Equal(folder, Sql("select DownloadPath from Site where Id = ?", id).TrimEnd('/'));
+
+                // Renamed and given another download folder in the same save: its file records are dropped too.
+                Sql("insert into fileinfo (filename, SiteId) values ('product.txt', ?)", id);
+                Invoke(form, "LoadSiteSettings", id);
+                Set(form, "textBox_SiteName", "Renamed " + name);
+                Set(form, "textBox_SiteDownloadPath", Folder());
+                Click(form, "btn_Site_Save_Click");
+                Until(() => Sql("select filename from fileinfo where SiteId = ?", id) == null);
             }
         }
 

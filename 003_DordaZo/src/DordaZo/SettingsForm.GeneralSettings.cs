@@ -200,7 +200,9 @@ namespace DordaZo
             // Each field is compared with its stored value before anything below is saved. Once
             // the values are saved, these comparisons would always match and no restart would be
             // triggered.
-            if (IPAddress_ComboBox.SelectedValue.ToString() != Utility.getSettings("appSettings", "IPAddress")) needRestart = true;
+            // With no address selected (the saved one is not among the local addresses), the
+            // saved address is kept.
+            if (IPAddress_ComboBox.SelectedValue != null && IPAddress_ComboBox.SelectedValue.ToString() != Utility.getSettings("appSettings", "IPAddress")) needRestart = true;
             if (portNoMsg_TextBox.Text != Utility.getSettings("appSettings", "MsgPort")) needRestart = true;
             if (downloadFolder_TextBox.Text != Utility.getSettings("appSettings", "DownloadPath")) needRestart = true;
             if (uploadFolder_TextBox.Text != Utility.getSettings("appSettings", "UploadPath")) needRestart = true;
@@ -230,7 +232,7 @@ namespace DordaZo
 
             SaveSettings("MsgPort", portNoMsg_TextBox.Text);
 
-            string ipadress = (string)IPAddress_ComboBox.SelectedValue;
+            string ipadress = (string)IPAddress_ComboBox.SelectedValue ?? Utility.getSettings("appSettings", "IPAddress");
             SaveSettings("IPAddress", ipadress);
             // The main form gets the new address immediately, without waiting for the restart.
             var mf = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
@@ -325,8 +327,8 @@ namespace DordaZo
                 if (tag == "versionName") apkVersionName = apkDetails[tag];
                 if (tag == "versionCode") apkVersionCode = apkDetails[tag];
             }
-            // An authorized entry matches when it contains the package name as a substring.
-            var apkFound = Constants.GetAuthorizedApps().Where(x => x.Contains(apkPackage)).FirstOrDefault();
+            // An authorized entry matches when it is the package name, ignoring case.
+            var apkFound = Constants.GetAuthorizedApps().Where(x => x.Equals(apkPackage, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (apkFound != null)
             {
                 string appName = Constants.GetAppNameFromPackage(apkPackage);
@@ -334,9 +336,13 @@ namespace DordaZo
                 {
                     destination = Path.Combine(destination, apkFileName);
                     // File.Copy without overwrite throws if the target exists, so an archived file
-                    // with the same name is removed first and replaced.
-                    if (File.Exists(destination)) File.Delete(destination);
-                    File.Copy(apkPath, destination);
+                    // with the same name is removed first and replaced. An APK picked from the
+                    // archive folder itself is already in place and is neither removed nor copied.
+                    if (!string.Equals(Path.GetFullPath(destination), apkPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (File.Exists(destination)) File.Delete(destination);
+                        File.Copy(apkPath, destination);
+                    }
 
                     DateTime dt = DateTime.Now;
                     AppArchive appSettings = new AppArchive()
@@ -353,11 +359,17 @@ namespace DordaZo
                         Hashcode = fileHashCode
                     };
                     // The continuation runs after the database save, off the UI thread. The
-                    // refresh method marshals itself through InvokeRequired. The returned flag is
-                    // true only if the save task had already finished at the moment it is read,
-                    // and the click handler does not use it.
+                    // refresh method marshals itself through InvokeRequired. A failed save is
+                    // reported instead of the success message. The returned flag is true only if
+                    // the save task had already finished at the moment it is read, and the click
+                    // handler does not use it.
                     return DBUtility.SaveApkSettings(appSettings).ContinueWith(aaa =>
                     {
+                        if (aaa.IsFaulted)
+                        {
+                            ShowOwnedMessageBox("Unable to save the app to the database!", "App Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            return;
+                        }
                         gridViewAppStoreFiles_DataRefresh();
                         ShowOwnedMessageBox("New version successfully loaded\n and available from the device", "App Loaded");
                     }).IsCompleted;
@@ -539,7 +551,7 @@ namespace DordaZo
                 }).Result.InnerXml);
 
                 SaveSettings("MsgPort", portNoMsg_TextBox.Text);
-                string ipadress = (string)IPAddress_ComboBox.SelectedValue;
+                string ipadress = (string)IPAddress_ComboBox.SelectedValue ?? Utility.getSettings("appSettings", "IPAddress");
                 SaveSettings("IPAddress", ipadress);
                 var mf = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
                 if (mf != null) mf.setIPAddress(ipadress);

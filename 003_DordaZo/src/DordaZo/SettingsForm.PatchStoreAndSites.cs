@@ -341,10 +341,10 @@ namespace DordaZo
             {
                 FileInfo fileInfo = new FileInfo(Path.Combine(downloadCloudHandler.MFilePath, downloadCloudHandler.MFileName));
                 MessageBox.Show("File [" + fileInfo.FullName + "] downloaded successfully !");
-                // "invalid" keeps a null into Contains from throwing. The match is by substring,
-                // so an authorized entry only has to contain the package name.
+                // "invalid" keeps a null package name from matching. An authorized entry must be
+                // the package name, ignoring case.
                 string apkPackage = Program.appArchiveDownloadable.PackageName != null ? Program.appArchiveDownloadable.PackageName : "invalid";
-                if (((IEnumerable<string>)Constants.GetAuthorizedApps()).Where<string>((Func<string, bool>)(x => x.Contains(apkPackage))).FirstOrDefault<string>() != null)
+                if (((IEnumerable<string>)Constants.GetAuthorizedApps()).Where<string>((Func<string, bool>)(x => x.Equals(apkPackage, StringComparison.OrdinalIgnoreCase))).FirstOrDefault<string>() != null)
                     this.AppVerifyAndLoad(fileInfo);
             }
             else

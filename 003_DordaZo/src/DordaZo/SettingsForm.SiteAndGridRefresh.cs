@@ -51,6 +51,11 @@ namespace DordaZo
                     }
                 }
 
+                // A site being edited under a new name is not found by that name, so it is read by
+                // its Id for the change checks below.
+                if (siteModel == null && !string.IsNullOrEmpty(textBox_SiteId.Text))
+                    siteModel = await DBUtility.GetSiteById(Convert.ToInt32(textBox_SiteId.Text));
+
                 var siteModelShortName = await DBUtility.GetSiteByShortName(textBox_SiteShortName.Text);
                 if (siteModelShortName != null)
                 {
@@ -113,8 +118,8 @@ namespace DordaZo
                 //refresh the site grid data
                 await Task.Delay(50).ContinueWith((aa) => dataGridView_Site_DataRefresh());
 
-                // File records are cleared only when an existing site, found by the entered name,
-                // is saved with a different download folder. Both sides are in UNC form, so the
+                // File records are cleared only when an existing site, found by the entered name
+                // or by its Id, is saved with a different download folder. Both sides are in UNC form, so the
                 // same folder written as a mapped drive doesn't count as a change.
                 if (isUpdated && siteModel.DownloadPath != siteDtls.DownloadPath)
                 {

@@ -1207,7 +1207,7 @@ namespace DordaZo.Database
         /// <summary>
         /// Keeps one app_archive row per package name by deleting the old row and then inserting
         /// the new one. The two statements are not in a transaction, so a failed insert leaves the
-        /// package with no row. Errors are logged, not thrown.
+        /// package with no row. Errors are logged and thrown on to the caller.
         /// </summary>
         public static async Task SaveApkSettings(AppArchive apk)
         {
@@ -1247,6 +1247,7 @@ namespace DordaZo.Database
             catch (Exception ex)
             {
                 await Utility.LogError(ex);
+                throw;
             }
         }
 
@@ -1377,6 +1378,7 @@ namespace DordaZo.Database
             catch (Exception ex)
             {
                 await Utility.LogError(ex);
+                throw;
             }
         }
 
