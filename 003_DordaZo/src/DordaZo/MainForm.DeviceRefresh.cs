@@ -93,8 +93,9 @@ namespace DordaZo
             {
                 try
                 {
-                    // Start a background task for processing
-                    Task.Run(() =>
+                    // Run the processing in the background and wait for it, so the semaphore
+                    // keeps a second refresh out until this one has filled the grid.
+                    await Task.Run(() =>
                     {
                         PopulateDataGridView();
                         return Task.CompletedTask;
