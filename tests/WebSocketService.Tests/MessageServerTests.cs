@@ -91,6 +91,24 @@ namespace WebSocketService.Tests
         }
     }
 
+    public class MessageServerUpgradeTests
+    {
+        [Fact]
+        public async Task AFailedUpgrade_LeavesTheServerAcceptingClients()
+        {
+            using var server = new MessageServer();
+            using var http = new HttpClient();
+            var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{server.Port}/");
+            request.Headers.Connection.Add("Upgrade");
+            request.Headers.Upgrade.Add(new System.Net.Http.Headers.ProductHeaderValue("websocket")); // no Sec-WebSocket-Key
+            Assert.Equal(500, (int)(await http.SendAsync(request)).StatusCode);
+            var connect = server.Connect("devAfter");
+            Assert.Same(connect, await Task.WhenAny(connect, Task.Delay(5000)));
+            using var dev = await connect;
+            Assert.Equal(WebSocketState.Open, dev.Socket.State);
+        }
+    }
+
     public class MessageServerTests : IClassFixture<MessageServer>
     {
         readonly MessageServer server;
@@ -142,17 +160,23 @@ namespace WebSocketService.Tests
         }
 
         [Fact]
-        public async Task DroppedClient_IsReportedOffline()
+        public async Task DroppedOrClosedClient_IsReportedOffline()
         {
             using var admin = await server.Connect("Admin");
             await admin.Send("00", "", Unique("admin"));
             var dev = await server.Connect(Unique("dev"));
+            using var closing = await server.Connect(Unique("dev"));
             await dev.Send("00");
+            await closing.Send("00");
             await Task.Delay(200);
             dev.Socket.Abort();
             var got = await admin.ReceiveWhere(m => (string)m["From"] == dev.Name);
             Assert.Equal("02", (string)got["Type"]);
             Assert.Equal("Offline", (string)got["Content"]);
+
+            await closing.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+            got = await admin.ReceiveWhere(m => (string)m["From"] == closing.Name);
+            Assert.Equal("Offline", (string)got?["Content"]);
         }
 
         [Fact]

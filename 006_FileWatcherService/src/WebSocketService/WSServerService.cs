@@ -123,7 +123,7 @@ namespace WebSocketService
                                 Utility.Log("WebSocket upgrade failed");
                                 context.Response.Close();
 
-                                return;
+                                continue;
                             }
                         }
                         else
@@ -240,6 +240,7 @@ namespace WebSocketService
                                         client.SocketId));
 
                                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Acknowledge Close frame", CancellationToken.None);
+                                await NotifyAdminLoggedOffAsync(client.SocketUser);
                             }
 
                             string msgString = "";
@@ -369,7 +370,7 @@ namespace WebSocketService
                             "Closing",
                             closeSocketCts.Token);
                     }
-                    catch (OperationCanceledException ex)
+                    catch (Exception ex) when (ex is OperationCanceledException || ex is WebSocketException)
                     {
                         Utility.LogError(ex);
                     }
