@@ -828,9 +828,9 @@ namespace FileWatcherService.Helpers
             return folderList;
         }
 
-        public static string[] GetFileList()
+        public string[] GetFileList()
         {
-            return Directory.EnumerateFiles("", "*.txt").ToArray();
+            return Directory.EnumerateFiles(G_processPath, "*.txt").ToArray();
         }
 
     }
