@@ -119,8 +119,8 @@ namespace DordaZo
                 await Task.Delay(50).ContinueWith((aa) => dataGridView_Site_DataRefresh());
 
                 // File records are cleared only when an existing site, found by the entered name
-                // or by its Id, is saved with a different download folder. Both sides are in UNC form, so the
-                // same folder written as a mapped drive doesn't count as a change.
+                // or by its Id, is saved with a different download folder. Both sides are in UNC
+                // form, so the same folder written as a mapped drive doesn't count as a change.
                 if (isUpdated && siteModel.DownloadPath != siteDtls.DownloadPath)
                 {
                     var dbType = "SERVER";
